@@ -5,7 +5,7 @@
  * and the nested object, zero for floats and false for bools.
  */
 using System.Collections.Generic;
-using WelroRel.Core;
+using static WelroRel.Core;
 
 namespace WelroRel
 {
