@@ -27,6 +27,93 @@ namespace WelroRel
 {
     public partial class Core : MelonMod
     {
+        // ------------------------- state -------------------------
+        /// <summary>One interior of ours (a building's room) with everything it changed, keyed by building id in _states.</summary>
+        public class InteriorState
+        {
+            public string Id;
+            public bool Active, Built, Failed;
+            // Set by BakeNav once the navmesh and the door links exist.
+            public bool NavReady;
+            public string ShopOwner;
+            public bool OwnerOnly;
+            // The room envelope; point and box coordinates are in ShellT's local space.
+            public GameObject Shell;
+            public Transform ShellT;
+            public Material Mat;
+            // Half extents of the room in x and z, and its floor and ceiling heights (shell local).
+            public float HX, HZ, YMin, YMax;
+            public GameObject NavGo;
+            public List<DoorRt> Doors = new List<DoorRt>();
+            // Records of what opening the interior changed, so it can be switched back.
+            public List<GameObject> Enabled = new List<GameObject>();
+            public List<Renderer> HiddenRenderers = new List<Renderer>();
+            public List<Collider> Colliders = new List<Collider>();
+            public List<(Renderer R, Material[] Orig, Material[] Glass)> GlassSwaps = new List<(Renderer R, Material[] Orig, Material[] Glass)>();
+            // Automatic walls (tunnels, faces) and the user's placed objects.
+            public List<GameObject> Auto = new List<GameObject>();
+            public List<GameObject> User = new List<GameObject>();
+        }
+
+        /// <summary>A working door of ours: a pivot that turns between 0 (shut) and Target degrees.</summary>
+        public class DoorRt
+        {
+            public string Name;
+            public InteriorState Owner;
+            public Transform Pivot;
+            public Quaternion BaseRot = Quaternion.identity;
+            // Turning direction: Sign is the door's own side, a nonzero Swing overrides it.
+            public float Sign = 1f, Swing;
+            public float Angle, Target;
+            // Degrees per second.
+            public float Speed = 90f;
+            public bool IsOpen;
+            // Out points from the room to the street; Wdir runs along the leaf.
+            public Vector3 Out, Wdir, Center;
+            public float Width, Height, Bottom;
+            public List<Collider> LeafColliders = new List<Collider>();
+            public Il2CppScheduleOne.Interaction.InteractableObject Io;
+            public int StaticDoorId;
+            // Locked until the house is bought.
+            public bool Lock;
+            // Opened for an NPC: closed again after NpcUntil.
+            public bool NpcOpened;
+            public float NpcUntil;
+            // Navmesh link ends outside and inside the threshold (BakeNav).
+            public Vector3 LinkOut, LinkIn;
+        }
+
+        /// <summary>An NPC under mod control: its interior, route point and door phase.</summary>
+        public class NpcCtl
+        {
+            public NPC Npc;
+            public object Mv;
+            public InteriorState St;
+            // 0/1 going in, 2 inside on the route, 10/11 going out.
+            public int Phase;
+            public float PhaseT;
+            // Current point index (-1 none), position in the own-point order, visit start (int.MinValue = not looked up).
+            public int Point = -1, Seq = -1, Visit = int.MinValue;
+            public bool Walking;
+            public float WalkStart, Until;
+            // Stuck detection.
+            public Vector3 LastPos;
+            public float LastMove;
+            // Slide (NpcCrossFrame).
+            public bool Sliding, KeepAgentOff;
+            public Vector3 SlideFrom, SlideTo;
+            public float SlideT0, SlideDur;
+        }
+
+        private readonly Dictionary<string, InteriorState> _states = new Dictionary<string, InteriorState>();
+        // Controlled NPCs by instance id.
+        private readonly Dictionary<int, NpcCtl> _npcs = new Dictionary<int, NpcCtl>();
+        private readonly List<NPC> _npcList = new List<NPC>();
+        private readonly List<NPCEvent_StayInBuilding> _stayEvents = new List<NPCEvent_StayInBuilding>();
+        private readonly Dictionary<long, bool> _evMatch = new Dictionary<long, bool>();
+        private float _stayEventsNext, _pullNext, _npcDiagNext, _npcListNext, _npcNext;
+        private int _agentType = int.MinValue;
+
         /// <summary>The active interior one of whose doors is this game door, or failing that, the one with a door within 4 m of the NPC.</summary>
         private InteriorState InteriorForDoor(Il2CppScheduleOne.Doors.StaticDoor door, Vector3 npcPos)
         {
@@ -586,6 +673,29 @@ namespace WelroRel
                     { SetDoorTarget(d, false); d.NpcOpened = false; }
                 }
             }
+        }
+
+        /// <summary>Sets where a door turns to: open (90 degrees) or shut. AnimateDoors moves it there at the door's Speed.</summary>
+        private void SetDoorTarget(DoorRt d, bool open)
+        {
+            if (d == null) return;
+            d.IsOpen = open;
+            d.Target = open ? 90f : 0f;
+            // The prompt names what a press would do next.
+            if (d.Io != null) d.Io.SetMessage(open ? "Close" : "Open");
+        }
+
+        /// <summary>Picks the turning direction so that the leaf swings away from a position (the NPC's side of the door). Only a shut door changes direction.</summary>
+        private static void SwingAwayFrom(DoorRt d, Vector3 from)
+        {
+            if (d == null || d.Angle > 1f) return;
+            Vector3 o = d.Out; o.y = 0f;
+            Vector3 w = d.Wdir; w.y = 0f;
+            if (o.sqrMagnitude < 1e-6f || w.sqrMagnitude < 1e-6f) return;
+            // Outside the door the free edge has to move inwards, inside it has to move outwards.
+            Vector3 want = Vector3.Dot(from - d.Center, o) >= 0f ? -o : o;
+            // A positive turn about up moves the free edge along Cross(up, Wdir).
+            d.Swing = Vector3.Dot(Vector3.Cross(Vector3.up, w), want) >= 0f ? 1f : -1f;
         }
 
         /// <summary>Releases mod NPCs from one interior (map change): they are placed 1.3 m outside the first door and carry on with the game's own schedule.</summary>

@@ -14,6 +14,16 @@ using UnityEngine;
 
 namespace WelroRel {
     public partial class Core : MelonLoader.MelonMod {
+        // Shared small numbers: frame cap / margins, fine-mode factor, default wall thickness,
+        // handle pick radius in pixels, panel padding, list row height, framing distance factor.
+        const float WallInset = 0.05f;
+        const float FineFactor = 0.25f;
+        const float WallThickness = 0.15f;
+        const float ActivateDistance = 14f;
+        const float SearchRadius = 10f;
+        const float LaneH = 22f;
+        const float WalkSpeed = 1.5f;
+
         void UpdateUI() {
             // Menu mode runs only while build mode is off and a menu flag is set; teleport beats
             // shop, and shop beats bag.

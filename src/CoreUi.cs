@@ -21,6 +21,36 @@ namespace WelroRel
 {
     public partial class Core : MelonMod
     {
+        // One pooled overlay widget plus the last values written to it, so unchanged
+        // properties are not written again.
+        public class UiW
+        {
+            public GameObject Go;
+            public RectTransform Rt;
+            public UImage Img;
+            public RawImage Raw;
+            public Il2CppTMPro.TextMeshProUGUI Txt;
+            public bool LinePivot;
+            public Color LIC = Color.white;
+            public string LT = "";
+            public Color LTC = Color.white;
+            public float LTS = -1f;
+            public int LTA = -1;
+            public int LTB = -1;
+            public bool RawOn;
+            public int LRT;
+        }
+
+        // One render slot of the thumbnail rig: stage, camera, two lights, and the job in flight.
+        public class ThumbSlot
+        {
+            public Transform Stage;
+            public Camera Cam;
+            public Light L1, L2;
+            public GameObject Model;
+            public CatEntry Busy;
+        }
+
         /// <summary>
         /// Works out a hole preview from a raycast hit. The three target fields are cleared first,
         /// so any early return leaves no target. Only hits under Shell count, and then only a
