@@ -11,12 +11,13 @@ using System.Runtime.InteropServices;
 namespace Il2CppInterop.Runtime.InteropTypes {
   public class Il2CppObjectBase {
     static long _next = 0x10000;
-    IntPtr _ptr;
+    // Handles are kept by object identity, so a MemberwiseClone (Instantiate) gets its own.
+    static readonly ConditionalWeakTable<Il2CppObjectBase, object> Handles = new ConditionalWeakTable<Il2CppObjectBase, object>();
     public Il2CppObjectBase() { }
-    public Il2CppObjectBase(IntPtr pointer) { _ptr = pointer; }
+    public Il2CppObjectBase(IntPtr pointer) { SetPointer(pointer); }
     // A unique nonzero handle per object (arrays set theirs to their backing memory).
-    public IntPtr Pointer { get { if (_ptr == IntPtr.Zero) _ptr = new IntPtr(System.Threading.Interlocked.Add(ref _next, 16)); return _ptr; } }
-    protected void SetPointer(IntPtr p) { _ptr = p; }
+    public IntPtr Pointer => (IntPtr)Handles.GetValue(this, _ => new IntPtr(System.Threading.Interlocked.Add(ref _next, 16)));
+    protected void SetPointer(IntPtr p) { Handles.AddOrUpdate(this, p); }
     public T TryCast<T>() where T : Il2CppObjectBase { return this as T; }
     public T Cast<T>() where T : Il2CppObjectBase { return this as T ?? throw new InvalidCastException("Can't cast " + GetType().Name + " to " + typeof(T).Name); }
     public Il2CppSystem.Type GetIl2CppType() { return Il2CppSystem.Type.Of(GetType()); }
@@ -144,11 +145,9 @@ namespace MelonLoader {
   }
   public abstract class MelonBase {
     MelonLogger.Instance _log;
-    object _harmony;
+    HarmonyLib.Harmony _harmony;
     public MelonLogger.Instance LoggerInstance => _log ??= new MelonLogger.Instance(GetType().Name);
-    // A real HarmonyLib.Harmony (the mod's own reference loads 0Harmony); typed dynamic until Stubs.csproj
-    // references Lib.Harmony.
-    public dynamic HarmonyInstance => _harmony ??= Activator.CreateInstance(System.Type.GetType("HarmonyLib.Harmony, 0Harmony", true), GetType().FullName);
+    public HarmonyLib.Harmony HarmonyInstance => _harmony ??= new HarmonyLib.Harmony(GetType().FullName);
     public virtual void OnInitializeMelon() { }
     public virtual void OnLateInitializeMelon() { }
     public virtual void OnDeinitializeMelon() { }
