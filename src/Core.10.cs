@@ -24,6 +24,18 @@ namespace WelroRel
 {
     public partial class Core : MelonMod
     {
+        /// <summary>A door's drawn part: the door pivot it belongs to, its material and the source part name.</summary>
+        public class DoorDraw { public Transform Pivot; public Material Mat; public string Src; }
+
+        // ------------------------- interior and house grid state -------------------------
+        // Clone names to leave out (cloneSkip) while CopyNode copies a building's decor.
+        static readonly HashSet<string> _copySkip = new HashSet<string>();
+        // The doors the interior editor draws on, matched to a building's doors by pivot.
+        readonly List<DoorDraw> _doorDraws = new List<DoorDraw>();
+        readonly Dictionary<string, TileGrid> _houseGrids = new Dictionary<string, TileGrid>();
+        readonly HashSet<string> _gridFailed = new HashSet<string>();
+        float _gridNext;
+
         // ------------------------- transparent glass -------------------------
         // Makes the building's glass (windows/glass doors) see-through: glass materials on the building's and the door
         // units' renderers are swapped for our glass material (the originals are kept in GlassSwaps), and so are glass door pieces.

@@ -22,6 +22,46 @@ namespace WelroRel
 {
     public partial class Core : MelonMod
     {
+        // ------------------------- listing and purchase state -------------------------
+        public static Core Instance;
+        // The scene whose renderers count as the game's own world.
+        const string MainScene = "Main";
+        float _sceneLoadedAt;
+        readonly Dictionary<string, GameObject> _listings = new Dictionary<string, GameObject>();
+        readonly HashSet<string> _listingDone = new HashSet<string>(), _realTried = new HashSet<string>();
+        readonly Dictionary<string, Property> _realProps = new Dictionary<string, Property>();
+        // Our real properties that the estate agent lists, and the wallet read before a purchase.
+        static readonly List<Property> _rayProps = new List<Property>();
+        static readonly HashSet<string> _rayDumpedLabels = new HashSet<string>();
+        static float _balanceBefore = -1f;
+        // 5x7 pixel glyphs for the listing posters: seven rows of five columns, '1' lit.
+        static readonly Dictionary<char, string[]> Glyphs = MakeGlyphs(
+            "A01110100011000111111100011000110001B11110100011111010001100011000111110C01110100011000010000100001000101110" +
+            "D11110100011000110001100011000111110E11111100001111010000100001000011111F11111100001111010000100001000010000" +
+            "G01110100011000010111100011000101111H10001100011111110001100011000110001I01110001000010000100001000010001110" +
+            "J00111000100001000010000101001001100K10001100101110011000101001001010001L10000100001000010000100001000011111" +
+            "M10001110111010110101100011000110001N10001110011010110011100011000110001O01110100011000110001100011000101110" +
+            "P11110100011111010000100001000010000Q01110100011000110001101011001001101R11110100011111010100100101000110001" +
+            "S01111100000111000001000010000111110T11111001000010000100001000010000100U10001100011000110001100011000101110" +
+            "V10001100011000110001100010101000100W10001100011000110101101011101110001X10001100010101000100010101000110001" +
+            "Y10001100010101000100001000010000100Z111110000100010001000100010000111110011101000110011101011100110001011100" +
+            "1001000110000100001000010000100011102011101000100001000100010001000111113111110001000100000100001100010111004" +
+            "0001000110010101001011111000100001050111111000011110000010000110001011100600110010001000011110100011000101110" +
+            "7111110000100010001000100001000010000801110100011000101110100011000101110901110100011000101111000010001001100" +
+            "$00100011111010001110001011111000100,00000000000000000000011000010001000.00000000000000000000000000110001100" +
+            "-00000000000000011111000000000000000'00100001000000000000000000000000000 00000000000000000000000000000000000");
+        static Dictionary<char, string[]> MakeGlyphs(string packed)
+        {
+            var d = new Dictionary<char, string[]>();
+            for (int i = 0; i + 36 <= packed.Length; i += 36)
+            {
+                var rows = new string[7];
+                for (int r = 0; r < 7; r++) rows[r] = packed.Substring(i + 1 + r * 5, 5);
+                d[packed[i]] = rows;
+            }
+            return d;
+        }
+
         // once the game's properties have settled, every building with a game property
         // gets a "For Sale" poster on Ray's board; the poster hides while the house is owned
         private void HouseListingStep()

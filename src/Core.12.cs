@@ -22,6 +22,30 @@ namespace WelroRel
 {
     public partial class Core : MelonMod
     {
+        /// <summary>Where a bought house's real game property puts its parts (positions as x, y, z[, yaw]).</summary>
+        public class RealPropertyData
+        {
+            public string code { get; set; }
+            public float[] box { get; set; }
+            public float[] spawnOutside { get; set; }
+            public float[] spawnInside { get; set; }
+            public float[] npcSpawn { get; set; }
+            public float[] disposal { get; set; }
+            public float[] sign { get; set; }
+            public float[] savePoint { get; set; }
+            public List<float[]> idlePoints { get; set; }
+            public float[] dock { get; set; }
+            public string dockGuid { get; set; }
+            public string parkingGuid { get; set; }
+            public float[] photoCam { get; set; }
+        }
+
+        // ------------------------- estate agent state -------------------------
+        readonly HashSet<string> _rayListed = new HashSet<string>();
+        float _rayNextTry;
+        Il2CppScheduleOne.Tiles.Grid _realGridTpl;
+        PlayerInventory _invCache;
+
         // Ray's property list: every dialogue node that offers the stock
         // bungalow gets a copy of that line for the house, placed right after
         // it and linked to the same targets.

@@ -54,6 +54,31 @@ namespace WelroRel
 {
     public partial class Core : MelonMod
     {
+        /// <summary>A door of a building without a game door: sill (x, z), along "x" or "z", size, outward side.</summary>
+        public class FreeDoorData
+        {
+            public float x { get; set; }
+            public float z { get; set; }
+            public string axis { get; set; }
+            public float width { get; set; } = 1f;
+            public float height { get; set; } = 2.1f;
+            public float[] outDir { get; set; }
+            public bool locked { get; set; }
+        }
+
+        // ------------------------- housing and items state -------------------------
+        Dictionary<string, List<string>> _owned;
+        readonly HashSet<string> _ownSynced = new HashSet<string>();
+        readonly Dictionary<string, bool> _lightsOn = new Dictionary<string, bool>();
+        float _housingNext, _houseBuyAt = -1f; BuildingData _houseToBuy;
+        DialogueController _rayDc;
+        readonly Dictionary<string, DialogueController.DialogueChoice> _houseChoices = new Dictionary<string, DialogueController.DialogueChoice>();
+        bool _propsDumped;
+        GameObject _ioTpl;
+        Material _woodDoor;
+        bool _itemsReady, _itemsTried, _iconsDone; float _itemsNext, _giveBrokenAt = -1f;
+        StorableItemDefinition _brokenDef;
+
         /// <summary>
         /// One file holds ownership for every save slot; LoadOwned reads it once and SetOwned
         /// rewrites it whole.
@@ -401,6 +426,16 @@ namespace WelroRel
             var metal = new Material(DoorMetal()); metal.name = "CalvotiaDoorMetal_" + idx;
 
             float t = 0.045f;
+            // One box of the leaf spanning x0..x1 and y0..y1 from the hinge, depth thick, centred at z;
+            // small parts (the knobs) cast no shadow.
+            void Slab(string name, Material m, float x0, float x1, float y0, float y1, float depth, float z, bool small = false)
+            {
+                var s = new GameObject(name); s.transform.SetParent(leaf.transform, false);
+                s.transform.localPosition = new Vector3((x0 + x1) * 0.5f, (y0 + y1) * 0.5f, z);
+                s.AddComponent<MeshFilter>().sharedMesh = SimpleBox(new Vector3(x1 - x0, y1 - y0, depth));
+                var mr = s.AddComponent<MeshRenderer>(); mr.sharedMaterial = m;
+                if (small) mr.shadowCastingMode = ShadowCastingMode.Off;
+            }
             Slab("Slab", wood, 0.005f, w - 0.005f, 0.010f, h, t, 0f);
             // Panels and knobs are built on both faces, offset just past half the 45 mm slab
             // thickness.

@@ -27,6 +27,31 @@ namespace WelroRel;
 
 public partial class Core : MelonLoader.MelonMod
 {
+    /// <summary>An OBJ file parsed off the main thread: flat face vertex arrays, triangles per material group.</summary>
+    public class ObjParsed
+    {
+        public string Name, Error;
+        public float[] V, N, U;
+        public List<string> GMat = new List<string>(); public List<int[]> GTris = new List<int[]>();
+        public Dictionary<string, ObjMat> Mats = new Dictionary<string, ObjMat>();
+    }
+    /// <summary>An MTL material: diffuse colour, shininess, metallic and texture file.</summary>
+    public class ObjMat { public float R = 1f, G = 1f, B = 1f, Ns, Pm; public string Tex; }
+
+    // ------------------------- custom models state -------------------------
+    // The included models, loaded first; those named "Botella..." are also scattered as litter.
+    private static readonly string[] CustomNames = { "BotellaCerveza", "BotellaVino", "BotellaWhisky" };
+    private static string ModelsDir => Path.Combine(MelonLoader.Utils.MelonEnvironment.ModsDirectory, DataFolder, "models");
+    private bool _wantModels, _customLoaded;
+    private Task _parseTask;
+    private readonly ConcurrentQueue<ObjParsed> _parsedQ = new ConcurrentQueue<ObjParsed>();
+    private readonly Dictionary<string, GameObject> _templates = new Dictionary<string, GameObject>();
+    private readonly HashSet<string> _modelFailed = new HashSet<string>();
+    private readonly Dictionary<string, Texture2D> _texCache = new Dictionary<string, Texture2D>();
+    private GameObject _modelRoot, _trashRoot;
+    private bool _trashDone; private float _trashAt = 60f;
+    private static int _tickErrors;
+
     // ---------------------------- CUSTOM ASSETS ----------------------------
 
     /// <summary>Loads a texture from the models folder once; failures are cached as null.</summary>

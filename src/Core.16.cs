@@ -26,6 +26,24 @@ namespace WelroRel
 {
     public partial class Core : MelonMod
     {
+        // ------------------------- shop, bag and ghosts state -------------------------
+        private readonly Dictionary<string, GameObject> _ghostTpl = new Dictionary<string, GameObject>();
+        private readonly List<GameObject> _ghosts = new List<GameObject>();
+        private string _ghostFor;
+        private Dictionary<string, int> _bag = new Dictionary<string, int>();
+        private bool _bagLoaded, _shopMenu, _bagMenu;
+        private float _drunk;
+        private DialogueController.DialogueChoice _shopChoice; private DialogueController _shopChoiceOn;
+        private InteriorState _shopState;
+        private float _shopOpenAt = -1f, _shopNext, _shopDiagNext, _shopMsgUntil; private string _shopMsg = "";
+        private readonly Dictionary<string, bool> _shopOpenCache = new Dictionary<string, bool>();
+        private readonly HashSet<string> _signFailed = new HashSet<string>();
+        private readonly Dictionary<string, List<TextMeshPro>> _signTexts = new Dictionary<string, List<TextMeshPro>>();
+        private TMP_FontAsset _signFont;
+        private TimeManager _tmCache;
+        private PlayerMovement _pmCache; private float _pmFindNext; private int _ppFrame = -1; private Vector3 _ppPos;
+        private bool _tpCursorVis; private CursorLockMode _tpCursorLock;
+
         /// <summary>Builds (once per NPC name, "*" for anyone) an inactive copy of an NPC's
         /// look: baked skinned meshes plus the plain mesh renderers, LOD1-3 left out.</summary>
         private GameObject GhostTemplate(string npcName)

@@ -25,6 +25,25 @@ namespace WelroRel
 {
     public partial class Core : MelonMod
     {
+        /// <summary>A drink the liquor store sells.</summary>
+        public class Drink { public string Id, Name, Model; public int Price; public float Strength; }
+        /// <summary>A schedule destination in a building's area: its transform, whose it is and what they do there.</summary>
+        public class SitePoint { public Transform T; public string Who, What; }
+
+        // ------------------------- drinks, teleport and site NPC state -------------------------
+        // The drinks the liquor store sells; Model names the custom bottle model shown as the thumbnail.
+        private static readonly Drink[] Drinks =
+        {
+            new Drink { Id = "cerveza", Name = "Beer", Price = 5, Strength = 0.6f, Model = "BotellaCerveza" },
+            new Drink { Id = "vino", Name = "Wine", Price = 12, Strength = 1.2f, Model = "BotellaVino" },
+            new Drink { Id = "whisky", Name = "Whisky", Price = 25, Strength = 2f, Model = "BotellaWhisky" },
+        };
+        private readonly Dictionary<string, StorableItemDefinition> _drinkDefs = new Dictionary<string, StorableItemDefinition>();
+        private Camera _drunkCam; private Quaternion _drunkOff = Quaternion.identity, _drunkWritten; private float _drunkFovBase;
+        private bool _tpMenu; private string _tpPendingInside; private float _tpPendingUntil;
+        private readonly HashSet<int> _npcMoved = new HashSet<int>();
+        private int _npcPass; private float _npcRetryAt = -1f;
+
         /// <summary>
         /// Lays out one 52-pixel row per drink below the panel header; MenuPanel supplies the first
         /// row's y and whether the close control was used.
@@ -249,6 +268,12 @@ namespace WelroRel
             float[] area = b.npcArea;
             var points = new List<SitePoint>();
             var foreignIn = new List<NPCEvent_StayInBuilding>();
+            // A destination inside the area that wasn't moved before becomes a site point, once.
+            void takePoint(Transform t, NPCAction a, string what)
+            {
+                if (t == null || !InArea(area, t.position) || _npcMoved.Contains(t.GetInstanceID()) || points.Exists(q => q.T == t)) return;
+                points.Add(new SitePoint { T = t, Who = NpcName(a), What = what });
+            }
 
             // Passing true includes inactive objects, so schedules that are not running yet are
             // also found.

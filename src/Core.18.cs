@@ -24,6 +24,16 @@ namespace WelroRel
 {
 	public partial class Core : MelonMod
 	{
+		/// <summary>One piece of a simulated visit: a walk from A to B or a stay at A, from T0 to T1.</summary>
+		public class SimSeg { public float T0, T1; public bool Walk; public Vector3 A, B; public int Point = -1; public float Yaw; }
+
+		// --- Timeline state ---
+		private readonly Dictionary<string, List<(int, int)>> _routeVisits = new Dictionary<string, List<(int, int)>>();
+		private readonly Dictionary<string, List<GameObject>> _simGhosts = new Dictionary<string, List<GameObject>>();
+		private float _tlTime, _tlSpeed = 1f, _tpScroll;
+		private bool _tlPlay, _tlDrag;
+		private const float LaneName = 180f;
+
 		// --- Teleport menu ---
 
 		private void DrawTpMenu()

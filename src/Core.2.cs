@@ -27,6 +27,30 @@ namespace WelroRel
 {
     public partial class Core : MelonMod
     {
+        /// <summary>A mesh's vertex streams as read once (Vector4 per vertex) and its index buffer, with the
+        /// triangles of each submesh filled on demand.</summary>
+        public class MeshData
+        {
+            public int Vc; public bool Readable, Idx32;
+            public Vector3[] Pos; public Vector4[] Nor, Tan, Col, Uv0, Uv1;
+            public byte[] Ib; public int[][] Tris; public bool[] TrisDone;
+        }
+        /// <summary>An oriented box to cut with: three axes and the min/max projection of the box on each.</summary>
+        public class ClipBox
+        {
+            public Vector3[] Ax = new Vector3[3]; public float[] Min = new float[3], Max = new float[3];
+            // Horizontal faces are kept when KeepHorizontal is set or when they lie below KeepFloorY.
+            public bool KeepHorizontal; public float KeepFloorY = float.MinValue;
+            public string OnlyRenderer, SkipWord; public Transform Skip;
+        }
+
+        // ------------------------- carving caches -------------------------
+        bool _carveErrLogged;
+        // Mesh arrays read once per mesh instance id.
+        readonly Dictionary<int, MeshData> _meshData = new Dictionary<int, MeshData>();
+        // Snapshot of the scene's mesh renderers and their bounds, refreshed every two minutes.
+        List<MeshRenderer> _rCache; List<Bounds> _rBounds; float _rCacheAt;
+
         // The first failed cut logs the full exception, later ones only the message.
         private int CarveBoxes(InteriorState st, Transform shell, List<ClipBox> boxes, DoorRt door, Transform buildingRoot)
         {

@@ -26,6 +26,13 @@ namespace WelroRel
 {
     public partial class Core : MelonMod
     {
+        // ------------------------- baking caches -------------------------
+        readonly Dictionary<int, (Mesh, Material[])> _bakeCache = new Dictionary<int, (Mesh, Material[])>();
+        GameObject _lastCarve;
+        static readonly Dictionary<string, Mesh> _simpleBoxes = new Dictionary<string, Mesh>();
+        // The first original wall's UV0 between two heights, sampled while carving one renderer.
+        string _uvSampleName; float _uvSampleY0, _uvSampleY1; Vector2? _uvSample;
+
         /// <summary>
         /// Returns a full copy of the renderer's mesh with its materials, or null when carving
         /// throws or produces nothing. Results are cached by renderer instance ID alone, so a later

@@ -19,6 +19,7 @@ using Il2CppScheduleOne.NPCs;
 using Il2CppScheduleOne.NPCs.Schedules;
 using Il2CppScheduleOne.Map;
 using System;
+using System.Text.RegularExpressions;
 using System.IO;
 using System.Text;
 using System.Text.Json;
@@ -29,6 +30,97 @@ namespace WelroRel
 {
     public partial class Core : MelonMod
     {
+        // ------------------------- saved edits (edits.json) -------------------------
+        public class EditsFile { public Dictionary<string, BuildingEdits> buildings { get; set; } = new Dictionary<string, BuildingEdits>(); }
+        /// <summary>One building's edits: placed objects, hidden game objects and roots, automatic walls
+        /// switched off (by index in InteriorState.Auto) and NPC route points.</summary>
+        public class BuildingEdits
+        {
+            public List<ObjData> objects { get; set; } = new List<ObjData>();
+            public List<HiddenData> hidden { get; set; } = new List<HiddenData>();
+            public List<string> hiddenRoots { get; set; }
+            public List<int> removedAuto { get; set; } = new List<int>();
+            public List<PointData> points { get; set; } = new List<PointData>();
+        }
+        /// <summary>A placed object: catalog name n, shell-local position p, rotation (rx, yaw, rz), scale s.</summary>
+        public class ObjData
+        {
+            public string n { get; set; }
+            public float[] p { get; set; }
+            public float yaw { get; set; }
+            public float rx { get; set; }
+            public float rz { get; set; }
+            public float[] s { get; set; }
+            public bool solid { get; set; }
+            public bool helpers { get; set; }
+            public string mat { get; set; }
+            public string tint { get; set; }
+            public float uv { get; set; }
+            public List<HoleData> holes { get; set; } = new List<HoleData>();
+        }
+        /// <summary>A hole in a wall piece: centre (x, y) on its face, width and height.</summary>
+        public class HoleData { public float x { get; set; } public float y { get; set; } public float w { get; set; } public float h { get; set; } }
+        /// <summary>A game object hidden by the editor: its name, parent path and shell-local position.</summary>
+        public class HiddenData { public string name { get; set; } public string parent { get; set; } public float[] p { get; set; } }
+        /// <summary>A route point: shell-local position, facing, the NPC it belongs to ("" or null = any), the visit
+        /// (-1 = all) and the wait range in seconds.</summary>
+        public class PointData
+        {
+            public float[] p { get; set; }
+            public float yaw { get; set; }
+            public string npc { get; set; }
+            public int visit { get; set; } = -1;
+            public float wmin { get; set; }
+            public float wmax { get; set; }
+        }
+        /// <summary>What hiding one object switched off, so it can be switched back.</summary>
+        public class HiddenRec
+        {
+            public string Bid; public HiddenData D; public Collider C;
+            public List<Renderer> R = new List<Renderer>(); public List<Light> L = new List<Light>();
+        }
+        /// <summary>Saved edits being applied to an interior over several frames.</summary>
+        public class ApplyJob { public InteriorState St; public BuildingEdits E; public List<ObjData> Left; public float T0; public double Ms; public int Spawned; }
+
+        // ------------------------- editor state -------------------------
+        // Mod data (edits.json, owned.json, bebidas.json, buildings.json) lives in this folder of Mods.
+        const string DataFolder = "WelroRel";
+        // The built-in block's catalog name, and the prefix of game objects picked straight from the map.
+        const string CubeName = "cube";
+        const string MapPrefix = "mapa:";
+        // Screen layout of the editor: top bar height and the side panel widths.
+        const float TopH = 44f, LeftW = 320f, RightW = 300f;
+        // Grid snap sizes (index 3 is "off") and rotation steps in degrees.
+        static readonly float[] GridSteps = { 0.5f, 0.25f, 1f, 0f };
+        static readonly float[] RotSteps = { 15f, 45f, 90f, 5f };
+        static readonly string[] CatNames = { "Blocks", "Furniture", "Kitchen", "Lights", "Plants", "Other" };
+        static readonly Regex[] CatRules = { null, new Regex("sofa|couch|chair|table|bed|desk|shelf|cabinet|drawer", RegexOptions.IgnoreCase),
+            new Regex("fridge|stove|oven|sink|kitchen|counter|microwave", RegexOptions.IgnoreCase), new Regex("lamp|light", RegexOptions.IgnoreCase),
+            new Regex("plant|tree|flower|bush|pot", RegexOptions.IgnoreCase), null };
+        readonly List<ApplyJob> _applyJobs = new List<ApplyJob>();
+        readonly HashSet<string> _pathTried = new HashSet<string>();
+        Dictionary<string, string> _pathCache;
+        int _preIdx; bool _preDone;
+        EditsFile _edits = new EditsFile();
+        DateTime _editsDiskTime;
+        readonly List<CatEntry> _catalog = new List<CatEntry>(), _matCatalog = new List<CatEntry>();
+        readonly Dictionary<string, CatEntry> _byName = new Dictionary<string, CatEntry>();
+        readonly Dictionary<string, Material> _matByName = new Dictionary<string, Material>(), _tinted = new Dictionary<string, Material>();
+        readonly Dictionary<string, Texture2D> _texByName = new Dictionary<string, Texture2D>();
+        readonly Dictionary<Vector3, Mesh> _boxMeshes = new Dictionary<Vector3, Mesh>();
+        bool _matsCollected;
+        readonly Dictionary<int, PlacedRec> _placed = new Dictionary<int, PlacedRec>();
+        readonly List<HiddenRec> _hiddenRecs = new List<HiddenRec>();
+        readonly HashSet<int> _scanSeen = new HashSet<int>();
+        List<MeshFilter> _scanList; bool _scanDone;
+        string _bStatus = ""; float _bStatusTime;
+        // Route tool: the NPC whose points are shown ("" = shared points) and the visit watched (-1 = all).
+        string _routeNpc = ""; int _routeVisit = -1; bool _routeAll;
+        string _routeNpcsFor; float _routeNpcsNext;
+        readonly List<string> _routeNpcs = new List<string>();
+        readonly Dictionary<string, string> _routeTimes = new Dictionary<string, string>();
+        readonly Dictionary<string, int> _routeStay = new Dictionary<string, int>();
+
         // Debug probe: logs what is in the center of the view and climbs its ancestor chain,
         // printing each level's children, renderers and the renderers' combined bounds,
         // then lists the colliders near the hit point.

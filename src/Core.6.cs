@@ -29,6 +29,35 @@ namespace WelroRel
 {
     public partial class Core : MelonMod
     {
+        // ------------------------- catalog types -------------------------
+        /// <summary>A placeable model: a scene object (Src) or custom model, the cube, or a material (MatRef).</summary>
+        public class CatEntry
+        {
+            public string Name; public Transform Src; public Vector3 Size, BottomCenter; public int Cat;
+            public bool IsCube, Custom; public GameObject Functional; public Material MatRef;
+            public Texture Thumb; public bool ThumbReady;
+        }
+        /// <summary>A row of the catalog grid: a category header, or up to three entries.</summary>
+        public class GridRow { public string Header; public List<CatEntry> Items = new List<CatEntry>(); }
+        /// <summary>A placed object in the scene with its data, entry and the shell's material; Sig is the
+        /// last applied state, cleared to force a rebuild.</summary>
+        public class PlacedRec { public ObjData D; public GameObject Go; public CatEntry E; public Material Mat; public string Sig; }
+
+        // ------------------------- catalog state -------------------------
+        // Mesh names that are LOD copies, helper objects, generic or junk are left out of the catalog.
+        static readonly Regex ExtraLod = new Regex(@"_LOD[1-9]|LOD[1-9]$", RegexOptions.IgnoreCase);
+        static readonly Regex HelperName = new Regex("collider|trigger|helper|navmesh|occluder|shadow", RegexOptions.IgnoreCase);
+        static readonly Regex GenericName = new Regex(@"^(Cube|Plane|Quad|Sphere|Cylinder|default|Mesh|GameObject)$", RegexOptions.IgnoreCase);
+        static readonly Regex JunkName = new Regex("debug|test|placeholder|dummy", RegexOptions.IgnoreCase);
+        readonly HashSet<string> _helperLogged = new HashSet<string>();
+        readonly int[] _catCount = new int[CatNames.Length];
+        readonly List<GridRow> _rows = new List<GridRow>();
+        readonly List<string> _undo = new List<string>(), _redo = new List<string>();
+        static readonly HashSet<int> _ourHidden = new HashSet<int>();
+        CatEntry _cubeEntry = new CatEntry { Name = CubeName, IsCube = true, Size = Vector3.one, Cat = 0 };
+        int _chip = -1, _scanIdx, _shownCount;
+        string _search = "", _lastFilterKey;
+
         /// <summary>
         /// Disables small, collider-free renderers whose bounds center lies in the footprint, plus
         /// enabled lights positioned inside it, and records each one in rec so UnhideAll can

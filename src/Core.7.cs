@@ -26,6 +26,25 @@ namespace WelroRel
 {
     public partial class Core : MelonMod
     {
+        // ------------------------- selection and tools -------------------------
+        enum SelKind { None, Placed, Game }
+        enum Tool { Select, Move, Scale, Rotate, Hole, Paint, Route }
+        InteriorState _bst;
+        Tool _tool = Tool.Select;
+        PlacedRec _sel, _hoverRec; readonly List<PlacedRec> _selExtra = new List<PlacedRec>();
+        SelKind _selKind; Collider _selCol;
+        int _selPoint = -1, _hoverPoint = -1; bool _ptDrag;
+        // The brush: the catalog entry placed by a click, its scale, yaw and collision, and its ghost.
+        CatEntry _brush; Vector3 _bScale = Vector3.one; float _bYaw; bool _bSolid = true; GameObject _ghost;
+        ObjData _clip;
+        Handle _drag, _hotHandle;
+        bool _bodyDown, _bodyDragging; Vector2 _bodyDownPos;
+        // Free camera of build mode.
+        Camera _fcCam; Vector3 _fcPos, _fcVel; float _fcYaw, _fcPitch, _fcSpeed = 4f;
+        bool _axisOk; Vector3 _lastMouse;
+        int _gridIdx, _rotIdx, _leftTab; bool _worldSpace, _holeValid, _eyeDrop;
+        CatEntry _paintEntry; string _paintTint = ""; float _paintUv = 1f;
+
         /// <summary>
         /// The order of the sections matters: each drag branch returns early, so hover, tool input
         /// and new clicks never run while something is being dragged.

@@ -14,6 +14,16 @@ using UnityEngine;
 
 namespace WelroRel {
     public partial class Core : MelonLoader.MelonMod {
+        // ------------------------- UI state -------------------------
+        static readonly Color CBg = new Color(0.08f, 0.09f, 0.11f, 0.94f), CBar = new Color(0.11f, 0.12f, 0.15f, 0.96f),
+            CSection = new Color(0.16f, 0.17f, 0.21f, 1f), CBtn = new Color(0.18f, 0.2f, 0.24f, 1f), CBtnHover = new Color(0.25f, 0.28f, 0.34f, 1f),
+            CAccent = new Color(0.98f, 0.68f, 0.2f, 1f), CAccentDim = new Color(0.55f, 0.38f, 0.12f, 1f),
+            CText = new Color(0.92f, 0.93f, 0.95f, 1f), CMuted = new Color(0.6f, 0.63f, 0.68f, 1f), CClear = new Color(1f, 1f, 1f, 1f);
+        GameObject _uiRoot; readonly List<UiW> _uiPool = new List<UiW>(); int _uiN; bool _uiClick;
+        bool _fieldFocus; string _numEdit, _numPendId, _numBuf = "", _numPendBuf = "";
+        CatEntry _hoverEntry; int _gridRow;
+        ObjData _holeData;
+
         // Shared small numbers: frame cap / margins, fine-mode factor, default wall thickness,
         // handle pick radius in pixels, panel padding, list row height, framing distance factor.
         const float WallInset = 0.05f;

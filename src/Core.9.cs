@@ -19,6 +19,10 @@ namespace WelroRel
 {
     public partial class Core : MelonMod
     {
+        // ------------------------- panel state -------------------------
+        bool _tlOn;
+        float _holeW = 1f, _holeH = 2.1f; bool _holeFromFloor = true;
+
         /// <summary>
         /// Rebuilt every frame, so all state lives in fields such as _routeNpc, _routeVisit and
         /// _selPoint. Each section reads y, draws its controls, and leaves y below the last thing

@@ -18,6 +18,12 @@ namespace WelroRel;
 
 public partial class Core : MelonLoader.MelonMod
 {
+    // ---------- material pane state ----------
+    static readonly string[] MatCatNames = { "All", "Wood", "Brick", "Tile", "Metal", "Other" };
+    // Palette of tints; "" is no tint (it doesn't parse, so it is drawn as x).
+    static readonly string[] Tints = { "", "#FFFFFF", "#D8C8A8", "#8A6A4A", "#5A6B7A", "#3A3A3A", "#A33A2A", "#3F6A3A" };
+    int _matChip, _matRow, _expRow;
+
     // ---------- catalogue panes ----------
 
     private void DrawMaterials(Rect p, float x, float y, float w)

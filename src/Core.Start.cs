@@ -17,6 +17,9 @@ namespace WelroRel
 {
     public partial class Core : MelonMod
     {
+        List<BuildingData> _buildings = new List<BuildingData>();
+        float _nextCheck;
+
         static string BuildingsPath => Path.Combine(MelonEnvironment.ModsDirectory, DataFolder, "buildings.json");
 
         public override void OnInitializeMelon()

@@ -20,6 +20,20 @@ namespace WelroRel
 {
     public partial class Core : MelonMod
     {
+    /// <summary>A building's door as found: its moving parts, colliders, window parts and bounds, and where it goes.</summary>
+    public class DoorUnit
+    {
+        public GameObject Root; public Transform BuildingRoot; public Vector3 Center, NewOut;
+        public Bounds Bounds, OrigBounds;
+        public List<GameObject> Moving = new List<GameObject>(); public List<Collider> Cols = new List<Collider>();
+        public List<Renderer> WindowParts = new List<Renderer>();
+    }
+    /// <summary>A gap for a door in a wall: centre along the wall, width and height from the floor.</summary>
+    public class DoorGap { public float Center, Width, Height; }
+
+        // ------------------------- shared materials -------------------------
+        Material? _glassMat, _doorMetal;
+
     /// <summary>
     /// Returns the DoorRt that ToggleDoor later acts on. Pivot is the object that rotates, and
     /// Sign, Wdir, Width, Height and BaseRot describe its closed pose.

@@ -21,6 +21,25 @@ namespace WelroRel
 {
     public partial class Core : MelonMod
     {
+        /// <summary>A transform handle drawn on screen: kind, axis and sign, world direction, screen tip and base, ring.</summary>
+        public class Handle
+        {
+            public const Handle None = null;
+            public HKind K; public int Axis; public float Sign; public Vector3 Dir; public Vector2 Scr, From; public Color Col;
+            public List<Vector2> Ring;
+        }
+
+        // ---------- handles, drags, thumbnails, UI pool state ----------
+        public enum HKind { Move, Scale, Rotate }
+        static readonly Color CX = new Color(0.95f, 0.3f, 0.3f, 1f), CY = new Color(0.4f, 0.9f, 0.35f, 1f), CZ = new Color(0.3f, 0.55f, 1f, 1f);
+        readonly List<Handle> _handles = new List<Handle>();
+        float _dAngLast, _dAngTotal, _dRotSign, _dT0; Vector3 _dAx, _dCenter0, _dDims0, _dP0; Quaternion _dRot0; float[] _dS0; bool _dFine;
+        GameObject _holeAuto; PlacedRec _holeTarget; HoleData _holePreview;
+        ThumbSlot _pv; CatEntry _pvEntry; RenderTexture _pvRT; GameObject _thumbRig;
+        readonly List<ThumbSlot> _slots = new List<ThumbSlot>();
+        readonly List<CatEntry> _thumbWanted = new List<CatEntry>();
+        Il2CppTMPro.TMP_FontAsset _uiFont; Transform _uiT;
+
         // One pooled overlay widget plus the last values written to it, so unchanged
         // properties are not written again.
         public class UiW

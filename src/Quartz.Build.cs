@@ -19,6 +19,18 @@ namespace WelroRel
 {
     public partial class Core
     {
+        /// <summary>A group member's pivot, rotation and scale when a group drag began.</summary>
+        public class GroupSnap { public PlacedRec R; public Vector3 P; public Quaternion Q; public float[] S; }
+
+        // ------------------------- build mode state -------------------------
+        bool _build;
+        Camera _mainCam;
+        Il2CppScheduleOne.Combat.PunchController _punch;
+        bool _hadMove, _hadLook, _hadEquip, _hadInvOff, _hadPunch;
+        bool _savedCanMove, _savedCanLook, _savedEquip, _savedPunchEnabled;
+        // Group drag: the primary's pivot, rotation and scale when the drag began, and a snapshot per member.
+        Vector3 _gP0; Quaternion _gQ0; float[] _gS0; readonly List<GroupSnap> _gSnap = new List<GroupSnap>();
+
         // ---------- build on / off ----------
 
         void SetBuild(bool on)

@@ -7,7 +7,9 @@ namespace Il2CppScheduleOne.Combat {
 namespace Il2CppScheduleOne.Dialogue {
   public class DialogueHandler_EstateAgent { }
   public class DialogueChoiceData { }
-  public class DialogueController { }
+  public class DialogueController : UnityEngine.MonoBehaviour {
+    public class DialogueChoice { }
+  }
   public class NodeLinkData { }
 }
 namespace Il2CppScheduleOne.Doors {
