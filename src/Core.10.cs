@@ -598,5 +598,25 @@ namespace WelroRel
             for (Transform x = t; x != null && x != root; x = x.parent) parts.Insert(0, x.name);
             return string.Join("/", parts);
         }
+
+        /// <summary>Moves a building's door into the shell (BuildMovedDoor) for the interior named by the
+        /// id before '#'; its floor is the bottom of the door's bounds.</summary>
+        private DoorRt BuildDoor(string name, Collider trigger, DoorUnit u, Transform shell, int idx)
+        {
+            int cut = name.LastIndexOf('#');
+            if (u == null || !_states.TryGetValue(cut > 0 ? name.Substring(0, cut) : name, out InteriorState st)) return null;
+            return BuildMovedDoor(name, trigger, u, shell, st, u.Bounds.min.y);
+        }
+
+        /// <summary>Switches everything an interior recorded on (opening) or back off: enabled objects,
+        /// hidden renderers, cleared colliders, glass swaps and the shell itself.</summary>
+        private void SetApplied(InteriorState st, bool on)
+        {
+            foreach (GameObject g in st.Enabled) if (g != null) g.SetActive(on);
+            foreach (Renderer r in st.HiddenRenderers) if (r != null) r.enabled = !on;
+            foreach (Collider c in st.Colliders) if (c != null) c.enabled = !on;
+            foreach (var (r, orig, glass) in st.GlassSwaps) if (r != null) r.sharedMaterials = on ? glass : orig;
+            if (st.Shell != null) st.Shell.SetActive(on);
+        }
     }
 }

@@ -474,8 +474,8 @@ namespace WelroRel
                     rt.Io = iot;
                     iot.onHovered.RemoveAllListeners(); iot.onInteractStart.RemoveAllListeners();
                     // The template's own listeners are removed first, and each press goes to
-                    // DoorPress with this door's runtime data.
-                    iot.onInteractStart.AddListener((UnityEngine.Events.UnityAction)new Action(() => DoorPress(rt)));
+                    // ToggleDoor with this door's runtime data.
+                    iot.onInteractStart.AddListener((UnityEngine.Events.UnityAction)new Action(() => ToggleDoor(rt)));
                     iot.SetInteractableState(InteractableObject.EInteractableState.Default);
                     iot.SetMessage("Open");
                 }
@@ -507,6 +507,69 @@ namespace WelroRel
         private static bool IsEquippable<T>(ItemDefinition d) where T : Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase
         {
             try { return d != null && d.Equippable != null && d.Equippable.GetComponent<T>() != null; } catch (Exception) { return false; }
+        }
+
+        private static bool IsDoorName(string n) => n != null && n.IndexOf("door", StringComparison.OrdinalIgnoreCase) >= 0;
+
+        /// <summary>Puts n of an item in the player's inventory.</summary>
+        private void GiveItem(StorableItemDefinition def, int n)
+        {
+            if (def == null) return;
+            if (_invCache == null) _invCache = UnityEngine.Object.FindObjectOfType<PlayerInventory>();
+            if (_invCache == null) { LoggerInstance.Warning("[Items] No player inventory to give " + def.Name + " to."); return; }
+            _invCache.AddItemToInventory(def.GetDefaultInstance(n));
+        }
+
+        /// <summary>Makes a held item for each drink whose bottle model loaded, and the empty bottle,
+        /// and registers them with the game.</summary>
+        private void RegisterItems()
+        {
+            StorableItemDefinition Make(string id, string name)
+            {
+                var def = ScriptableObject.CreateInstance<StorableItemDefinition>();
+                def.ID = id; def.Name = name; def.StackLimit = 10;
+                Il2CppScheduleOne.Registry.AddToRegistry(def);
+                return def;
+            }
+            foreach (Drink d in Drinks)
+                if (!_drinkDefs.ContainsKey(d.Id) && d.Model != null && _templates.ContainsKey(d.Model)) _drinkDefs[d.Id] = Make("welrorel_" + d.Id, d.Name);
+            if (_brokenDef == null) _brokenDef = Make("welrorel_empty_bottle", "Empty bottle");
+            _itemsReady = true;
+            LoggerInstance.Msg($"[Items] {_drinkDefs.Count} bottle items registered.");
+        }
+
+        /// <summary>Gives each bottle item its model's thumbnail as icon; done once all have one.</summary>
+        private void TryIcons()
+        {
+            bool all = true;
+            foreach (Drink d in Drinks)
+            {
+                if (!_drinkDefs.TryGetValue(d.Id, out var def) || def == null || def.Icon != null) continue;
+                var tex = DrinkThumb(d) as Texture2D;
+                if (tex == null) { all = false; continue; }
+                def.Icon = Sprite.Create(tex, new Rect(0f, 0f, tex.width, tex.height), new Vector2(0.5f, 0.5f));
+            }
+            _iconsDone = all;
+        }
+
+        /// <summary>Holding a bottle bought at the store, a click drinks it: one is used up, drunkenness
+        /// rises as from the bag and the empty bottle comes back a moment later.</summary>
+        private void CheckGameShop()
+        {
+            if (_build || _shopMenu || _bagMenu || _tpMenu || !Input.GetMouseButtonDown(0)) return;
+            if (_invCache == null) _invCache = UnityEngine.Object.FindObjectOfType<PlayerInventory>();
+            ItemInstance held = _invCache != null ? _invCache.EquippedItem : null;
+            if (held == null || held.Definition == null) return;
+            foreach (Drink d in Drinks)
+            {
+                if (!_drinkDefs.TryGetValue(d.Id, out var def) || def == null || held.Definition.ID != def.ID) continue;
+                held.ChangeQuantity(-1);
+                _drunk = Mathf.Min(1.6f, _drunk + d.Strength);
+                SaveBag();
+                _giveBrokenAt = Time.time + 1.5f;
+                Notify(d.Name, _drunk >= 1.0f ? "You're wasted." : "Feels good.");
+                return;
+            }
         }
     }
 }

@@ -87,7 +87,7 @@ namespace WelroRel
         public class NpcCtl
         {
             public NPC Npc;
-            public object Mv;
+            public Il2CppScheduleOne.NPCs.NPCMovement Mv;
             public InteriorState St;
             // 0/1 going in, 2 inside on the route, 10/11 going out.
             public int Phase;

@@ -711,5 +711,15 @@ namespace WelroRel
             if (!any && now) { _tpCursorVis = Cursor.visible; _tpCursorLock = Cursor.lockState; Cursor.visible = true; Cursor.lockState = CursorLockMode.None; FreezePlayer(); }
             else if (any && !now) { RestorePlayer(); Cursor.visible = false; Cursor.lockState = CursorLockMode.Locked; }
         }
+
+        /// <summary>Opens the store menu for _shopState once the bag is loaded; a shop whose owner isn't
+        /// in only says when it opens.</summary>
+        private void OpenLiquorShop()
+        {
+            LoadBag();
+            if (_shopState != null && !IsOwnerHere(_shopState)) { Notify("Closed", NextOpenText(_shopState)); return; }
+            SetBagMenu(false);
+            SetShopMenu(true);
+        }
     }
 }

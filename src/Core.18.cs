@@ -28,7 +28,7 @@ namespace WelroRel
 		public class SimSeg { public float T0, T1; public bool Walk; public Vector3 A, B; public int Point = -1; public float Yaw; }
 
 		// --- Timeline state ---
-		private readonly Dictionary<string, List<(int, int)>> _routeVisits = new Dictionary<string, List<(int, int)>>();
+		private readonly Dictionary<string, List<(int start, int dur)>> _routeVisits = new Dictionary<string, List<(int start, int dur)>>();
 		private readonly Dictionary<string, List<GameObject>> _simGhosts = new Dictionary<string, List<GameObject>>();
 		private float _tlTime, _tlSpeed = 1f, _tpScroll;
 		private bool _tlPlay, _tlDrag;
@@ -609,6 +609,15 @@ namespace WelroRel
 				}
 				_tlDrag = false;
 			}
+		}
+
+		/// <summary>Adds a walk from a to b at WalkSpeed, facing along it, and moves t to its end.</summary>
+		private static void SimWalk(List<SimSeg> segs, ref float t, Vector3 a, Vector3 b)
+		{
+			float dur = Vector3.Distance(a, b) / WalkSpeed;
+			Vector3 d = b - a; d.y = 0f;
+			segs.Add(new SimSeg { T0 = t, T1 = t + dur, Walk = true, A = a, B = b, Yaw = d.sqrMagnitude > 1e-6f ? Quaternion.LookRotation(d).eulerAngles.y : 0f });
+			t += dur;
 		}
 	}
 }

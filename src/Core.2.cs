@@ -524,5 +524,46 @@ namespace WelroRel
             try { foreach (var rr in UnityEngine.Object.FindObjectsOfType<MeshRenderer>()) if (rr != null) { _rCache.Add(rr); _rBounds.Add(rr.bounds); } }
             catch (Exception) { }
         }
+
+        /// <summary>Opens a closed building (root and blockers, found by AutoDetectRoot when unset): an
+        /// inset shell inside the blocker, a doorway carved through it at each door trigger, walls.</summary>
+        private void Activate(BuildingData b, InteriorState st, Vector3 pos)
+        {
+            try
+            {
+                st.ShopOwner = b.shopOwner; st.OwnerOnly = b.ownerOnly;
+                if (st.Built) { SetApplied(st, true); st.Active = true; return; }
+                if (!AutoDetectRoot(b)) { st.Failed = true; return; }
+                GameObject rootGo = GameObject.Find(b.root);
+                Collider col = null;
+                if (rootGo != null)
+                    foreach (Collider c in rootGo.GetComponentsInChildren<Collider>(true))
+                        if (c != null && !c.isTrigger && Array.IndexOf(b.blockers, c.name) >= 0) { col = c; break; }
+                if (col == null) { st.Failed = true; LoggerInstance.Warning($"[Interior] {b.id}: building '{b.root}' or its blocker is not in the scene."); return; }
+                Bounds bb = col.bounds;
+                var shell = new GameObject("WelroRel_" + b.id);
+                shell.transform.SetPositionAndRotation(bb.center, Quaternion.identity);
+                var rr = col.GetComponent<Renderer>();
+                st.Shell = shell; st.ShellT = shell.transform; st.Mat = rr != null && rr.sharedMaterial != null ? rr.sharedMaterial : LitBase();
+                st.HX = bb.extents.x - WallThickness; st.HZ = bb.extents.z - WallThickness;
+                st.YMin = -bb.extents.y; st.YMax = bb.extents.y;
+                int n = 0;
+                foreach (Collider t in Physics.OverlapBox(bb.center, bb.extents + Vector3.one * 1.5f))
+                {
+                    if (t == null || !t.isTrigger || t.name != "IntObj") continue;
+                    Vector3 tc = t.bounds.center, o = tc - bb.center; o.y = 0f;
+                    o = Mathf.Abs(o.x) / bb.extents.x > Mathf.Abs(o.z) / bb.extents.z ? new Vector3(Mathf.Sign(o.x), 0f, 0f) : new Vector3(0f, 0f, Mathf.Sign(o.z));
+                    var d = new DoorRt { Name = $"{b.id}#{n++}", Owner = st, Center = tc, Out = o, Wdir = Vector3.Cross(Vector3.up, o), Width = 1.2f, Height = 2.2f, Bottom = bb.min.y };
+                    CarveDoorway(st, d, col, shell.transform);
+                    st.Doors.Add(d);
+                }
+                FitFrames(st);
+                ApplyEdits(b.id, st);
+                st.Built = true; st.Active = true;
+                BakeNav(st);
+                LoggerInstance.Msg($"[Interior] {b.id}: opened '{b.root}' ({Fmt(bb.size)}), {st.Doors.Count} doorway(s).");
+            }
+            catch (Exception e) { st.Failed = true; LoggerInstance.Error($"[Interior] {b.id}: error opening: {e}"); }
+        }
     }
 }

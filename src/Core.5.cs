@@ -69,6 +69,7 @@ namespace WelroRel
             public float[] p { get; set; }
             public float yaw { get; set; }
             public string npc { get; set; }
+            public string name { get; set; }
             public int visit { get; set; } = -1;
             public float wmin { get; set; }
             public float wmax { get; set; }
@@ -415,7 +416,17 @@ namespace WelroRel
             }
         }
 
-        void SaveEdits() { }
+        void SaveEdits()
+        {
+            try
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(EditsPath));
+                File.WriteAllText(EditsPath, JsonSerializer.Serialize(_edits, new JsonSerializerOptions { WriteIndented = true }));
+                _editsDiskTime = File.GetLastWriteTimeUtc(EditsPath);
+                Toast("Saved");
+            }
+            catch (Exception e) { LoggerInstance.Error("[Build] Error writing edits.json: " + e.Message); }
+        }
 
         /// <summary>
         /// The text is kept for the build UI's status line; outside build mode it also pops up as a
@@ -706,6 +717,46 @@ namespace WelroRel
             }
             HideLoosePieces(st, c.transform, b, rec);
             _hiddenRecs.Add(rec);
+        }
+
+        /// <summary>(Re)builds the shell's inner walls around its doorways with BuildWall, under one
+        /// "Frames" child that replaces the previous one; the floor and ceiling stay the game's.</summary>
+        void FitFrames(InteriorState st)
+        {
+            if (st.ShellT == null) return;
+            Transform old = st.ShellT.Find("Frames");
+            if (old != null) { old.gameObject.SetActive(false); UnityEngine.Object.Destroy(old.gameObject); }
+            var frames = new GameObject("Frames").transform; frames.SetParent(st.ShellT, false);
+            var sink = new List<GameObject>();
+            for (int w = 0; w < 4; w++)
+            {
+                bool xWall = w < 2; float sign = w % 2 == 0 ? 1f : -1f;
+                var gaps = new List<DoorGap>();
+                foreach (DoorRt d in st.Doors)
+                {
+                    Vector3 l = st.ShellT.InverseTransformPoint(d.Center), o = st.ShellT.InverseTransformDirection(d.Out);
+                    if (xWall ? Mathf.Abs(o.x) > 0.7f && Mathf.Sign(o.x) == sign : Mathf.Abs(o.z) > 0.7f && Mathf.Sign(o.z) == sign)
+                        gaps.Add(new DoorGap { Center = xWall ? l.z : l.x, Width = d.Width, Height = d.Height + WallInset });
+                }
+                float half = xWall ? st.HZ : st.HX;
+                BuildWall(frames, st.Mat, sink, xWall, sign, xWall ? st.HX : st.HZ, -half, half, WallThickness, st.YMin, st.YMax, gaps);
+            }
+        }
+
+        /// <summary>Hides the small game props left in the pocket between the shell and the building's
+        /// own walls (within 1 m outside the shell), which would show through the gaps.</summary>
+        void HidePocket(InteriorState st)
+        {
+            if (st.ShellT == null) return;
+            foreach (Renderer r in UnityEngine.Object.FindObjectsOfType<Renderer>())
+            {
+                if (r == null || !r.enabled || r.transform.IsChildOf(st.ShellT) || r.bounds.size.magnitude > 1.5f) continue;
+                Vector3 l = st.ShellT.InverseTransformPoint(r.bounds.center);
+                bool inPocket = Mathf.Abs(l.x) < st.HX + 1f && Mathf.Abs(l.z) < st.HZ + 1f && l.y > st.YMin && l.y < st.YMax
+                    && (Mathf.Abs(l.x) > st.HX || Mathf.Abs(l.z) > st.HZ);
+                if (!inPocket) continue;
+                r.enabled = false; st.HiddenRenderers.Add(r); _ourHidden.Add(r.GetInstanceID());
+            }
         }
     }
 }

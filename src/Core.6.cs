@@ -35,7 +35,7 @@ namespace WelroRel
         {
             public string Name; public Transform Src; public Vector3 Size, BottomCenter; public int Cat;
             public bool IsCube, Custom; public GameObject Functional; public Material MatRef;
-            public Texture Thumb; public bool ThumbReady;
+            public RenderTexture Thumb; public bool ThumbReady;
         }
         /// <summary>A row of the catalog grid: a category header, or up to three entries.</summary>
         public class GridRow { public string Header; public List<CatEntry> Items = new List<CatEntry>(); }
@@ -795,5 +795,73 @@ namespace WelroRel
         /// = [0.5, 2, 1] gives 1 × 2 × 1.
         /// </summary>
         Vector3 Dims(PlacedRec r) { return Vector3.Scale(BaseSize(r), V(r.D.s)); }
+
+        /// <summary>A box mesh of the given size centred on its pivot, made once per size.</summary>
+        Mesh BoxMesh(Vector3 size)
+        {
+            if (!_boxMeshes.TryGetValue(size, out Mesh m) || m == null) _boxMeshes[size] = m = SimpleBox(size);
+            return m;
+        }
+
+        /// <summary>The material a block entry wears: a game material entry's own, or for "tex:name" a lit
+        /// copy showing that game texture. Null for anything else.</summary>
+        Material EntryMat(CatEntry e)
+        {
+            if (e.MatRef != null) return e.MatRef;
+            if (e.Name == null || !e.Name.StartsWith("tex:")) return null;
+            if (_matByName.TryGetValue(e.Name, out Material m) && m != null) return m;
+            string tn = e.Name.Substring(4);
+            if (!_texByName.TryGetValue(tn, out Texture2D tex) || tex == null)
+                foreach (Texture2D t in Resources.FindObjectsOfTypeAll<Texture2D>()) if (t != null && t.name == tn) { _texByName[tn] = tex = t; break; }
+            Material b = LitBase();
+            if (tex == null || b == null) return null;
+            m = new Material(b) { name = e.Name, mainTexture = tex };
+            _matByName[e.Name] = m;
+            return m;
+        }
+
+        /// <summary>
+        /// Puts a placed object where its data says. Models take the data's scale, collision and
+        /// helper visibility; blocks are rebuilt from pieces around their holes with their material,
+        /// only when the data changed since the last build (Sig).
+        /// </summary>
+        void ApplyObj(PlacedRec r)
+        {
+            if (r == null || r.Go == null) return;
+            ObjData d = r.D;
+            Transform t = r.Go.transform;
+            t.localPosition = V(d.p); t.localRotation = LocalRot(d);
+            if (!(r.E.IsCube || r.E.MatRef != null || (r.E.Name != null && r.E.Name.StartsWith("tex:"))))
+            {
+                t.localScale = V(d.s);
+                foreach (Collider c in r.Go.GetComponentsInChildren<Collider>(true)) if (c != null && !c.isTrigger) c.enabled = d.solid;
+                SetHelpers(r.Go, d.helpers, r.E.Name);
+                return;
+            }
+            t.localScale = Vector3.one;
+            string sig = string.Join(",", d.s) + "|" + d.solid + "|" + d.mat + "|" + d.tint + "|" + d.uv + "|" + string.Join(";", d.holes.ConvertAll(h => $"{h.x},{h.y},{h.w},{h.h}"));
+            if (sig == r.Sig) return;
+            r.Sig = sig;
+            for (int i = t.childCount - 1; i >= 0; i--) { GameObject ch = t.GetChild(i).gameObject; ch.SetActive(false); UnityEngine.Object.Destroy(ch); }
+            Material m = MaterialFor(d, EntryMat(r.E) ?? r.Mat);
+            float sx = d.s[0], sy = d.s[1], sz = d.s[2];
+            // The pivot is the bottom centre; x runs along the length, y up from the pivot.
+            void Part(float x0, float x1, float y0, float y1)
+            {
+                if (x1 - x0 > 0.005f && y1 - y0 > 0.005f) Piece(t, m, "Block", new Vector3((x0 + x1) * 0.5f, (y0 + y1) * 0.5f, 0f), new Vector3(x1 - x0, y1 - y0, sz), d.solid);
+            }
+            var holes = new List<HoleData>(d.holes);
+            holes.Sort((a, b) => a.x.CompareTo(b.x));
+            float cur = -sx * 0.5f;
+            foreach (HoleData h in holes)
+            {
+                float a = Mathf.Max(cur, h.x - h.w * 0.5f), b = Mathf.Max(a, h.x + h.w * 0.5f);
+                Part(cur, a, 0f, sy);
+                Part(a, b, 0f, h.y - h.h * 0.5f);
+                Part(a, b, h.y + h.h * 0.5f, sy);
+                cur = b;
+            }
+            Part(cur, sx * 0.5f, 0f, sy);
+        }
     }
 }

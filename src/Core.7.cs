@@ -660,5 +660,73 @@ namespace WelroRel
             for (int i = 0; i < made.Count - 1; i++) _selExtra.Add(made[i]);
             Toast(made.Count > 1 ? $"Duplicated {made.Count} objects" : "Duplicated");
         }
+
+        /// <summary>The placed record of a wrapper object, or null.</summary>
+        PlacedRec RecOf(GameObject go) => go != null && _placed.TryGetValue(go.GetInstanceID(), out PlacedRec r) ? r : null;
+
+        /// <summary>The shell's direct child that holds t, or null when t isn't under the shell.</summary>
+        GameObject TopOfShell(Transform t)
+        {
+            while (t != null && t.parent != Shell) t = t.parent;
+            return t != null ? t.gameObject : null;
+        }
+
+        /// <summary>The index of an automatic wall piece of the current interior, or -1.</summary>
+        int AutoIndex(GameObject go) => go == null || _bst == null ? -1 : _bst.Auto.IndexOf(go);
+
+        /// <summary>A block's data covering an automatic piece: its box collider's size, its pose in the
+        /// shell with the pivot at the bottom centre, and its material when it isn't the shell's.</summary>
+        ObjData AutoToObj(GameObject a)
+        {
+            var bc = a.GetComponent<BoxCollider>();
+            Vector3 size = bc != null ? Vector3.Scale(bc.size, a.transform.localScale) : a.transform.localScale;
+            Quaternion q = Quaternion.Inverse(Shell.rotation) * a.transform.rotation;
+            Vector3 p = Shell.InverseTransformPoint(a.transform.position) - q * new Vector3(0f, size.y * 0.5f, 0f), e = q.eulerAngles;
+            var r = a.GetComponent<Renderer>();
+            string mat = null;
+            if (r != null && r.sharedMaterial != null && r.sharedMaterial != _bst.Mat) { mat = r.sharedMaterial.name; _matByName[mat] = r.sharedMaterial; }
+            return new ObjData { n = CubeName, p = new[] { p.x, p.y, p.z }, rx = e.x, yaw = e.y, rz = e.z, s = new[] { size.x, size.y, size.z }, solid = true, mat = mat };
+        }
+
+        /// <summary>Turns an automatic piece into a placed block (data d, or one made from the piece): the
+        /// block joins the edits, the piece is switched off and its index recorded in removedAuto.</summary>
+        PlacedRec ConvertAuto(GameObject a, ObjData d)
+        {
+            int i = AutoIndex(a);
+            if (i < 0) return null;
+            d = d ?? AutoToObj(a);
+            GameObject go = SpawnObject(_bst, d);
+            if (go == null) return null;
+            BuildingEdits e = EditsFor(_bst.Id);
+            e.objects.Add(d);
+            if (!e.removedAuto.Contains(i)) e.removedAuto.Add(i);
+            a.SetActive(false);
+            return RecOf(go);
+        }
+
+        /// <summary>The material for a block's data: the named game material (or a material entry), else
+        /// fallback; with a tint or a texture scale, a copy made once per combination.</summary>
+        Material MaterialFor(ObjData d, Material fallback)
+        {
+            Material m = fallback;
+            if (!string.IsNullOrEmpty(d.mat))
+            {
+                if (_matByName.TryGetValue(d.mat, out Material named) && named != null) m = named;
+                else { CatEntry e = FindEntry(d.mat); Material em = e != null ? EntryMat(e) : null; if (em != null) m = em; }
+            }
+            Color? tint = ParseHex(d.tint);
+            float uv = d.uv > 0f ? d.uv : 1f;
+            if (m == null || (tint == null && uv == 1f)) return m;
+            string key = m.GetInstanceID() + "|" + d.tint + "|" + uv;
+            if (_tinted.TryGetValue(key, out Material t) && t != null) return t;
+            t = new Material(m) { name = m.name + " " + d.tint };
+            if (tint != null)
+            {
+                if (t.HasProperty("_BaseColor")) t.SetColor("_BaseColor", tint.Value);
+                if (t.HasProperty("_Color")) t.SetColor("_Color", tint.Value);
+            }
+            t.mainTextureScale = new Vector2(1f / uv, 1f / uv);
+            return _tinted[key] = t;
+        }
     }
 }

@@ -168,4 +168,14 @@ public partial class Core : MelonLoader.MelonMod
             }
         }
     }
+
+    // "#RRGGBB" or "#RRGGBBAA" (the # is optional); anything else gives null
+    private static Color? ParseHex(string s)
+    {
+        if (string.IsNullOrEmpty(s)) return null;
+        s = s.TrimStart('#');
+        if ((s.Length != 6 && s.Length != 8) || !uint.TryParse(s, System.Globalization.NumberStyles.HexNumber, null, out uint v)) return null;
+        if (s.Length == 6) v = (v << 8) | 0xFF;
+        return new Color((v >> 24 & 0xFF) / 255f, (v >> 16 & 0xFF) / 255f, (v >> 8 & 0xFF) / 255f, (v & 0xFF) / 255f);
+    }
 }

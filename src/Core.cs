@@ -23,9 +23,9 @@ namespace WelroRel
     /// <summary>A building's door as found: its moving parts, colliders, window parts and bounds, and where it goes.</summary>
     public class DoorUnit
     {
-        public GameObject Root; public Transform BuildingRoot; public Vector3 Center, NewOut;
+        public Transform Root, BuildingRoot; public Vector3 Center, NewOut;
         public Bounds Bounds, OrigBounds;
-        public List<GameObject> Moving = new List<GameObject>(); public List<Collider> Cols = new List<Collider>();
+        public List<Transform> Moving = new List<Transform>(); public List<Collider> Cols = new List<Collider>();
         public List<Renderer> WindowParts = new List<Renderer>();
     }
     /// <summary>A gap for a door in a wall: centre along the wall, width and height from the floor.</summary>
@@ -542,6 +542,54 @@ namespace WelroRel
             Part("HandleIn", mH, w - st - 0.07f, w - st - 0.04f, h * 0.42f, h * 0.62f, 0.02f);
             var hIn = leaf.transform.Find("HandleIn"); if (hIn != null) hIn.localPosition -= new Vector3(0f, 0f, t * 0.5f + 0.04f);
             return made;
+        }
+
+        /// <summary>Opens or shuts one of our doors, swinging away from the player. A locked door
+        /// (house not bought, shop closed) stays shut.</summary>
+        private void ToggleDoor(DoorRt d)
+        {
+            if (d == null || DoorLocked(d)) return;
+            SwingAwayFrom(d, PlayerPos());
+            SetDoorTarget(d, !d.IsOpen);
+        }
+
+        /// <summary>Gives our door the game door's interaction range, so it is used from as far.</summary>
+        private void CopyGameDoorFeel(DoorRt rt)
+        {
+            GameObject tpl = DoorIntObjTemplate();
+            var gio = tpl != null ? tpl.GetComponent<InteractableObject>() : null;
+            if (rt.Io != null && gio != null) rt.Io.MaxInteractionRange = gio.MaxInteractionRange;
+        }
+
+        /// <summary>A game material that uses the lit shader, as a base to copy (a build finds shaders
+        /// by name only while a material uses them). Null when no such material is loaded.</summary>
+        Material? LitBase()
+        {
+            foreach (Renderer r in UnityEngine.Object.FindObjectsOfType<Renderer>())
+            {
+                Material m = r != null ? r.sharedMaterial : null;
+                if (m != null && m.shader != null && m.shader.name == "Universal Render Pipeline/Lit") return m;
+            }
+            return null;
+        }
+
+        /// <summary>An oriented box at origin with axes a0, a1, a2, reaching lo to hi along them.</summary>
+        static ClipBox MakeBox(Vector3 origin, Vector3 a0, Vector3 a1, Vector3 a2, Vector3 lo, Vector3 hi)
+        {
+            var b = new ClipBox();
+            b.Ax[0] = a0.normalized; b.Ax[1] = a1.normalized; b.Ax[2] = a2.normalized;
+            for (int i = 0; i < 3; i++) { float o = Vector3.Dot(origin, b.Ax[i]); b.Min[i] = o + lo[i]; b.Max[i] = o + hi[i]; }
+            return b;
+        }
+
+        /// <summary>The world-aligned bounds of a ClipBox's eight corners.</summary>
+        static Bounds BoxBounds(ClipBox b)
+        {
+            Vector3 c0 = b.Ax[0] * b.Min[0] + b.Ax[1] * b.Min[1] + b.Ax[2] * b.Min[2];
+            var bb = new Bounds(c0, Vector3.zero);
+            for (int k = 1; k < 8; k++)
+                bb.Encapsulate(b.Ax[0] * ((k & 1) != 0 ? b.Max[0] : b.Min[0]) + b.Ax[1] * ((k & 2) != 0 ? b.Max[1] : b.Min[1]) + b.Ax[2] * ((k & 4) != 0 ? b.Max[2] : b.Min[2]));
+            return bb;
         }
     }
 }

@@ -635,5 +635,24 @@ namespace WelroRel
             }
             return p;
         }
+
+        /// <summary>Once per load, lists every material the scene's renderers use in the Materials tab,
+        /// sorted into MatCatNames by name (the last one when no name matches).</summary>
+        void CollectAllMaterials()
+        {
+            if (_matsCollected) return;
+            _matsCollected = true;
+            foreach (Renderer r in UnityEngine.Object.FindObjectsOfType<Renderer>())
+                foreach (Material m in r.sharedMaterials)
+                {
+                    if (m == null || string.IsNullOrEmpty(m.name) || _matByName.ContainsKey(m.name)) continue;
+                    _matByName[m.name] = m;
+                    string n = m.name.ToLowerInvariant();
+                    int cat = MatCatNames.Length - 1;
+                    for (int i = 1; i < MatCatNames.Length - 1; i++) if (n.Contains(MatCatNames[i].ToLowerInvariant())) { cat = i; break; }
+                    _matCatalog.Add(new CatEntry { Name = m.name, MatRef = m, Size = Vector3.one, Cat = cat });
+                }
+            LoggerInstance.Msg($"[Build] {_matCatalog.Count} game materials collected.");
+        }
     }
 }

@@ -208,6 +208,7 @@ namespace Il2CppTMPro {
     string _text = "";
     public string text { get => _text; set => _text = value ?? ""; }
     public TMP_FontAsset font { get; set; }
+    public UnityEngine.Material fontMaterial { get; set; }
     public float fontSize { get; set; } = 36f;
     public float fontSizeMin { get; set; } = 18f;
     public float fontSizeMax { get; set; } = 72f;

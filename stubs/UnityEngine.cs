@@ -316,6 +316,7 @@ namespace UnityEngine {
   }
 
   public class MonoBehaviour : Behaviour { }
+  public class ScriptableObject : Object { public static T CreateInstance<T>() where T : ScriptableObject, new() => new T(); }
 
   public class Transform : Component {
     internal Transform _parent;
