@@ -285,7 +285,8 @@ namespace UnityEngine {
     public static GameObject CreatePrimitive(PrimitiveType type) {
       var go = new GameObject(type.ToString());
       go.AddComponent<MeshFilter>();
-      go.AddComponent<MeshRenderer>();
+      // A new primitive wears the render pipeline's default lit material, as in the game.
+      go.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Universal Render Pipeline/Lit")) { name = "Lit" };
       switch (type) {
         case PrimitiveType.Cube: go.AddComponent<BoxCollider>(); break;
         case PrimitiveType.Sphere: go.AddComponent<SphereCollider>(); break;

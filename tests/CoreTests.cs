@@ -1,0 +1,101 @@
+// Tests of the mod through its own Core, on the stand-ins in stubs/.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using MelonLoader.Utils;
+using UnityEngine;
+using WelroRel;
+using Xunit;
+
+public class CoreTests
+{
+    const BindingFlags All = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
+    static object Call(object o, string name, params object[] a) =>
+        (o as Type ?? o.GetType()).GetMethod(name, All).Invoke(o is Type ? null : o, a);
+    static object Get(object o, string name) => (o as Type ?? o.GetType()).GetField(name, All).GetValue(o is Type ? null : o);
+
+    // A mods folder holding the shipped building list.
+    static Core Started(string edits = null)
+    {
+        string mods = Path.Combine(Path.GetTempPath(), "welrorel-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(Path.Combine(mods, "WelroRel"));
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "buildings.json"), Path.Combine(mods, "WelroRel", "buildings.json"));
+        if (edits != null) File.WriteAllText(Path.Combine(mods, "WelroRel", "edits.json"), edits);
+        MelonEnvironment.ModsDirectory = mods;
+        var core = new Core();
+        core.OnInitializeMelon();
+        return core;
+    }
+
+    [Fact]
+    public void StartLoadsTheBuildingsAndTheEdits()
+    {
+        var core = Started("{\"buildings\":{\"casa1\":{\"objects\":[{\"n\":\"cube\",\"p\":[0,0,0],\"s\":[1,1,1]},{\"n\":\"bad\",\"p\":[0]}]}}}");
+        Assert.Equal(2, ((IList)Get(core, "_buildings")).Count);
+        var e = (Core.EditsFile)Get(core, "_edits");
+        // Normalize drops the object whose position isn't three numbers.
+        Assert.Single(e.buildings["casa1"].objects);
+    }
+
+    [Fact]
+    public void FreeInteriorOpensAndItsLockedDoorOpensOnlyOnceOwned()
+    {
+        var core = Started();
+        var wall = GameObject.CreatePrimitive(PrimitiveType.Cube); wall.name = "Map";
+        new GameObject("Wall").transform.SetParent(wall.transform, false);
+        var cam = new GameObject("Cam"); cam.AddComponent<Camera>(); cam.tag = "MainCamera"; cam.transform.position = new Vector3(10f, 1.7f, 4f);
+        Call(core, "InteriorCheck");
+        var st = ((IDictionary)Get(core, "_states"))["casa1"] as Core.InteriorState;
+        Assert.True(st.Active);
+        var door = st.Doors[0];
+        Call(core, "ToggleDoor", door);
+        Assert.False(door.IsOpen);                       // locked until the house is bought
+        Call(core, "SetOwned", "casa1");
+        Call(core, "ToggleDoor", door);
+        Call(core, "AnimateDoors", 2f);
+        Assert.True(door.IsOpen);
+        Assert.Equal(90f, door.Angle);
+    }
+
+    [Fact]
+    public void ObjParserReadsGroupsMaterialsAndReportsMissingFiles()
+    {
+        string dir = Path.Combine(Path.GetTempPath(), "obj-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        File.WriteAllText(Path.Combine(dir, "m.mtl"), "newmtl red\nKd 1 0 0\nmap_Kd tex.png\n");
+        File.WriteAllText(Path.Combine(dir, "box.obj"), "mtllib m.mtl\nv 0 0 0\nv 1 0 0\nv 0 1 0\nv 1 1 0\nusemtl red\nf 1 2 3\nf 2 4 3\nf 1 2\n");
+        var p = (Core.ObjParsed)Call(typeof(Core), "ParseObj", dir, "box");
+        Assert.Null(p.Error);
+        Assert.Equal(new List<string> { "red" }, p.GMat);
+        Assert.Equal(1f, p.Mats["red"].R);
+        Assert.Equal("tex.png", p.Mats["red"].Tex);
+        Assert.Equal(6, p.GTris[0].Length);              // the two-vertex face makes no triangle
+        Assert.Equal("file not found", ((Core.ObjParsed)Call(typeof(Core), "ParseObj", dir, "none")).Error);
+    }
+
+    [Fact]
+    public void SimulatedWalksTakeTheirTimeAndSimAtFindsTheSegment()
+    {
+        var segs = new List<Core.SimSeg>();
+        var args = new object[] { segs, 0f, Vector3.zero, new Vector3(3f, 0f, 0f) };
+        Call(typeof(Core), "SimWalk", args);
+        Assert.Equal(2f, (float)args[1], 3);             // 3 m at 1.5 m/s
+        var at = new object[] { segs, 1f, null, null, null };
+        Assert.True((bool)Call(typeof(Core), "SimAt", at));
+        Assert.Equal(1.5f, ((Vector3)at[2]).x, 3);
+        Assert.False((bool)Call(typeof(Core), "SimAt", new object[] { segs, 5f, null, null, null }));
+    }
+
+    [Fact]
+    public void HoursSnapAndTintsFollowTheirRules()
+    {
+        Assert.Equal("1:00am", Call(typeof(Core), "Ampm", 1500));
+        Assert.Equal("12:00pm", Call(typeof(Core), "Ampm", 720));
+        Assert.Equal(1.25f, (float)Call(typeof(Core), "Snap", 1.26f, 0.25f), 4);
+        Assert.Equal(1.26f, (float)Call(typeof(Core), "Snap", 1.26f, 0f), 4);
+        Assert.Equal(new Color(1f, 0f, 0f, 1f), (Color?)Call(typeof(Core), "ParseHex", "#FF0000"));
+        Assert.Null(Call(typeof(Core), "ParseHex", ""));
+    }
+}
