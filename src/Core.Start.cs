@@ -56,6 +56,7 @@ namespace WelroRel
             if (Input.GetKeyDown(KeyCode.F9)) LogPosition();
             if (Input.GetKeyDown(KeyCode.F10)) ProbeFacing();
             if (Input.GetKeyDown(KeyCode.F11)) DebugToggleNearestDoor();
+            if (Input.GetKeyDown(KeyCode.B) && !_build && !Typing) SetBagMenu(!_bagMenu);
             HousingUpdate();
             ItemsUpdate();
             ShopUpdate();

@@ -56,6 +56,10 @@ namespace Il2CppScheduleOne.Dialogue {
       while (i < Choices.Count && Choices[i].Priority >= priority) i++;
       Choices.Insert(i, data);
     }
+    // The player picking the menu's line at index; a greyed-out line does nothing.
+    public void Choose(int index) {
+      if (index >= 0 && index < Choices.Count && Choices[index].Enabled) Choices[index].onChoosen.Invoke();
+    }
   }
   public class DialogueHandler : MonoBehaviour {
     public IList.List<DialogueContainer> dialogueContainers = new IList.List<DialogueContainer>();
