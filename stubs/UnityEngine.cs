@@ -284,7 +284,14 @@ namespace UnityEngine {
 
     public static GameObject CreatePrimitive(PrimitiveType type) {
       var go = new GameObject(type.ToString());
-      go.AddComponent<MeshFilter>();
+      // The built-in mesh, drawn here as the box that holds the shape.
+      Vector3 size = type == PrimitiveType.Plane ? new Vector3(10f, 0f, 10f) : type == PrimitiveType.Quad ? new Vector3(1f, 1f, 0f)
+        : type == PrimitiveType.Capsule || type == PrimitiveType.Cylinder ? new Vector3(1f, 2f, 1f) : Vector3.one;
+      var v = new Vector3[8];
+      for (int k = 0; k < 8; k++) v[k] = Vector3.Scale(size, new Vector3((k & 1) - 0.5f, ((k >> 1) & 1) - 0.5f, ((k >> 2) & 1) - 0.5f));
+      var mesh = new Mesh { name = type.ToString(), vertices = v };
+      mesh.triangles = new[] { 0,2,1, 1,2,3, 4,5,6, 5,7,6, 0,1,4, 1,5,4, 2,6,3, 3,6,7, 0,4,2, 2,4,6, 1,3,5, 3,7,5 };
+      go.AddComponent<MeshFilter>().sharedMesh = mesh;
       // A new primitive wears the render pipeline's default lit material, as in the game.
       go.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Universal Render Pipeline/Lit")) { name = "Lit" };
       switch (type) {

@@ -16,10 +16,10 @@
  *   keys K ...            keys pressed this frame          hold K / release K   (no frame)
  *   mouse x y             moves the pointer                click x y [button]   press and release
  *   drag x y [button]     moves with the button held       scroll n
- *   type text             typed characters                 idle n / wait seconds
+ *   type text             typed characters (\b, \n escapes)  idle n / wait seconds
  *   tp x y z [yaw]        puts the player and main camera there (no frame)
  *   call <path> <Type> <Method> [args]   a game event: calls the stand-in game method (no frame)
- *   ui                    prints the texts of the visible UI (no frame)
+ *   ui                    prints the texts of the visible UI, each @ where to click it (no frame)
  *   quit
  */
 using System;
@@ -94,7 +94,7 @@ static class Program
                     break;
                 }
             case "scroll": Frame(null, null, null, "", F(t[1])); break;
-            case "type": Frame(null, null, null, string.Join(" ", t.Skip(1)), 0f); break;
+            case "type": Frame(null, null, null, System.Text.RegularExpressions.Regex.Unescape(string.Join(" ", t.Skip(1))), 0f); break;
             case "idle": for (int i = int.Parse(t[1]); i > 0; i--) Frame(null, null, null, "", 0f); break;
             case "wait": for (float s = F(t[1]); s > 0f; s -= Dt) Frame(null, null, null, "", 0f); break;
             case "tp":
@@ -124,11 +124,20 @@ static class Program
                 }
             case "ui":
                 foreach (var tx in Object.FindObjectsOfType<Il2CppTMPro.TextMeshProUGUI>())
-                    if (tx.enabled && !string.IsNullOrEmpty(tx.text)) Console.WriteLine("[UI] " + tx.text.Replace("\n", " | "));
+                    if (tx.enabled && !string.IsNullOrEmpty(tx.text)) Console.WriteLine("[UI] " + tx.text.Replace("\n", " | ") + At(tx.transform.parent));
                 break;
             default: throw new Exception("unknown command '" + t[0] + "'");
         }
         return true;
+    }
+
+    // Where to click the widget, in mouse coordinates (origin bottom left).
+    static string At(Transform t)
+    {
+        var r = t != null ? t.GetComponent<RectTransform>() : null;
+        if (r == null) return "";
+        float x = r.anchoredPosition.x + r.sizeDelta.x * (0.5f - r.pivot.x), y = r.anchoredPosition.y + r.sizeDelta.y * (0.5f - r.pivot.y);
+        return "  @" + Mathf.RoundToInt(x) + "," + Mathf.RoundToInt(Screen.height + y);
     }
 
     // ---------------------------------------------------------------- scene file
