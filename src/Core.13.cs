@@ -213,6 +213,7 @@ namespace WelroRel
                 { _ownSynced.Add(b.id); SetGameOwned(b); }
                 if (b.realProperty == null || !_realProps.ContainsKey(b.id))
                     HookRayChoice(b, owned);
+                else ListAtRay(b);
                 if (!_states.TryGetValue(b.id, out var st)) continue;
                 foreach (var d in st.Doors)
                 {
