@@ -8,6 +8,7 @@ using MelonLoader.Utils;
 using UnityEngine;
 using WelroRel;
 using Xunit;
+using Object = UnityEngine.Object;
 
 public class CoreTests
 {
@@ -73,6 +74,10 @@ public class CoreTests
         Assert.Equal("tex.png", p.Mats["red"].Tex);
         Assert.Equal(6, p.GTris[0].Length);              // the two-vertex face makes no triangle
         Assert.Equal("file not found", ((Core.ObjParsed)Call(typeof(Core), "ParseObj", dir, "none")).Error);
+        // A malformed number throws; the loader's worker turns that into the model's error.
+        File.WriteAllText(Path.Combine(dir, "bad.obj"), "v 1 x 0\n");
+        var ex = Assert.Throws<TargetInvocationException>(() => Call(typeof(Core), "ParseObj", dir, "bad"));
+        Assert.IsType<FormatException>(ex.InnerException);
     }
 
     [Fact]
@@ -97,5 +102,107 @@ public class CoreTests
         Assert.Equal(1.26f, (float)Call(typeof(Core), "Snap", 1.26f, 0f), 4);
         Assert.Equal(new Color(1f, 0f, 0f, 1f), (Color?)Call(typeof(Core), "ParseHex", "#FF0000"));
         Assert.Null(Call(typeof(Core), "ParseHex", ""));
+    }
+
+    static IList Buildings(Core core) => (IList)Get(core, "_buildings");
+    static object Building(Core core, string id) { foreach (var b in Buildings(core)) if (((BuildingData)b).id == id) return b; return null; }
+
+    // The camera 30 m east of the liquor store: only its interior opens.
+    static Core.InteriorState StoreOpen(Core core)
+    {
+        foreach (var other in Object.FindObjectsOfType<Camera>()) other.enabled = false;
+        var cam = new GameObject("StoreCam"); cam.AddComponent<Camera>(); cam.tag = "MainCamera"; cam.transform.position = new Vector3(60f, 1.7f, 10f);
+        Call(core, "InteriorCheck");
+        Object.DestroyImmediate(cam);
+        return ((IDictionary)Get(core, "_states"))["licoreria"] as Core.InteriorState;
+    }
+
+    [Fact]
+    public void HouseIsBoughtFromTheBankOrCashOnlyWhenEitherCoversThePrice()
+    {
+        var core = Started();
+        var mm = new GameObject("Money").AddComponent<Il2CppScheduleOne.Money.MoneyManager>();
+        mm.cashBalance = 4000; mm.onlineBalance = 3000;
+        Call(core, "BuyHouse", Building(core, "casa1"));
+        Assert.False((bool)Call(core, "OwnsHouse", "casa1"));     // the price is never split
+        Assert.Equal(4000f, mm.cashBalance);
+        mm.onlineBalance = 5000;
+        Call(core, "BuyHouse", Building(core, "casa1"));
+        Assert.True((bool)Call(core, "OwnsHouse", "casa1"));
+        Assert.Equal(0f, mm.onlineBalance);
+        Call(core, "BuyHouse", Building(core, "casa2"));          // cash covers 4000
+        Assert.Equal(0f, mm.cashBalance);
+        Assert.Contains("casa2", File.ReadAllText(Path.Combine(MelonEnvironment.ModsDirectory, "WelroRel", "owned.json")));
+        Object.DestroyImmediate(mm.gameObject);
+    }
+
+    [Fact]
+    public void ShopHoursWrapMidnightAndTheBagKeepsOnlyItsCounts()
+    {
+        Assert.True((bool)Call(typeof(Core), "InWindow", 600, 540, 720));
+        Assert.True((bool)Call(typeof(Core), "InWindow", 30, 1380, 120));   // 23:00 + 2 h covers 0:30
+        Assert.False((bool)Call(typeof(Core), "InWindow", 1260, 540, 720));  // closes at 21:00
+        var core = Started();
+        ((Dictionary<string, int>)Get(core, "_bag"))["vino"] = 2;
+        typeof(Core).GetField("_drunk", All).SetValue(core, 0.5f);
+        Call(core, "SaveBag");
+        var again = new Core();
+        Call(again, "LoadBag");
+        Assert.Equal(2, (int)Call(again, "Count", "vino"));
+        Assert.Single((Dictionary<string, int>)Get(again, "_bag"));
+    }
+
+    [Fact]
+    public void EditorUndoRedoAndSavedEditsRoundTrip()
+    {
+        var core = Started();
+        var st = StoreOpen(core);
+        Assert.True(st.Active);
+        typeof(Core).GetField("_bst", All).SetValue(core, st);
+        var e = (Core.BuildingEdits)Call(core, "EditsFor", "licoreria");
+        Call(core, "PushUndo");
+        e.objects.Add(new Core.ObjData { n = "Crate", p = new float[] { 0f, -1.5f, 1f }, s = new float[] { 1f, 1f, 1f } });
+        Call(core, "Undo");
+        Assert.Empty(((Core.BuildingEdits)Call(core, "EditsFor", "licoreria")).objects);
+        Call(core, "Redo");
+        Assert.Single(((Core.BuildingEdits)Call(core, "EditsFor", "licoreria")).objects);
+        Call(core, "SaveEdits");
+        var again = new Core();
+        Call(again, "LoadEdits");
+        Assert.Equal("Crate", ((Core.EditsFile)Get(again, "_edits")).buildings["licoreria"].objects[0].n);
+    }
+
+    [Fact]
+    public void StayEventsMatchTheirBuildingByDoorOrDistance()
+    {
+        var core = Started();
+        var st = StoreOpen(core);
+        var near = new GameObject("Store").AddComponent<Il2CppScheduleOne.Map.NPCEnterableBuilding>();
+        near.transform.position = new Vector3(31f, 0f, 11f);
+        var far = new GameObject("Motel").AddComponent<Il2CppScheduleOne.Map.NPCEnterableBuilding>();
+        far.transform.position = new Vector3(80f, 0f, 80f);
+        var ev = new GameObject("Shift").AddComponent<Il2CppScheduleOne.NPCs.Schedules.NPCEvent_StayInBuilding>();
+        ev.Building = near;
+        Assert.True((bool)Call(core, "EventMatchesRaw", st, ev));
+        ev.Building = far;
+        Assert.False((bool)Call(core, "EventMatchesRaw", st, ev));
+        ev.Building = null;
+        Assert.False((bool)Call(core, "EventMatchesRaw", st, ev));
+        Object.DestroyImmediate(near.gameObject); Object.DestroyImmediate(far.gameObject); Object.DestroyImmediate(ev.gameObject);
+    }
+
+    [Fact]
+    public void TeleportJumpsIntoAnOpenShellAndWaitsAtTheDoorOfAClosedOne()
+    {
+        var core = Started();
+        var st = StoreOpen(core);
+        var pl = new GameObject("Player").AddComponent<Il2CppScheduleOne.PlayerScripts.Player>();
+        Call(core, "GoTo", Building(core, "licoreria"), true);
+        Assert.True((bool)Call(core, "InsideShell", st, pl.transform.position));
+        Assert.Null(Get(core, "_tpPendingInside"));
+        Call(core, "GoTo", Building(core, "casa2"), true);
+        Assert.Equal("casa2", Get(core, "_tpPendingInside"));
+        Assert.Equal(-2f, pl.transform.position.x, 2);
+        Object.DestroyImmediate(pl.gameObject);
     }
 }
