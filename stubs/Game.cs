@@ -371,6 +371,8 @@ namespace Il2CppScheduleOne.PlayerScripts {
       if (item.Quantity > 0) Items.Add(item);
       if (EquippedItem == null && EquippingEnabled && InventoryEnabled) EquippedItem = Items.LastOrDefault();
     }
+    // The player picking a hotbar slot.
+    public void Equip(int index) { if (index >= 0 && index < Items.Count) EquippedItem = Items[index]; }
     // Disabling puts the held item away; enabling takes it back out.
     public void SetInventoryEnabled(bool enabled) {
       if (InventoryEnabled == enabled) return;
