@@ -370,6 +370,7 @@ namespace WelroRel
 
                 // Runs after the door is built so the door pivots in st.Doors are included.
                 MakeGlassTransparent(b, st, root);   // windows/glass doors see-through
+                if (b.glassWindows) MakeGlassWindows(b, st, shellT, root, !string.IsNullOrEmpty(b.doorTrigger) ? root.Find(b.doorTrigger.Split('/')[0]) : null, floorY);
                 ApplyEdits(b.id, st);                // per-building edits (after geometry/materials)
                 // Built is set only after every step succeeds; an exception earlier leaves it
                 // false and Failed true.
