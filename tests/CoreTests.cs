@@ -205,4 +205,38 @@ public class CoreTests
         Assert.Equal(-2f, pl.transform.position.x, 2);
         Object.DestroyImmediate(pl.gameObject);
     }
+
+    [Fact]
+    public void GameBuildingOpensWithAWorkingDoorAndGlassWindowWhileAMissingRootFails()
+    {
+        var core = Started();
+        var map = GameObject.Find("Map") ?? new GameObject("Map");
+        var root = new GameObject("Bakery"); root.transform.SetParent(map.transform, false); root.transform.position = new Vector3(44f, 0f, 0f);
+        GameObject Box(string name, Transform parent, float x, float y, float z, float sx, float sy, float sz)
+        {
+            var g = GameObject.CreatePrimitive(PrimitiveType.Cube); g.name = name; g.transform.SetParent(parent, false);
+            g.transform.position = new Vector3(x, y, z); g.transform.localScale = new Vector3(sx, sy, sz); return g;
+        }
+        Box("Floor", root.transform, 44f, 0f, 0f, 8f, 0.2f, 8f); Box("Back", root.transform, 44f, 1.5f, 4f, 8f, 3f, 0.2f);
+        Box("Left", root.transform, 40f, 1.5f, 0f, 0.2f, 3f, 8f); Box("Right", root.transform, 48f, 1.5f, 0f, 0.2f, 3f, 8f);
+        Box("Front", root.transform, 44f, 1.5f, -4f, 8f, 3f, 0.2f); Box("Window", root.transform, 42f, 1.6f, -4.11f, 1.2f, 1f, 0.02f);
+        var door = new GameObject("Door"); door.transform.SetParent(root.transform, false); door.AddComponent<Il2CppScheduleOne.Doors.StaticDoor>();
+        Box("Leaf", door.transform, 44f, 1.05f, -4f, 1f, 2.1f, 0.05f);
+        var io = new GameObject("IntObj"); io.transform.SetParent(door.transform, false); io.transform.position = new Vector3(44f, 1f, -4.3f);
+        var trig = io.AddComponent<BoxCollider>(); trig.isTrigger = true; trig.size = new Vector3(1f, 2f, 0.5f);
+        io.AddComponent<Il2CppScheduleOne.Interaction.InteractableObject>();
+        foreach (var other in Object.FindObjectsOfType<Camera>()) other.enabled = false;
+        var cam = new GameObject("BakeryCam"); cam.AddComponent<Camera>(); cam.tag = "MainCamera"; cam.transform.position = new Vector3(44f, 1.7f, -10f);
+        Call(core, "InteriorCheck");
+        var st = ((IDictionary)Get(core, "_states"))["bakery"] as Core.InteriorState;
+        Assert.True(st.Active);
+        Assert.NotNull(GameObject.Find("CalvotiaGlass_Window"));
+        Call(core, "ToggleDoor", st.Doors[0]);
+        Call(core, "AnimateDoors", 2f);
+        Assert.True(st.Doors[0].IsOpen);                 // no owner, no lock
+        var garage = new Core.InteriorState { Id = "garage" };
+        Call(core, "ActivateExisting", Building(core, "garage"), garage);
+        Assert.True(garage.Failed);
+        Object.DestroyImmediate(root); Object.DestroyImmediate(cam);
+    }
 }
