@@ -16,6 +16,7 @@
  *   keys K ...            keys pressed this frame          hold K / release K   (no frame)
  *   mouse x y             moves the pointer                click x y [button]   press and release
  *   drag x y [button]     moves with the button held       scroll n
+ *   press x y [button]    presses and holds (a drag follows; mouse x y lets go)
  *   type text             typed characters (\b, \n escapes)  idle n / wait seconds
  *   tp x y z [yaw]        puts the player and main camera there (no frame)
  *   call <path> <Type> <Method> [args]   a game event: calls the stand-in game method (no frame)
@@ -84,11 +85,13 @@ static class Program
             case "release": Held.Remove(Key(t[1])); break;
             case "mouse": _mouse = new Vector3(F(t[1]), F(t[2]), 0f); Frame(null, null, null, "", 0f); break;
             case "click":
+            case "press":
             case "drag":
                 {
                     _mouse = new Vector3(F(t[1]), F(t[2]), 0f);
                     var b = new bool[3]; b[t.Count > 3 ? int.Parse(t[3]) : 0] = true;
                     if (t[0] == "drag") { Frame(null, null, b, "", 0f); break; }
+                    if (t[0] == "press") { Frame(null, b, b, "", 0f); break; }
                     Frame(null, b, null, "", 0f);
                     Frame(null, null, null, "", 0f);
                     break;
