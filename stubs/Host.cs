@@ -95,15 +95,20 @@ namespace Il2CppSystem {
     public static Type Of(System.Type t) { return t == null ? null : new Type { SystemType = t }; }
     public string Name => SystemType.Name;
     public string FullName => SystemType.FullName;
-    public Il2CppSystem.Reflection.Assembly Assembly => new Il2CppSystem.Reflection.Assembly(SystemType.Assembly);
+    // A stand-in type reports the assembly of what it stands in for: the game's own types are in
+    // Assembly-CSharp, Unity's in its modules.
+    public Il2CppSystem.Reflection.Assembly Assembly => new Il2CppSystem.Reflection.Assembly(SystemType.Assembly,
+      SystemType.Assembly != typeof(Type).Assembly ? null
+      : (SystemType.Namespace ?? "").StartsWith("Il2CppScheduleOne") ? "Assembly-CSharp" : "UnityEngine.CoreModule");
     public override string ToString() { return SystemType.FullName; }
   }
 }
 namespace Il2CppSystem.Reflection {
   public class Assembly : Il2CppSystem.Object {
     readonly System.Reflection.Assembly _a;
-    public Assembly(System.Reflection.Assembly a) { _a = a; }
-    public AssemblyName GetName() { return new AssemblyName { Name = _a.GetName().Name }; }
+    readonly string _name;
+    public Assembly(System.Reflection.Assembly a, string name = null) { _a = a; _name = name; }
+    public AssemblyName GetName() { return new AssemblyName { Name = _name ?? _a.GetName().Name }; }
   }
   public class AssemblyName : Il2CppSystem.Object { public string Name { get; set; } }
 }

@@ -164,6 +164,11 @@ namespace UnityEngine {
             foreach (var e in (IList)v) l2.Add(e is Object eo && map.TryGetValue(eo, out var m) ? m : e);
             f.SetValue(o, l2);
           }
+          else if (vt.IsGenericType && vt.GetGenericTypeDefinition() == typeof(Il2CppSystem.Collections.Generic.List<>)) {
+            object l2 = Activator.CreateInstance(vt);
+            foreach (var e in (IEnumerable)v) vt.GetMethod("Add").Invoke(l2, new[] { e is Object eo && map.TryGetValue(eo, out var m) ? m : e });
+            f.SetValue(o, l2);
+          }
         }
       }
     }

@@ -34,7 +34,7 @@ public class CoreTests
     public void StartLoadsTheBuildingsAndTheEdits()
     {
         var core = Started("{\"buildings\":{\"casa1\":{\"objects\":[{\"n\":\"cube\",\"p\":[0,0,0],\"s\":[1,1,1]},{\"n\":\"bad\",\"p\":[0]}]}}}");
-        Assert.Equal(5, ((IList)Get(core, "_buildings")).Count);
+        Assert.Equal(6, ((IList)Get(core, "_buildings")).Count);
         var e = (Core.EditsFile)Get(core, "_edits");
         // Normalize drops the object whose position isn't three numbers.
         Assert.Single(e.buildings["casa1"].objects);

@@ -51,6 +51,12 @@ static class Program
         _mod = new WelroRel.Core();
         _mod.OnInitializeMelon();
         string scene = LoadScene(args[0]);
+        // The game lists its properties as the world loads.
+        foreach (var p in Object.FindObjectsOfType<Il2CppScheduleOne.Property.Property>())
+        {
+            Il2CppScheduleOne.Property.Property.Properties.Add(p);
+            if (!p.IsOwned) Il2CppScheduleOne.Property.Property.UnownedProperties.Add(p);
+        }
         _mod.OnSceneWasLoaded(1, scene);
         _mod.OnSceneWasInitialized(1, scene);
         Frame(null, null, null, "", 0f);
@@ -156,7 +162,7 @@ static class Program
             switch (t[0])
             {
                 case "scene": name = t[1]; SceneManager.HostLoadScene(name); Made.Clear(); break;
-                case "go": _last = Make(t[1], null); Place(_last, t.Skip(2)); break;
+                case "go": _last = Find(t[1]) ?? Make(t[1], null); Place(_last, t.Skip(2)); break;
                 case "prim": _last = Make(t[1], t[2]); Place(_last, t.Skip(3)); break;
                 case "c":
                     {
@@ -232,10 +238,10 @@ static class Program
         if (ty == typeof(Color)) { var a = n(); return new Color(a[0], a[1], a[2], a.Length > 3 ? a[3] : 1f); }
         if (ty == typeof(Quaternion)) { var a = n(); return Quaternion.Euler(a[0], a[1], a[2]); }
         if (ty.IsArray) return ToArray(ty.GetElementType(), v);
-        if (ty.IsGenericType && ty.GetGenericArguments().Length == 1 && typeof(IList).IsAssignableFrom(ty))
+        if (ty.IsGenericType && ty.GetGenericArguments().Length == 1 && ty.GetMethod("Add") != null)
         {
-            var list = (IList)Activator.CreateInstance(ty);
-            foreach (object o in ToArray(ty.GetGenericArguments()[0], v)) list.Add(o);
+            object list = Activator.CreateInstance(ty);
+            foreach (object o in ToArray(ty.GetGenericArguments()[0], v)) ty.GetMethod("Add").Invoke(list, new[] { o });
             return list;
         }
         if (typeof(Object).IsAssignableFrom(ty) && v.StartsWith("@"))
