@@ -159,14 +159,10 @@ namespace UnityEngine {
           var vt = v.GetType();
           // Unity events: the copy starts with no runtime listeners (Unity copies only persistent ones).
           if (IsUnityEvent(vt)) { f.SetValue(o, Activator.CreateInstance(vt)); continue; }
-          if (vt.IsGenericType && vt.GetGenericTypeDefinition() == typeof(List<>)) {
-            var l2 = (IList)Activator.CreateInstance(vt);
-            foreach (var e in (IList)v) l2.Add(e is Object eo && map.TryGetValue(eo, out var m) ? m : e);
-            f.SetValue(o, l2);
-          }
-          else if (vt.IsGenericType && vt.GetGenericTypeDefinition() == typeof(Il2CppSystem.Collections.Generic.List<>)) {
+          if (vt.IsGenericType && (vt.GetGenericTypeDefinition() == typeof(List<>) || vt.GetGenericTypeDefinition() == typeof(Il2CppSystem.Collections.Generic.List<>))) {
             object l2 = Activator.CreateInstance(vt);
-            foreach (var e in (IEnumerable)v) vt.GetMethod("Add").Invoke(l2, new[] { e is Object eo && map.TryGetValue(eo, out var m) ? m : e });
+            var add = vt.GetMethod("Add");
+            foreach (var e in (IEnumerable)v) add.Invoke(l2, new[] { e is Object eo && map.TryGetValue(eo, out var m) ? m : e });
             f.SetValue(o, l2);
           }
         }

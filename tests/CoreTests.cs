@@ -107,15 +107,18 @@ public class CoreTests
     static IList Buildings(Core core) => (IList)Get(core, "_buildings");
     static object Building(Core core, string id) { foreach (var b in Buildings(core)) if (((BuildingData)b).id == id) return b; return null; }
 
-    // The camera 30 m east of the liquor store: only its interior opens.
-    static Core.InteriorState StoreOpen(Core core)
+    // Opens the interiors within reach of a camera at camPos and returns the state of one.
+    static Core.InteriorState OpenFrom(Core core, Vector3 camPos, string id)
     {
         foreach (var other in Object.FindObjectsOfType<Camera>()) other.enabled = false;
-        var cam = new GameObject("StoreCam"); cam.AddComponent<Camera>(); cam.tag = "MainCamera"; cam.transform.position = new Vector3(60f, 1.7f, 10f);
+        var cam = new GameObject("TestCam"); cam.AddComponent<Camera>(); cam.tag = "MainCamera"; cam.transform.position = camPos;
         Call(core, "InteriorCheck");
         Object.DestroyImmediate(cam);
-        return ((IDictionary)Get(core, "_states"))["licoreria"] as Core.InteriorState;
+        return ((IDictionary)Get(core, "_states"))[id] as Core.InteriorState;
     }
+
+    // The camera 30 m east of the liquor store: only its interior opens.
+    static Core.InteriorState StoreOpen(Core core) => OpenFrom(core, new Vector3(60f, 1.7f, 10f), "licoreria");
 
     [Fact]
     public void HouseIsBoughtFromTheBankOrCashOnlyWhenEitherCoversThePrice()
@@ -225,10 +228,7 @@ public class CoreTests
         var io = new GameObject("IntObj"); io.transform.SetParent(door.transform, false); io.transform.position = new Vector3(44f, 1f, -4.3f);
         var trig = io.AddComponent<BoxCollider>(); trig.isTrigger = true; trig.size = new Vector3(1f, 2f, 0.5f);
         io.AddComponent<Il2CppScheduleOne.Interaction.InteractableObject>();
-        foreach (var other in Object.FindObjectsOfType<Camera>()) other.enabled = false;
-        var cam = new GameObject("BakeryCam"); cam.AddComponent<Camera>(); cam.tag = "MainCamera"; cam.transform.position = new Vector3(44f, 1.7f, -10f);
-        Call(core, "InteriorCheck");
-        var st = ((IDictionary)Get(core, "_states"))["bakery"] as Core.InteriorState;
+        var st = OpenFrom(core, new Vector3(44f, 1.7f, -10f), "bakery");
         Assert.True(st.Active);
         Assert.NotNull(GameObject.Find("CalvotiaGlass_Window"));
         Call(core, "ToggleDoor", st.Doors[0]);
@@ -237,6 +237,6 @@ public class CoreTests
         var garage = new Core.InteriorState { Id = "garage" };
         Call(core, "ActivateExisting", Building(core, "garage"), garage);
         Assert.True(garage.Failed);
-        Object.DestroyImmediate(root); Object.DestroyImmediate(cam);
+        Object.DestroyImmediate(root);
     }
 }

@@ -241,7 +241,8 @@ static class Program
         if (ty.IsGenericType && ty.GetGenericArguments().Length == 1 && ty.GetMethod("Add") != null)
         {
             object list = Activator.CreateInstance(ty);
-            foreach (object o in ToArray(ty.GetGenericArguments()[0], v)) ty.GetMethod("Add").Invoke(list, new[] { o });
+            var add = ty.GetMethod("Add");
+            foreach (object o in ToArray(ty.GetGenericArguments()[0], v)) add.Invoke(list, new[] { o });
             return list;
         }
         if (typeof(Object).IsAssignableFrom(ty) && v.StartsWith("@"))
