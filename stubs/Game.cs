@@ -67,6 +67,17 @@ namespace Il2CppScheduleOne.Dialogue {
   public class DialogueHandler_EstateAgent : DialogueHandler {
     public Property.Property selectedProperty;
     public Property.Business selectedBusiness;
+    // The agent's stock conversation: the properties for sale, each line labelled with its code and
+    // priced through <PRICE>, leading to the purchase question.
+    public DialogueHandler_EstateAgent() {
+      var list = new DialogueNodeData { DialogueText = "Which property?" };
+      var confirm = new DialogueNodeData { DialogueText = "That'll be <PRICE>. Deal?" };
+      list.choices = new[] { new DialogueChoiceData { ChoiceText = "Bungalow (<PRICE>)", ChoiceLabel = "bungalow" } };
+      var conv = new DialogueContainer();
+      conv.DialogueNodeData.Add(list); conv.DialogueNodeData.Add(confirm);
+      conv.NodeLinks.Add(new NodeLinkData { BaseDialogueOrBranchNodeGuid = list.Guid, BaseChoiceOrOptionGUID = list.choices[0].Guid, TargetNodeGuid = confirm.Guid });
+      dialogueContainers.Add(conv);
+    }
     // Unowned property lines get the price; lines of owned properties are dropped.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual void ModifyChoiceList(string dialogueLabel, ref IList.List<DialogueChoiceData> existingChoices) {
