@@ -204,6 +204,7 @@ static class Program
                 case "tag": go.tag = v; break;
                 case "layer": go.layer = int.Parse(v); break;
                 case "active": go.SetActive(bool.Parse(v)); break;
+                case "tex": { var a = (Vector2)Value(typeof(Vector2), v); go.GetComponent<Renderer>().sharedMaterial.mainTexture = new Texture2D((int)a.x, (int)a.y); break; }
                 default: throw new Exception("scene: unknown key '" + k + "'");
             }
         }
