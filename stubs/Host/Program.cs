@@ -129,6 +129,7 @@ static class Program
                     for (int i = 0; i < ps.Length; i++) a[i] = Value(ps[i].ParameterType, t[4 + i]);
                     object r = ms[0].Invoke(target, a);
                     if (r != null) Console.WriteLine("[Host] " + t[3] + " returned " + r);
+                    if (target is Il2CppScheduleOne.Interaction.InteractableObject io) Console.WriteLine("[Host] " + t[1] + " now says: " + io.message);
                     break;
                 }
             case "ui":
