@@ -172,6 +172,7 @@ static class Program
                         foreach (string kv in t.Skip(2)) Set(c, kv);
                         break;
                     }
+                case "file": Directory.CreateDirectory(Path.GetDirectoryName(t[1])); File.WriteAllText(t[1], System.Text.RegularExpressions.Regex.Unescape(t[2])); break;
                 default: throw new Exception("scene: unknown line '" + line + "'");
             }
         }
