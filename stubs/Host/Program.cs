@@ -255,6 +255,7 @@ static class Program
             if (ty == typeof(Transform)) return go.transform;
             return go.GetComponent(Il2CppInterop.Runtime.Il2CppType.From(ty));
         }
+        if (v == "held" && typeof(Il2CppScheduleOne.ItemFramework.ItemInstance).IsAssignableFrom(ty)) return Object.FindObjectOfType<Il2CppScheduleOne.PlayerScripts.PlayerInventory>().EquippedItem;
         if (v == "null") return null;
         throw new Exception("scene: can't read '" + v + "' as " + ty.Name);
     }
