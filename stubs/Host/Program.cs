@@ -132,6 +132,13 @@ static class Program
                     if (target is Il2CppScheduleOne.Interaction.InteractableObject io) Console.WriteLine("[Host] " + t[1] + " now says: " + io.message);
                     break;
                 }
+            case "give":
+                {
+                    var def = (Il2CppScheduleOne.ItemFramework.ItemDefinition)Activator.CreateInstance(TypeOf(t[1]));
+                    foreach (string kv in t.Skip(2)) Set(def, kv);
+                    Object.FindObjectOfType<Il2CppScheduleOne.PlayerScripts.PlayerInventory>().AddItemToInventory(def.GetDefaultInstance(1));
+                    break;
+                }
             case "ui":
                 foreach (var tx in Object.FindObjectsOfType<Il2CppTMPro.TextMeshProUGUI>())
                     if (tx.enabled && !string.IsNullOrEmpty(tx.text)) Console.WriteLine("[UI] " + tx.text.Replace("\n", " | ") + At(tx.transform.parent));
