@@ -7,11 +7,12 @@
  *
  * Scene file, one line each:
  *   scene <name>
- *   go <path> [pos=x,y,z] [rot=x,y,z] [scale=x,y,z] [tag=T] [layer=N] [active=false]
+ *   go <path> [pos=x,y,z] [rot=x,y,z] [scale=x,y,z] [tag=T] [layer=N] [active=false] [tex=w,h]
  *   prim <path> <Cube|Plane|Quad|...> [same keys]    a primitive with its mesh, renderer, collider
  *   c <Type> [member=value ...]                      a component on the last object; a value is a
  *      number, text, true/false, an enum name, x,y[,z[,w]], @path (object or its component) or
- *      a list of those split by ';'
+ *      a list of those split by ';'; tex gives the object's material a w x h texture
+ *   file <path> <text>                               a file on disk at load (\x22 for a quote)
  * Input, one frame per line unless noted:
  *   keys K ...            keys pressed this frame          hold K / release K   (no frame)
  *   mouse x y             moves the pointer                click x y [button]   press and release
@@ -19,7 +20,9 @@
  *   press x y [button]    presses and holds (a drag follows; mouse x y lets go)
  *   type text             typed characters (\b, \n escapes)  idle n / wait seconds
  *   tp x y z [yaw]        puts the player and main camera there (no frame)
- *   call <path> <Type> <Method> [args]   a game event: calls the stand-in game method (no frame)
+ *   call <path> <Type> <Method> [args]   a game event: calls the stand-in game method (no frame);
+ *                         the argument held is the player's held item
+ *   give <ItemDefinition type> [member=value ...]   puts a new item in the player's inventory
  *   ui                    prints the texts of the visible UI, each @ where to click it (no frame)
  *   quit
  */
