@@ -140,6 +140,43 @@ public class CoreTests
     }
 
     [Fact]
+    public void APropertySaveUnderAnOldNameIsRenamedAndLaterCopiesRemoved()
+    {
+        var core = Started();
+        string dir = Path.Combine(MelonEnvironment.ModsDirectory, "save", "Properties"), target = Path.Combine(dir, "Yellow House.json");
+        Directory.CreateDirectory(dir);
+        var lm = new GameObject("Load").AddComponent<Il2CppScheduleOne.Persistence.LoadManager>();
+        lm.LoadedGameFolderPath = Path.GetDirectoryName(dir);
+        File.WriteAllText(Path.Combine(dir, "Casa Amarilla.json"), "{\"PropertyCode\":\"yellow_house\"}");
+        File.WriteAllText(Path.Combine(dir, "Motel.json"), "{\"PropertyCode\":\"motelroom\"}");
+        Call(core, "FixRenamedSave", Building(core, "casa3"));
+        Assert.True(File.Exists(target) && File.Exists(Path.Combine(dir, "Casa Amarilla.json.calvotia_bak")));
+        Assert.True(File.Exists(Path.Combine(dir, "Motel.json")));   // another property's save stays
+        File.WriteAllText(Path.Combine(dir, "Old.json"), "{\"PropertyCode\":\"yellow_house\",\"Old\":1}");
+        Call(core, "FixRenamedSave", Building(core, "casa3"));
+        Assert.False(File.Exists(Path.Combine(dir, "Old.json")));
+        Assert.DoesNotContain("Old", File.ReadAllText(target));      // the current save is kept
+        Object.DestroyImmediate(lm.gameObject);
+    }
+
+    [Fact]
+    public void TheAgentsBungalowLineIsCopiedForTheHouseWithItsLink()
+    {
+        var core = Started();
+        var agent = new GameObject("Agent").AddComponent<Il2CppScheduleOne.Dialogue.DialogueHandler_EstateAgent>();
+        var conv = agent.dialogueContainers[0];
+        Assert.True((bool)Call(core, "ListAtRay", Building(core, "casa3")));
+        var choices = conv.DialogueNodeData[0].choices;
+        Assert.Equal(2, choices.Length);
+        var copy = choices[0].ChoiceLabel == "yellow_house" ? choices[0] : choices[1];
+        Assert.Equal("Yellow House (<PRICE>)", copy.ChoiceText);
+        Assert.Equal(2, conv.NodeLinks.Count);
+        Assert.Equal(conv.NodeLinks[0].TargetNodeGuid, conv.NodeLinks[1].TargetNodeGuid);
+        Assert.Equal(copy.Guid, conv.NodeLinks[1].BaseChoiceOrOptionGUID);
+        Object.DestroyImmediate(agent.gameObject);
+    }
+
+    [Fact]
     public void ShopHoursWrapMidnightAndTheBagKeepsOnlyItsCounts()
     {
         Assert.True((bool)Call(typeof(Core), "InWindow", 600, 540, 720));
