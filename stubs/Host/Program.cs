@@ -251,10 +251,9 @@ static class Program
         if (ty == typeof(Color)) { var a = n(); return new Color(a[0], a[1], a[2], a.Length > 3 ? a[3] : 1f); }
         if (ty == typeof(Quaternion)) { var a = n(); return Quaternion.Euler(a[0], a[1], a[2]); }
         if (ty.IsArray) return ToArray(ty.GetElementType(), v);
-        if (ty.IsGenericType && ty.GetGenericArguments().Length == 1 && ty.GetMethod("Add") != null)
+        if (ty.IsGenericType && ty.GetGenericArguments().Length == 1 && ty.GetMethod("Add") is MethodInfo add)
         {
             object list = Activator.CreateInstance(ty);
-            var add = ty.GetMethod("Add");
             foreach (object o in ToArray(ty.GetGenericArguments()[0], v)) add.Invoke(list, new[] { o });
             return list;
         }
