@@ -95,7 +95,7 @@ namespace Il2CppScheduleOne.Dialogue {
       var p = Property.Property.UnownedProperties.FirstOrDefault(q => q != null && q.PropertyCode == choiceLabel);
       if (p != null) { selectedProperty = p; selectedBusiness = null; }
     }
-    // "CONFIRM_BUY" pays for the selected property from the bank balance and hands it over.
+    // "CONFIRM_BUY" pays for the selected property from the bank balance; handing it over is left to the caller.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual void DialogueCallback(string choiceLabel) {
       if (choiceLabel != "CONFIRM_BUY") return;
@@ -103,7 +103,6 @@ namespace Il2CppScheduleOne.Dialogue {
       var mm = UnityEngine.Object.FindObjectOfType<Money.MoneyManager>();
       if (target == null || mm == null || target.IsOwned || mm.onlineBalance < target.Price) return;
       mm.CreateOnlineTransaction(target.PropertyName + " purchase", -target.Price, 1f, string.Empty);
-      target.SetOwned();
     }
   }
 }

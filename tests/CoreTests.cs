@@ -136,7 +136,24 @@ public class CoreTests
         Call(core, "BuyHouse", Building(core, "casa2"));          // cash covers 4000
         Assert.Equal(0f, mm.cashBalance);
         Assert.Contains("casa2", File.ReadAllText(Path.Combine(MelonEnvironment.ModsDirectory, "WelroRel", "owned.json")));
-        Object.DestroyImmediate(mm.gameObject);
+        // The real-property house, bought through the agent's own dialogue: refused, then paid.
+        UnityEngine.SceneManagement.SceneManager.HostLoadScene("Main");
+        mm = new GameObject("Money").AddComponent<Il2CppScheduleOne.Money.MoneyManager>();
+        var bung = new GameObject("Bungalow").AddComponent<Il2CppScheduleOne.Property.Bungalow>();
+        bung.propertyName = "Bungalow"; bung.propertyCode = "bungalow";
+        Il2CppScheduleOne.Property.Property.Properties.Add(bung);
+        var p = (Il2CppScheduleOne.Property.Property)Call(core, "RealPropertyFor", Building(core, "casa3"));
+        var agent = new GameObject("Agent").AddComponent<Il2CppScheduleOne.Dialogue.DialogueHandler_EstateAgent>();
+        mm.onlineBalance = 6999;
+        agent.ChoiceCallback("yellow_house"); agent.DialogueCallback("CONFIRM_BUY");
+        Assert.False((bool)Call(core, "OwnsHouse", "casa3"));
+        mm.onlineBalance = 7000;
+        agent.ChoiceCallback("yellow_house"); agent.DialogueCallback("CONFIRM_BUY");
+        Assert.True(p.IsOwned);
+        Assert.Contains("casa3", File.ReadAllText(Path.Combine(MelonEnvironment.ModsDirectory, "WelroRel", "owned.json")));
+        Assert.DoesNotContain(p, Il2CppScheduleOne.Property.Property.UnownedProperties);
+        Il2CppScheduleOne.Property.Property.Properties.Clear();
+        UnityEngine.SceneManagement.SceneManager.HostLoadScene("Untitled");
     }
 
     [Fact]
