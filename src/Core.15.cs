@@ -437,15 +437,17 @@ namespace WelroRel
             if (c.Visit == int.MinValue) c.Visit = VisitNow(c.St, SafeNpcName(c.Npc));
             var own = PointsFor(e, SafeNpcName(c.Npc), c.Visit);
             if (own.Count == 0) return;
+            bool outside = c.Phase < 2 && c.St.Doors.Count > 0;
 
             // PointsFor returns either only owned points or only loose ones, so the first entry
             // decides the mode.
             if (!string.IsNullOrEmpty(e.points[own[0]].npc))
             {
                 // Owned points are walked in list order and wrap around, e.g. with 3 points Seq 2
-                // goes back to 0.
-                c.Seq = (c.Seq + 1) % own.Count;
-                c.Point = own[c.Seq];
+                // goes back to 0. Outside, the order moves on only once the NPC is in.
+                int next = (c.Seq + 1) % own.Count;
+                if (!outside) c.Seq = next;
+                c.Point = own[next];
             }
             else
             {
@@ -471,7 +473,7 @@ namespace WelroRel
             Vector3 wp = c.St.ShellT.TransformPoint(new Vector3(p.p[0], p.p[1], p.p[2]));
             // Outside the shell the NPC is walked by the game agent to the outer link end; the
             // real point is picked again when DoorPhase reaches phase 2.
-            if (c.Phase < 2 && c.St.Doors.Count > 0)
+            if (outside)
             {
                 wp = c.St.Doors[0].LinkOut;
                 c.Mv.SetDestination(wp);

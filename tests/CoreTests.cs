@@ -233,6 +233,7 @@ public class CoreTests
     public void StayEventsMatchTheirBuildingByDoorOrDistance()
     {
         var core = Started();
+        var lit = GameObject.CreatePrimitive(PrimitiveType.Cube);     // the door's material base
         var st = StoreOpen(core);
         var near = new GameObject("Store").AddComponent<Il2CppScheduleOne.Map.NPCEnterableBuilding>();
         near.transform.position = new Vector3(31f, 0f, 11f);
@@ -245,6 +246,20 @@ public class CoreTests
         Assert.False((bool)Call(core, "EventMatchesRaw", st, ev));
         ev.Building = null;
         Assert.False((bool)Call(core, "EventMatchesRaw", st, ev));
+        // Taken over outside on a two-step route, the NPC walks step 1 first once it is in.
+        var e = (Core.BuildingEdits)Call(core, "EditsFor", "licoreria");
+        e.points.Add(new Core.PointData { p = new[] { -0.4f, -1.5f, 1.7f }, npc = "Kyle" });
+        e.points.Add(new Core.PointData { p = new[] { 0.7f, -1.5f, 1.7f }, npc = "Kyle" });
+        var kyle = new GameObject("Kyle"); kyle.transform.position = new Vector3(28f, 0f, 2f);
+        kyle.AddComponent<Il2CppScheduleOne.NPCs.NPCMovement>();
+        (ev.npc = kyle.AddComponent<Il2CppScheduleOne.NPCs.NPC>()).FirstName = "Kyle";
+        ev.Building = near;
+        ev.EnterBuilding();
+        var c = (Core.NpcCtl)((IDictionary)Get(core, "_npcs"))[ev.npc.GetInstanceID()];
+        kyle.transform.position = new Vector3(30f, 0f, 9f);
+        Call(core, "DoorPhase", c, e);
+        Assert.Equal(0, c.Point);
+        Object.DestroyImmediate(kyle); Object.DestroyImmediate(lit);
         Object.DestroyImmediate(near.gameObject); Object.DestroyImmediate(far.gameObject); Object.DestroyImmediate(ev.gameObject);
     }
 
