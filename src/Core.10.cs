@@ -601,11 +601,18 @@ namespace WelroRel
         }
 
         /// <summary>Moves a building's door into the shell (BuildMovedDoor) for the interior named by the
-        /// id before '#'; its floor is the bottom of the door's bounds.</summary>
+        /// id before '#'; its floor is the bottom of the door's bounds. The door goes out through the
+        /// shell wall nearest to it, keeps the leaf's bounds and cuts within its building's root.</summary>
         private DoorRt BuildDoor(string name, Collider trigger, DoorUnit u, Transform shell, int idx)
         {
             int cut = name.LastIndexOf('#');
-            if (u == null || !_states.TryGetValue(cut > 0 ? name.Substring(0, cut) : name, out InteriorState st)) return null;
+            string id = cut > 0 ? name.Substring(0, cut) : name;
+            if (u == null || !_states.TryGetValue(id, out InteriorState st)) return null;
+            Vector3 lc = shell.InverseTransformPoint(u.Center);
+            bool xFar = Mathf.Abs(Mathf.Abs(lc.x) - st.HX) < Mathf.Abs(Mathf.Abs(lc.z) - st.HZ);
+            u.NewOut = shell.TransformDirection(xFar ? new Vector3(Mathf.Sign(lc.x), 0f, 0f) : new Vector3(0f, 0f, Mathf.Sign(lc.z))).normalized;
+            u.OrigBounds = u.Bounds;
+            u.BuildingRoot = FindPath(_buildings.Find(x => x.id == id)?.rootPath);
             return BuildMovedDoor(name, trigger, u, shell, st, u.Bounds.min.y);
         }
 

@@ -557,6 +557,9 @@ namespace WelroRel
                     CarveDoorway(st, d, col, shell.transform);
                     st.Doors.Add(d);
                 }
+                // Once the blocker's mesh is replaced by its carved copy (with its own collider) or
+                // cut for a tunnel (with its ring of colliders), its own collider goes off too.
+                if (rr != null && st.HiddenRenderers.Contains(rr)) { st.Colliders.Add(col); col.enabled = false; }
                 FitFrames(st);
                 ApplyEdits(b.id, st);
                 st.Built = true; st.Active = true;

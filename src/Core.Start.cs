@@ -47,6 +47,8 @@ namespace WelroRel
             foreach (var st in _states.Values) ReleaseNpcs(st);
             _states.Clear();
             _sceneLoadedAt = Time.time;
+            // The old scene's renderers and stay events are gone, and the catalog is filled anew.
+            _rCache = null; _stayEventsNext = 0f; _customLoaded = false;
             LoadEdits();
         }
 

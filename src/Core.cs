@@ -209,11 +209,12 @@ namespace WelroRel
                 st.HiddenRenderers.Add(r);
                 hidden++;
             }
-            // Only trigger colliders under the root are disabled; solid ones stay on. The Contains
-            // checks keep Colliders free of duplicates when the trigger also sits under the root.
+            // Trigger colliders under the root are disabled, and so are the solid ones copied to
+            // the moved leaf; other solid ones stay on. The Contains checks keep Colliders free of
+            // duplicates when the trigger also sits under the root.
             foreach (Collider c in u.Root.GetComponentsInChildren<Collider>(true))
             {
-                if (c == null || !c.enabled || !c.isTrigger) continue;
+                if (c == null || !c.enabled || (!c.isTrigger && !u.Cols.Contains(c))) continue;
                 if (!st.Colliders.Contains(c)) st.Colliders.Add(c);
                 c.enabled = false;
             }

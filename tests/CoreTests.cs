@@ -300,12 +300,50 @@ public class CoreTests
         var st = OpenFrom(core, new Vector3(44f, 1.7f, -10f), "bakery");
         Assert.True(st.Active);
         Assert.NotNull(GameObject.Find("CalvotiaGlass_Window"));
+        Assert.NotNull(GameObject.Find("Front_calvotiaCut"));                  // the doorway cut through the front wall
+        Assert.True(st.Doors[0].LinkIn.z - st.Doors[0].LinkOut.z > 1f);        // the link runs from outside in
+        Assert.False(GameObject.Find("Map/Bakery/Door/Leaf").GetComponent<BoxCollider>().enabled);   // the old leaf
         Call(core, "ToggleDoor", st.Doors[0]);
         Call(core, "AnimateDoors", 2f);
         Assert.True(st.Doors[0].IsOpen);                 // no owner, no lock
+        // A building given as root and blocker: the blocker's collider gives way to its carved copy.
+        var shop = new GameObject("Shop"); shop.transform.SetParent(map.transform, false);
+        var body = Box("Body", shop.transform, 60f, 1.5f, -20f, 6f, 3f, 6f).GetComponent<Collider>();
+        var grid = new List<Vector3>(); var tris = new List<int>();   // a front face fine enough to cut a door into
+        for (int i = 0; i <= 12; i++) for (int j = 0; j <= 6; j++) grid.Add(new Vector3(i / 12f - 0.5f, j / 6f - 0.5f, -0.5f));
+        for (int i = 0; i < 12; i++) for (int j = 0; j < 6; j++) { int v = i * 7 + j; tris.AddRange(new[] { v, v + 1, v + 7, v + 1, v + 8, v + 7 }); }
+        var front = new Mesh { vertices = grid.ToArray() }; front.triangles = tris.ToArray();
+        body.GetComponent<MeshFilter>().sharedMesh = front;
+        var sio = new GameObject("IntObj"); sio.transform.position = new Vector3(60f, 1f, -23.2f);
+        sio.AddComponent<BoxCollider>().isTrigger = true;
+        var shopSt = new Core.InteriorState { Id = "shop" };
+        Call(core, "Activate", new BuildingData { id = "shop", root = "Map/Shop", blockers = new[] { "Body" } }, shopSt, Vector3.zero);
+        Assert.Single(shopSt.Doors);
+        Assert.False(body.enabled);
+        Object.DestroyImmediate(shop); Object.DestroyImmediate(sio);
         var garage = new Core.InteriorState { Id = "garage" };
         Call(core, "ActivateExisting", Building(core, "garage"), garage);
         Assert.True(garage.Failed);
         Object.DestroyImmediate(root);
+    }
+
+    [Fact]
+    public void ASecondSceneLoadBringsBackTheCustomModelsAndTheSavedObjects()
+    {
+        var core = Started("{\"buildings\":{\"licoreria\":{\"objects\":[{\"n\":\"BotellaVino\",\"p\":[0,-1.5,1],\"s\":[1,1,1]},{\"n\":\"cube\",\"p\":[1,-1.5,1],\"s\":[1,1,1]}]}}}");
+        string models = Path.Combine(MelonEnvironment.ModsDirectory, "WelroRel", "models");
+        Directory.CreateDirectory(models);
+        foreach (var f in Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "models"))) File.Copy(f, Path.Combine(models, Path.GetFileName(f)));
+        for (int load = 0; load < 2; load++)
+        {
+            UnityEngine.SceneManagement.SceneManager.HostLoadScene("Main");
+            GameObject.CreatePrimitive(PrimitiveType.Cube);
+            var cam = new GameObject("Cam"); cam.AddComponent<Camera>(); cam.tag = "MainCamera"; cam.transform.position = new Vector3(60f, 1.7f, 10f);
+            core.OnSceneWasLoaded(1, "Main");
+            for (int f = 0; f < 400; f++) { Time.HostAdvance(0.05f); core.OnUpdate(); System.Threading.Thread.Sleep(2); }   // the models parse on a worker
+            Assert.True(((IDictionary)Get(core, "_byName")).Contains("BotellaVino"));
+            Assert.Equal(2, ((IDictionary)Get(core, "_placed")).Count);
+        }
+        UnityEngine.SceneManagement.SceneManager.HostLoadScene("Untitled");
     }
 }
