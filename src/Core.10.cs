@@ -384,7 +384,7 @@ namespace WelroRel
         // ------------------------- building floor grids -------------------------
         // Every 1 s: for each building with floor rooms ([gridRooms]) and a grid GUID that has no floor yet, build it.
         // Its parent is the building's real property (else the host property); the template is the host's first grid.
-        // A building whose floor fails is not retried.
+        // A building whose floor fails is not retried in this scene.
         private void HouseGridStep()
         {
             // Throttles the scan to once per second of game time.

@@ -81,8 +81,8 @@ namespace WelroRel
                 if (_listings.TryGetValue(b.id, out var poster) && poster != null && poster.activeSelf == owned)
                     poster.SetActive(!owned);
                 // _listingDone.Add returns false for an id already tried, so MakeListing runs at
-                // most once per building, even when it threw or returned early; a failed attempt
-                // is not retried.
+                // most once per building and scene, even when it threw or returned early; a failed
+                // attempt is not retried.
                 if (!owned && _listingDone.Add(b.id))
                 {
                     try { MakeListing(b, p); }
@@ -399,9 +399,9 @@ namespace WelroRel
         {
             if (b.realProperty == null) return null;
             if (_realProps.TryGetValue(b.id, out var p) && p != null) return p;
-            // After one attempt, a building whose creation threw or returned null gets null from
-            // then on, with no retry.
-            if (!_realTried.Add(b.id)) return null;           // try once per building
+            // After one attempt, a building whose creation threw or returned null gets null until
+            // the next scene load.
+            if (!_realTried.Add(b.id)) return null;           // try once per building and scene
             try
             {
                 p = CreateRealProperty(b);

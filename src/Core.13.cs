@@ -208,7 +208,7 @@ namespace WelroRel
                 if (b.price <= 0) continue;
                 bool owned = OwnsHouse(b.id);
                 // A house owned only in the JSON is pushed to the game's property once per
-                // session, and only after the game reports loaded.
+                // scene, and only after the game reports loaded.
                 if (owned && !GameOwns(b.id) && _realProps.ContainsKey(b.id) && !_ownSynced.Contains(b.id) && GameLoaded())
                 { _ownSynced.Add(b.id); SetGameOwned(b); }
                 if (b.realProperty == null || !_realProps.ContainsKey(b.id))
@@ -230,7 +230,7 @@ namespace WelroRel
 
         /// <summary>
         /// Logs each game property with its grids, poster, sign, docks, container, bounds and child
-        /// names. It runs once per session and waits 30 s after scene load.
+        /// names. It runs once per scene and waits 30 s after its load.
         /// </summary>
         private void DumpGameProperties()
         {

@@ -527,7 +527,7 @@ namespace WelroRel
         /// text. Once placed, only its text is updated.</summary>
         private void EnsureHoursSign(InteriorState st)
         {
-            // Shops whose sign threw once are never tried again.
+            // Shops whose sign threw once are not tried again in this scene.
             if (_signFailed.Contains(st.Id)) return;
             try
             {

@@ -328,7 +328,7 @@ public class CoreTests
     }
 
     [Fact]
-    public void ASecondSceneLoadBringsBackTheCustomModelsAndTheSavedObjects()
+    public void ASecondSceneLoadBringsBackTheCustomModelsSavedObjectsGamePropertyAndMovedStops()
     {
         var core = Started("{\"buildings\":{\"licoreria\":{\"objects\":[{\"n\":\"BotellaVino\",\"p\":[0,-1.5,1],\"s\":[1,1,1]},{\"n\":\"cube\",\"p\":[1,-1.5,1],\"s\":[1,1,1]}]}}}");
         string models = Path.Combine(MelonEnvironment.ModsDirectory, "WelroRel", "models");
@@ -339,11 +339,20 @@ public class CoreTests
             UnityEngine.SceneManagement.SceneManager.HostLoadScene("Main");
             GameObject.CreatePrimitive(PrimitiveType.Cube);
             var cam = new GameObject("Cam"); cam.AddComponent<Camera>(); cam.tag = "MainCamera"; cam.transform.position = new Vector3(60f, 1.7f, 10f);
+            // The world's own property to copy, and a walk stop on the Green House's lot.
+            var bung = new GameObject("Bungalow").AddComponent<Il2CppScheduleOne.Property.Bungalow>();
+            bung.propertyName = "Bungalow"; bung.propertyCode = "bungalow";
+            Il2CppScheduleOne.Property.Property.Properties.Clear(); Il2CppScheduleOne.Property.Property.Properties.Add(bung);
+            var stop = new GameObject("Walk Stop"); stop.transform.position = new Vector3(-2f, 0f, 12f);
+            new GameObject("Walk").AddComponent<Il2CppScheduleOne.NPCs.Schedules.NPCSignal_WalkToLocation>().Destination = stop.transform;
             core.OnSceneWasLoaded(1, "Main");
             for (int f = 0; f < 400; f++) { Time.HostAdvance(0.05f); core.OnUpdate(); System.Threading.Thread.Sleep(2); }   // the models parse on a worker
             Assert.True(((IDictionary)Get(core, "_byName")).Contains("BotellaVino"));
             Assert.Equal(2, ((IDictionary)Get(core, "_placed")).Count);
+            Assert.Contains(Il2CppScheduleOne.Property.Property.Properties, p => p.PropertyCode == "yellow_house");
+            Assert.Equal(new Vector3(-8f, 0f, 3f), stop.transform.position);
         }
+        Il2CppScheduleOne.Property.Property.Properties.Clear();
         UnityEngine.SceneManagement.SceneManager.HostLoadScene("Untitled");
     }
 }

@@ -24,6 +24,8 @@
  *                         the argument held is the player's held item
  *   give <ItemDefinition type> [member=value ...]   puts a new item in the player's inventory
  *   ui                    prints the texts of the visible UI, each @ where to click it (no frame)
+ *   load <scene file>     a scene change: the old scene goes, the file's scene is built, its
+ *                         properties are listed and the mod is told it loaded (no frame)
  *   quit
  */
 using System;
@@ -53,15 +55,7 @@ static class Program
         if (args.Length > 1) MelonEnvironment.ModsDirectory = Path.GetFullPath(args[1]);
         _mod = new WelroRel.Core();
         _mod.OnInitializeMelon();
-        string scene = LoadScene(args[0]);
-        // The game lists its properties as the world loads.
-        foreach (var p in Object.FindObjectsOfType<Il2CppScheduleOne.Property.Property>())
-        {
-            Il2CppScheduleOne.Property.Property.Properties.Add(p);
-            if (!p.IsOwned) Il2CppScheduleOne.Property.Property.UnownedProperties.Add(p);
-        }
-        _mod.OnSceneWasLoaded(1, scene);
-        _mod.OnSceneWasInitialized(1, scene);
+        Load(args[0]);
         Frame(null, null, null, "", 0f);
         string line;
         while ((line = Console.ReadLine()) != null)
@@ -74,6 +68,23 @@ static class Program
         }
         _mod.OnApplicationQuit();
         return 0;
+    }
+
+    // A scene change as the game makes it: the old scene goes with its properties, the new one is
+    // built, the game lists its properties and the mod is told.
+    static void Load(string file)
+    {
+        Il2CppScheduleOne.Property.Property.Properties.Clear();
+        Il2CppScheduleOne.Property.Property.UnownedProperties.Clear();
+        Il2CppScheduleOne.Property.Property.OwnedProperties.Clear();
+        string scene = LoadScene(file);
+        foreach (var p in Object.FindObjectsOfType<Il2CppScheduleOne.Property.Property>())
+        {
+            Il2CppScheduleOne.Property.Property.Properties.Add(p);
+            if (!p.IsOwned) Il2CppScheduleOne.Property.Property.UnownedProperties.Add(p);
+        }
+        _mod.OnSceneWasLoaded(1, scene);
+        _mod.OnSceneWasInitialized(1, scene);
     }
 
     static void Frame(IEnumerable<KeyCode> down, bool[] mDown, bool[] mHeld, string typed, float scroll)
@@ -89,6 +100,7 @@ static class Program
         switch (t[0])
         {
             case "quit": return false;
+            case "load": Load(t[1]); break;
             case "keys": Frame(t.Skip(1).Select(Key).ToList(), null, null, "", 0f); break;
             case "hold": Held.Add(Key(t[1])); break;
             case "release": Held.Remove(Key(t[1])); break;
