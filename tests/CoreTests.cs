@@ -346,7 +346,8 @@ public class CoreTests
             var stop = new GameObject("Walk Stop"); stop.transform.position = new Vector3(-2f, 0f, 12f);
             new GameObject("Walk").AddComponent<Il2CppScheduleOne.NPCs.Schedules.NPCSignal_WalkToLocation>().Destination = stop.transform;
             core.OnSceneWasLoaded(1, "Main");
-            for (int f = 0; f < 400; f++) { Time.HostAdvance(0.05f); core.OnUpdate(); System.Threading.Thread.Sleep(2); }   // the models parse on a worker
+            // 20 s of game time, and longer while the models still parse on a worker.
+            for (int f = 0; f < 400 || !(bool)Get(core, "_customLoaded") && f < 4000; f++) { Time.HostAdvance(0.05f); core.OnUpdate(); System.Threading.Thread.Sleep(2); }
             Assert.True(((IDictionary)Get(core, "_byName")).Contains("BotellaVino"));
             Assert.Equal(2, ((IDictionary)Get(core, "_placed")).Count);
             Assert.Contains(Il2CppScheduleOne.Property.Property.Properties, p => p.PropertyCode == "yellow_house");
