@@ -181,8 +181,8 @@ namespace WelroRel
             }
 
             // Splits a convex polygon by the plane where the projection on axis equals val, and
-            // sign picks which side counts as outside (dc >= 0). A vertex on the plane goes only
-            // to outside. A strict sign change between neighbours adds one crossing vertex to both
+            // sign picks which side counts as outside (dc >= 0). A vertex on the plane goes to
+            // both lists. A strict sign change between neighbours adds one crossing vertex to both
             // lists; for example, dc = 0.2 and dn = -0.6 give f = 0.25.
             void Split(List<int> poly, Vector3 axis, float val, float sign, List<int> outside, List<int> inside)
             {
@@ -193,7 +193,8 @@ namespace WelroRel
                     int nxt = poly[(k + 1) % count];
                     float dc = (Dot3(axis, W[cur]) - val) * sign;
                     float dn = (Dot3(axis, W[nxt]) - val) * sign;
-                    if (dc >= 0f) outside.Add(cur); else inside.Add(cur);
+                    if (dc >= 0f) outside.Add(cur);
+                    if (dc <= 0f) inside.Add(cur);
                     if ((dc > 0f && dn < 0f) || (dc < 0f && dn > 0f))
                     {
                         int mid = Lerp(cur, nxt, dc / (dc - dn));

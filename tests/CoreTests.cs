@@ -321,6 +321,16 @@ public class CoreTests
         Assert.Single(shopSt.Doors);
         Assert.False(body.enabled);
         Object.DestroyImmediate(shop); Object.DestroyImmediate(sio);
+        // A wall triangle with a corner on the carving box's side keeps all of it that lies outside the box.
+        var flush = GameObject.CreatePrimitive(PrimitiveType.Quad);
+        var tri = new Mesh { vertices = new[] { new Vector3(0f, 0.5f, 0f), new Vector3(2f, 0f, 0f), new Vector3(2f, 1f, 0f) } }; tri.triangles = new[] { 0, 1, 2 };
+        var box = (Core.ClipBox)Call(typeof(Core), "MakeBox", Vector3.zero, Vector3.right, Vector3.up, Vector3.forward, new Vector3(0f, 0f, -1f), Vector3.one);
+        Assert.Equal(1, Call(core, "CarveRenderer", new Core.InteriorState(), null, flush.GetComponent<MeshRenderer>(), tri, new List<Core.ClipBox> { box }, false));
+        var kept = ((GameObject)Get(core, "_lastCarve")).GetComponent<MeshFilter>().sharedMesh;
+        var kv = kept.vertices; var kt = kept.GetTriangles(0); float area = 0f;
+        for (int k = 0; k + 2 < kt.Length; k += 3) area += Vector3.Cross(kv[kt[k + 1]] - kv[kt[k]], kv[kt[k + 2]] - kv[kt[k]]).magnitude / 2f;
+        Assert.Equal(0.75f, area, 4);
+        Object.DestroyImmediate(flush);
         var garage = new Core.InteriorState { Id = "garage" };
         Call(core, "ActivateExisting", Building(core, "garage"), garage);
         Assert.True(garage.Failed);
