@@ -710,8 +710,9 @@ namespace WelroRel
                     remove.Add(kv.Key);
                     try
                     {
-                        // Each NPC is warped 1.3 m outward from the first door's centre; interiors
-                        // without doors only drop their controllers.
+                        // Each NPC gets its game agent back on and is warped 1.3 m outward from the
+                        // first door's centre; interiors without doors are not warped.
+                        if (kv.Value.Mv != null) kv.Value.Mv.SetAgentEnabled(true);
                         if (st.Doors.Count > 0 && kv.Value.Mv != null) { var dr = st.Doors[0]; kv.Value.Mv.Warp(dr.Center + dr.Out * 1.3f); }
                     }
                     catch (Exception) { }

@@ -259,6 +259,9 @@ public class CoreTests
         kyle.transform.position = new Vector3(30f, 0f, 9f);
         Call(core, "DoorPhase", c, e);
         Assert.Equal(0, c.Point);
+        // A map change hands the NPC, sliding through the door, back to the game with its agent on.
+        core.OnSceneWasLoaded(1, "Main");
+        Assert.True(c.Mv.AgentEnabled);
         Object.DestroyImmediate(kyle); Object.DestroyImmediate(lit);
         Object.DestroyImmediate(near.gameObject); Object.DestroyImmediate(far.gameObject); Object.DestroyImmediate(ev.gameObject);
     }
