@@ -147,6 +147,7 @@ namespace WelroRel
             if (picture == null)
             {
                 LoggerInstance.Warning("[House] " + b.id + ": the copied poster has no picture to replace.");
+                UnityEngine.Object.Destroy(poster);
                 return;
             }
             var old = picture.sharedMaterial.mainTexture;
@@ -156,7 +157,12 @@ namespace WelroRel
             int h = Mathf.Clamp(old.height, 256, 1024);
             // The photo takes 68% of the poster height; for example, with h = 512 the photo is 348
             // rows tall, which leaves 164 rows for text in ComposeListing.
-            var tex = ComposeListing(HousePhoto(b, w, Mathf.RoundToInt(h * 0.68f)), w, h, b.name, Money(b.price));
+            // A failed photo or layout takes the copy off the board again; the photo itself is
+            // dropped once its pixels are in the poster.
+            Texture2D photo = null, tex;
+            try { photo = HousePhoto(b, w, Mathf.RoundToInt(h * 0.68f)); tex = ComposeListing(photo, w, h, b.name, Money(b.price)); }
+            catch (Exception) { UnityEngine.Object.Destroy(poster); throw; }
+            finally { if (photo != null) UnityEngine.Object.Destroy(photo); }
             // Copies the material so that the source poster's shared material keeps its own
             // texture. Only the clone's renderer gets the copy.
             var mat = new Material(picture.sharedMaterial) { name = "CalvotiaListing_" + b.id };
