@@ -104,8 +104,8 @@ namespace WelroRel
             plate.transform.SetPositionAndRotation(pos, rot);
             plate.transform.localScale = new Vector3(0.08f, 0.12f, 0.015f);
             var mr = plate.GetComponent<MeshRenderer>();
-            var plateMat = new Material(WoodDoorMat()); plateMat.name = "CalvotiaPlate";
-            mr.sharedMaterial = plateMat;
+            // With no lit base material the plate keeps its own.
+            if (WoodDoorMat() != null) { var plateMat = new Material(WoodDoorMat()); plateMat.name = "CalvotiaPlate"; mr.sharedMaterial = plateMat; }
             // Without a door interaction template the plate stays as decoration and the switch
             // does nothing.
             if (tpl == null) return;
@@ -423,8 +423,9 @@ namespace WelroRel
             // outward side. The slabs and collider then span 0 to w from the hinge.
             leaf.transform.localRotation = Quaternion.LookRotation(Vector3.Cross(axis, Vector3.up), Vector3.up);
 
-            var wood = new Material(WoodDoorMat()); wood.name = "CalvotiaWoodDoor_" + idx;
-            var metal = new Material(DoorMetal()); metal.name = "CalvotiaDoorMetal_" + idx;
+            // With no lit base material the leaf's parts get none, and the door is built all the same.
+            var wood = WoodDoorMat() != null ? new Material(WoodDoorMat()) { name = "CalvotiaWoodDoor_" + idx } : null;
+            var metal = DoorMetal() != null ? new Material(DoorMetal()) { name = "CalvotiaDoorMetal_" + idx } : null;
 
             float t = 0.045f;
             // One box of the leaf spanning x0..x1 and y0..y1 from the hinge, depth thick, centred at z;
