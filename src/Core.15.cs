@@ -294,7 +294,7 @@ namespace WelroRel
                 {
                     var d0 = st.Doors[0];
                     float distNpc = Vector3.Distance(npc.transform.position, d0.Center);
-                    float distPlayer = Vector3.Distance(npc.transform.position, PlayerPos());
+                    float distPlayer = Vector3.Distance(PlayerPos(), d0.Center);
                     // Only when both the NPC and the player are over 30 m from the first door: the
                     // NPC is warped 4 m out from the door at its bottom height, snapped to navmesh
                     // within 3 m, or left unsnapped if sampling finds nothing.
