@@ -221,8 +221,9 @@ namespace WelroRel
                     // place.
                     if (loaded != null) _bag = loaded;
                 }
-                // SaveBag writes the drunkenness value into the same dictionary. It is removed
-                // here so the bag holds only drink counts.
+                // SaveBag writes the drunkenness value into the same dictionary. It is restored
+                // into _drunk and removed here so the bag holds only drink counts.
+                if (_bag.TryGetValue("_borrachera_x100", out int drunk100)) _drunk = drunk100 / 100f;
                 _bag.Remove("_borrachera_x100");
             }
             catch (Exception e) { LoggerInstance.Warning("[Shop] Couldn't read bebidas.json: " + e.Message); }

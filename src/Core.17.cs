@@ -66,9 +66,8 @@ namespace WelroRel
                 Label(new Rect(row.x + 56f, row.y + 4f, 220f, LaneH), d.Name,
                       CText, 14f, TextAlignmentOptions.Left, true);
                 // Shows how many drinks of this kind bring _drunk to 1.0. Strength 0.3 gives 1/0.3
-                // = 3.33, rounded to 3; strength 2 gives 0.5, which rounds to 0 and is lifted to 1
-                // by the Max.
-                int ntg = Mathf.Max(1, Mathf.RoundToInt(1f / d.Strength));
+                // = 3.33, rounded up to 4; strength 2 gives 0.5, which rounds up to 1.
+                int ntg = Mathf.Max(1, Mathf.CeilToInt(1f / d.Strength));
                 Label(new Rect(row.x + 56f, row.y + 26f, 260f, 20f),
                       $"{ntg} to get drunk  ·  you have {Count(d.Id)}/{6}",
                       CMuted, 11.5f, TextAlignmentOptions.Left, false);
