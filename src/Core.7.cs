@@ -414,10 +414,10 @@ namespace WelroRel
                 return;
             }
             if (_paintEntry == null) { Toast("Pick a material in the Materials tab"); return; }
-            // Undo is pushed before an automatic object is converted, or before an existing record
+            // Undo is pushed before an automatic object is converted, or before an existing block
             // is changed.
             if (r == null && ch != null && AutoIndex(ch) >= 0) { PushUndo(); r = ConvertAuto(ch, null); }
-            else if (r != null) PushUndo();
+            else if (r != null && r.E.IsCube) PushUndo();
             if (r == null) { Toast("Only interior walls, floors, ceilings and blocks can be painted"); return; }
             if (!r.E.IsCube) { Toast("That object can't be painted (only blocks and walls)"); return; }
             // Material, tint and UV settings are set together from the current paint settings.
