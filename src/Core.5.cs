@@ -38,7 +38,7 @@ namespace WelroRel
         {
             public List<ObjData> objects { get; set; } = new List<ObjData>();
             public List<HiddenData> hidden { get; set; } = new List<HiddenData>();
-            public List<string> hiddenRoots { get; set; }
+            public List<string> hiddenRoots { get; set; } = new List<string>();
             public List<int> removedAuto { get; set; } = new List<int>();
             public List<PointData> points { get; set; } = new List<PointData>();
         }
@@ -394,7 +394,7 @@ namespace WelroRel
         {
             // Null lists become empty, so later code can iterate them without null checks.
             if (e.removedAuto == null) e.removedAuto = new List<int>(); if (e.objects == null) e.objects = new List<ObjData>(); if (e.hidden == null) e.hidden = new List<HiddenData>();
-            if (e.points == null) e.points = new List<PointData>();
+            if (e.points == null) e.points = new List<PointData>(); if (e.hiddenRoots == null) e.hiddenRoots = new List<string>();
             // Points and objects whose position or scale isn't three numbers are dropped, as are
             // objects without a model name.
             e.points.RemoveAll(pt => pt == null || pt.p == null || pt.p.Length != 3);
