@@ -191,6 +191,11 @@ public class CoreTests
         Assert.Equal(conv.NodeLinks[0].TargetNodeGuid, conv.NodeLinks[1].TargetNodeGuid);
         Assert.Equal(copy.Guid, conv.NodeLinks[1].BaseChoiceOrOptionGUID);
         Object.DestroyImmediate(agent.gameObject);
+        // The house's poster shows its price in blue, below its name and clear of it.
+        var poster = (Texture2D)Call(typeof(Core), "ComposeListing", new Texture2D(512, 348, TextureFormat.RGBA32, false), 512, 512, "Yellow House", "$7,000");
+        var px = (Color32[])poster.GetPixels32(); int nameLow = 512, priceTop = -1;
+        for (int i = 0; i < px.Length; i++) { if (px[i].b == 150) priceTop = Math.Max(priceTop, i / 512); else if (px[i].r == 35) nameLow = Math.Min(nameLow, i / 512); }
+        Assert.InRange(priceTop, 0, nameLow - 1);
     }
 
     [Fact]
@@ -227,6 +232,15 @@ public class CoreTests
         var again = new Core();
         Call(again, "LoadEdits");
         Assert.Equal("Crate", ((Core.EditsFile)Get(again, "_edits")).buildings["licoreria"].objects[0].n);
+        // A game object made editable gets a saved copy, and its root is hidden and recorded.
+        var shelf = GameObject.CreatePrimitive(PrimitiveType.Cube); shelf.name = "Shelf"; shelf.transform.position = new Vector3(60f, 0.5f, 12f);
+        var kind = typeof(Core).GetField("_selKind", All); kind.SetValue(core, Enum.Parse(kind.FieldType, "Game"));
+        typeof(Core).GetField("_selCol", All).SetValue(core, shelf.GetComponent<Collider>());
+        Call(core, "MakeEditable");
+        e = (Core.BuildingEdits)Call(core, "EditsFor", "licoreria");
+        Assert.Equal(new List<string> { "Shelf" }, e.hiddenRoots);
+        Assert.Equal(2, e.objects.Count);
+        Object.DestroyImmediate(shelf);
     }
 
     [Fact]
