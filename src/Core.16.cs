@@ -704,11 +704,11 @@ namespace WelroRel
         {
             // Does nothing when the state doesn't change.
             if (flag == on) return;
-            bool any = _shopMenu || _bagMenu;
+            bool any = _shopMenu || _bagMenu || _tpMenu;
             flag = on;
-            bool now = _shopMenu || _bagMenu;
-            // The cursor state is saved and the player frozen only when the first of the two menus
-            // opens. Switching while one is open changes neither.
+            bool now = _shopMenu || _bagMenu || _tpMenu;
+            // The cursor state is saved and the player frozen only when the first of the menus,
+            // the teleport menu included, opens. Switching while one is open changes neither.
             if (!any && now) { _tpCursorVis = Cursor.visible; _tpCursorLock = Cursor.lockState; Cursor.visible = true; Cursor.lockState = CursorLockMode.None; FreezePlayer(); }
             else if (any && !now) { RestorePlayer(); Cursor.visible = false; Cursor.lockState = CursorLockMode.Locked; }
         }

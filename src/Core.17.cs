@@ -527,6 +527,8 @@ namespace WelroRel
             // menu's own unlocked cursor.
             if (on == _tpMenu) return;
             _tpMenu = on;
+            // With the shop or bag menu open, that menu holds the cursor and the frozen player.
+            if (_shopMenu || _bagMenu) return;
             if (on)
             {
                 // Cursor state is saved before the cursor is freed for clicking, then restored

@@ -292,6 +292,10 @@ public class CoreTests
         Call(core, "GoTo", Building(core, "casa2"), true);
         Assert.Equal("casa2", Get(core, "_tpPendingInside"));
         Assert.Equal(-2f, pl.transform.position.x, 2);
+        // The teleport menu and the bag open together and close again: the player can move.
+        var pm = pl.gameObject.AddComponent<Il2CppScheduleOne.PlayerScripts.PlayerMovement>();
+        Call(core, "SetTpMenu", true); Call(core, "SetBagMenu", true); Call(core, "SetBagMenu", false); Call(core, "SetTpMenu", false);
+        Assert.True(pm.CanMove);
         Object.DestroyImmediate(pl.gameObject);
     }
 
