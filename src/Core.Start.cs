@@ -50,10 +50,11 @@ namespace WelroRel
             // The old scene's renderers and stay events are gone, and the catalog is filled anew.
             _rCache = null; _stayEventsNext = 0f; _customLoaded = false;
             // The once-per-scene steps start afresh, and what they kept of the old scene's
-            // properties, floors, posters and agent goes; the saves and registered items stay.
+            // properties, floors, posters, agent and route preview copies goes; the saves and
+            // registered items stay.
             _npcPass = 0; _npcRetryAt = -1f; _propsDumped = false; _trashDone = false; _trashAt = Time.time + 60f;
             _realProps.Clear(); _realTried.Clear(); _listings.Clear(); _listingDone.Clear(); _rayListed.Clear();
-            _ownSynced.Clear(); _houseGrids.Clear(); _gridFailed.Clear(); _signFailed.Clear();
+            _ownSynced.Clear(); _houseGrids.Clear(); _gridFailed.Clear(); _signFailed.Clear(); _ghosts.Clear(); _simGhosts.Clear();
             LoadEdits();
         }
 
