@@ -249,8 +249,10 @@ public partial class Core : MelonMod
     {
         try
         {
-            var mr = col.GetComponent<MeshRenderer>();
-            var mf = col.GetComponent<MeshFilter>();
+            // A further doorway in the same blocker is cut from the copy the earlier one made.
+            var prev = shell.Find("Calvotia_" + col.name + "_hueco");
+            var mr = (prev != null ? prev : col.transform).GetComponent<MeshRenderer>();
+            var mf = (prev != null ? prev : col.transform).GetComponent<MeshFilter>();
             // Props without a mesh renderer and mesh are left alone without a log.
             if (mr == null || mf == null || mf.sharedMesh == null) return;
 
@@ -368,9 +370,10 @@ public partial class Core : MelonMod
             go.AddComponent<MeshCollider>().sharedMesh = nm;
 
             // The original renderer is hidden and recorded in st.HiddenRenderers; its collider is
-            // not changed here.
+            // not changed here. An earlier copy gives way to this one.
             mr.enabled = false;
             st.HiddenRenderers.Add(mr);
+            if (prev != null) UnityEngine.Object.Destroy(prev.gameObject);
 
             LoggerInstance.Msg($"[Interior] '{col.name}': door hole opened ({cut} triangles removed), colliders on the rest.");
         }

@@ -337,11 +337,20 @@ public class CoreTests
         body.GetComponent<MeshFilter>().sharedMesh = front;
         var sio = new GameObject("IntObj"); sio.transform.position = new Vector3(60f, 1f, -23.2f);
         sio.AddComponent<BoxCollider>().isTrigger = true;
+        var sio2 = Object.Instantiate(sio); sio2.name = "IntObj"; sio2.transform.position = new Vector3(58.2f, 1f, -23.2f);   // a second door
         var shopSt = new Core.InteriorState { Id = "shop" };
         Call(core, "Activate", new BuildingData { id = "shop", root = "Map/Shop", blockers = new[] { "Body" } }, shopSt, Vector3.zero);
-        Assert.Single(shopSt.Doors);
+        Assert.Equal(2, shopSt.Doors.Count);
         Assert.False(body.enabled);
-        Object.DestroyImmediate(shop); Object.DestroyImmediate(sio);
+        int inHole = 0;                                  // what is left of the wall keeps clear of both doorways
+        foreach (var f in Object.FindObjectsOfType<MeshFilter>())
+        {
+            if (f.name != "Calvotia_Body_hueco") continue;
+            var v = f.sharedMesh.vertices; var t = f.sharedMesh.GetTriangles(0);
+            for (int k = 0; k < t.Length; k += 3) { var c = (v[t[k]] + v[t[k + 1]] + v[t[k + 2]]) / 3f; if (c.y < 2.2f && (Mathf.Abs(c.x - 60f) < 0.6f || Mathf.Abs(c.x - 58.2f) < 0.6f)) inHole++; }
+        }
+        Assert.Equal(0, inHole);
+        Object.DestroyImmediate(shop); Object.DestroyImmediate(sio); Object.DestroyImmediate(sio2);
         // A wall triangle with a corner on the carving box's side keeps all of it that lies outside the box.
         var flush = GameObject.CreatePrimitive(PrimitiveType.Quad);
         var tri = new Mesh { vertices = new[] { new Vector3(0f, 0.5f, 0f), new Vector3(2f, 0f, 0f), new Vector3(2f, 1f, 0f) } }; tri.triangles = new[] { 0, 1, 2 };
