@@ -336,13 +336,13 @@ namespace WelroRel
                 if (any) holes.Add((ch.name, wb, 0.06f));
             }
             // Fallback used only when no named window child exists. It looks for active
-            // glass-material renderers that are not under a door pivot, at most 0.35 thick in one
-            // horizontal direction and at least 0.3 tall.
+            // glass-material renderers that are not under skip or a door pivot, at most 0.35 thick
+            // in one horizontal direction and at least 0.3 tall.
             if (holes.Count == 0)
             {
                 foreach (Renderer r in root.GetComponentsInChildren<Renderer>(true))
                 {
-                    if (r == null || !r.gameObject.activeInHierarchy) continue;
+                    if (r == null || !r.gameObject.activeInHierarchy || (skip != null && r.transform.IsChildOf(skip))) continue;
                     bool isSash = st.Doors.Exists(d => d.Pivot != null && r.transform.IsChildOf(d.Pivot));
                     if (isSash) continue;
                     bool glassy = false;

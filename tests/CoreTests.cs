@@ -327,6 +327,21 @@ public class CoreTests
         Call(core, "ToggleDoor", st.Doors[0]);
         Call(core, "AnimateDoors", 2f);
         Assert.True(st.Doors[0].IsOpen);                 // no owner, no lock
+        // With no part named as a window, glass parts are the windows, but not the moved door's old glass leaf.
+        var kiosk = new GameObject("Kiosk"); kiosk.transform.SetParent(map.transform, false);
+        var glass = new Material(Shader.Find("Universal Render Pipeline/Lit")) { name = "Glass" };
+        Box("Floor", kiosk.transform, 44f, 0f, -60f, 8f, 0.2f, 8f); Box("Back", kiosk.transform, 44f, 1.5f, -56f, 8f, 3f, 0.2f);
+        Box("Front", kiosk.transform, 44f, 1.5f, -64f, 8f, 3f, 0.2f); Box("Pane", kiosk.transform, 42f, 1.6f, -64.11f, 1.2f, 1f, 0.02f).GetComponent<Renderer>().sharedMaterial = glass;
+        var kdoor = new GameObject("Door"); kdoor.transform.SetParent(kiosk.transform, false);
+        Box("Leaf", kdoor.transform, 44f, 1.05f, -64f, 1f, 2.1f, 0.05f).GetComponent<Renderer>().sharedMaterial = glass;
+        var kio = Object.Instantiate(io); kio.name = "IntObj"; kio.transform.SetParent(kdoor.transform, false); kio.transform.position = new Vector3(44f, 1f, -64.3f);
+        var kb = new BuildingData { id = "kiosk", pos = new[] { 44f, 0f, -64f }, rootPath = "Map/Kiosk", doorTrigger = "Door/IntObj", doorLeaf = "Door/Leaf", glassWindows = true, windowsMaxY = 2.5f };
+        var kst = new Core.InteriorState { Id = "kiosk" };
+        Call(core, "ActivateExisting", kb, kst);
+        Assert.True(kst.Active);
+        Assert.NotNull(GameObject.Find("CalvotiaGlass_Pane"));
+        Assert.Null(GameObject.Find("CalvotiaGlass_Leaf"));
+        Object.DestroyImmediate(kiosk);
         // A building given as root and blocker: the blocker's collider gives way to its carved copy.
         var shop = new GameObject("Shop"); shop.transform.SetParent(map.transform, false);
         var body = Box("Body", shop.transform, 60f, 1.5f, -20f, 6f, 3f, 6f).GetComponent<Collider>();
