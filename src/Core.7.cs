@@ -366,11 +366,11 @@ namespace WelroRel
                 pts.Add(new PointData { p = new[] { Snap(l.x, g), l.y, Snap(l.z, g) }, yaw = Snap(faceYaw, 15f), npc = _routeNpc,
                     visit = _routeNpc == "" ? -1 : _routeVisit,
                     wmin = _routeNpc == "" ? 6f : SearchRadius, wmax = _routeNpc == "" ? ActivateDistance : SearchRadius });
-                _selPoint = pts.Count - 1;
+                _selPoint = pts.Count - 1; _numEdit = null; _numPendId = null;
                 // RouteIndex counts from zero, so one is added for the step number shown.
                 Toast(_routeNpc == "" ? "Point added for any NPC. Wheel = rotate" : $"Step {RouteIndex(_selPoint) + 1} of {_routeNpc}'s route. Wheel = rotate");
             }
-            else _selPoint = -1;
+            else { _selPoint = -1; _numEdit = null; _numPendId = null; }
         }
         /// <summary>
         /// Counts tracked NPCs whose state is this exact InteriorState object.

@@ -198,7 +198,8 @@ namespace WelroRel
                     {
                         var pp = pts[vis[i]];
                         string line = $"{i + 1}. {pp.name}   min {acc:0} to {acc + pp.wmin:0}";
-                        if (Btn(new Rect(x, y, w, 22), line, vis[i] == _selPoint, 11.5f)) _selPoint = vis[i];
+                        // A number being edited belongs to the old stop, as with a new selection.
+                        if (Btn(new Rect(x, y, w, 22), line, vis[i] == _selPoint, 11.5f)) { _selPoint = vis[i]; _numEdit = null; _numPendId = null; }
                         acc += pp.wmin;
                         y += 24;
                     }
