@@ -125,7 +125,8 @@ namespace WelroRel
                 foreach (Renderer rd in r.R)
                 {
                     if (rd == null) continue;
-                    rd.enabled = true;
+                    // No longer ours: hiding the piece again hides this renderer again too.
+                    rd.enabled = true; _ourHidden.Remove(rd.GetInstanceID());
                     st.HiddenRenderers.Remove(rd);
                 }
                 _hiddenRecs.RemoveAt(i);
