@@ -79,6 +79,8 @@ namespace WelroRel
         {
             public string Bid; public HiddenData D; public Collider C;
             public List<Renderer> R = new List<Renderer>(); public List<Light> L = new List<Light>();
+            // The colliders a hidden root switched off.
+            public List<Collider> Cols = new List<Collider>();
         }
         /// <summary>Saved edits being applied to an interior over several frames.</summary>
         public class ApplyJob { public InteriorState St; public BuildingEdits E; public List<ObjData> Left; public float T0; public double Ms; public int Spawned; }
@@ -693,7 +695,7 @@ namespace WelroRel
                 // Trigger colliders and colliders that are already off are left alone; the others
                 // are switched off and listed once in st.Colliders.
                 if (c == null || !c.enabled || c.isTrigger) continue;
-                c.enabled = false;
+                c.enabled = false; rec.Cols.Add(c);
                 if (!st.Colliders.Contains(c)) st.Colliders.Add(c);
             }
         }

@@ -109,7 +109,7 @@ namespace WelroRel
         }
         /// <summary>
         /// Walks _hiddenRecs backwards so that RemoveAt(i) never shifts an entry still to be
-        /// visited. For this building's records it re-enables the collider, lights and renderers
+        /// visited. For this building's records it re-enables the colliders, lights and renderers
         /// and drops each from the state's lists.
         /// </summary>
         void UnhideAll(InteriorState st)
@@ -118,9 +118,10 @@ namespace WelroRel
             {
                 HiddenRec r = _hiddenRecs[i];
                 if (r.Bid != st.Id) continue; // un-hiding the OTHER interior's shell from here would nuke it
-                // r.C is an optional collider; turning it back on also removes it from
-                // st.Colliders.
+                // r.C is an optional collider, and r.Cols a hidden root's; turning them back on
+                // also removes them from st.Colliders.
                 if (r.C != null) { r.C.enabled = true; st.Colliders.Remove(r.C); }
+                foreach (Collider rc in r.Cols) if (rc != null) { rc.enabled = true; st.Colliders.Remove(rc); }
                 foreach (Light l in r.L) if (l != null) l.enabled = true;
                 foreach (Renderer rd in r.R)
                 {

@@ -240,6 +240,9 @@ public class CoreTests
         e = (Core.BuildingEdits)Call(core, "EditsFor", "licoreria");
         Assert.Equal(new List<string> { "Shelf" }, e.hiddenRoots);
         Assert.Equal(2, e.objects.Count);
+        Assert.False(shelf.GetComponent<Collider>().enabled);
+        Call(core, "Undo");                              // the original is back, solid again
+        Assert.True(shelf.GetComponent<Renderer>().enabled && shelf.GetComponent<Collider>().enabled);
         Object.DestroyImmediate(shelf);
         // A hidden table takes the loose cup on it along, and an undo keeps both hidden.
         var room = new GameObject("Room"); var table = GameObject.CreatePrimitive(PrimitiveType.Cube); table.name = "Table";
@@ -248,7 +251,7 @@ public class CoreTests
         cup.transform.position = new Vector3(61f, 1.1f, 12f); cup.transform.localScale = Vector3.one * 0.1f; Object.DestroyImmediate(cup.GetComponent<Collider>());
         var lp = st.ShellT.InverseTransformPoint(table.transform.position);
         var hd = new Core.HiddenData { name = "Table", parent = "Room", p = new[] { lp.x, lp.y, lp.z } };
-        e.hidden.Add(hd); Call(core, "HideObject", st, table.GetComponent<Collider>(), hd);
+        ((Core.BuildingEdits)Call(core, "EditsFor", "licoreria")).hidden.Add(hd); Call(core, "HideObject", st, table.GetComponent<Collider>(), hd);
         Call(core, "PushUndo"); Call(core, "Undo");
         Assert.False(table.GetComponent<Renderer>().enabled);
         Assert.False(cup.GetComponent<Renderer>().enabled);
