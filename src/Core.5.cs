@@ -257,10 +257,10 @@ namespace WelroRel
         }
         void SetRouteNpc(string n)
         {
-            // A different NPC resets the visit filter to -1; the point selection is cleared in
-            // every case.
+            // A different NPC resets the visit filter to -1; the point selection, and a number
+            // being edited for it, are cleared in every case.
             if (!SameNpc(n, _routeNpc)) _routeVisit = -1; // visits belong to the NPC: a new one watches all
-            _routeNpc = n; _selPoint = -1;
+            _routeNpc = n; _selPoint = -1; _numEdit = null; _numPendId = null;
         }
 
         // Minutes of day as a clock time (rolls over at midnight).

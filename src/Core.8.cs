@@ -481,6 +481,9 @@ namespace WelroRel {
             string[] tn = { "Select", "Move", "Scale", "Rotate", "Hole", "Paint", "NPC routes" };
             for (int i = 0; i < tn.Length; i += 1) {
                 if (Btn(new Rect(x, y, 88f, h), tn[i], _tool == (Tool)i, 12.5f, true)) {
+                    // A switch to or from the route tool swaps the panel, so a number being edited
+                    // in the old one is dropped with it.
+                    if ((_tool == Tool.Route) != ((Tool)i == Tool.Route)) { _numEdit = null; _numPendId = null; }
                     _tool = (Tool)i;
                     // Hole, paint and route tools clear the model brush so a later click does not
                     // place a model.

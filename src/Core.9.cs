@@ -114,9 +114,10 @@ namespace WelroRel
                     vlist.Sort((a, b) => a.start.CompareTo(b.start));
                     int vi = vlist.FindIndex(v => v.start == _routeVisit);
                     // The same -1 ("all visits") cycle as the NPC picker. Switching visits clears
-                    // _selPoint so a stop from another visit does not stay selected.
-                    if (Btn(new Rect(x, y, 30, 24), "<")) { vi = vi <= -1 ? vlist.Count - 1 : vi - 1; _routeVisit = vi < 0 ? -1 : vlist[vi].start; _selPoint = -1; }
-                    if (Btn(new Rect(x + w - 30, y, 30, 24), ">")) { vi = vi + 1 >= vlist.Count ? -1 : vi + 1; _routeVisit = vi < 0 ? -1 : vlist[vi].start; _selPoint = -1; }
+                    // _selPoint so a stop from another visit does not stay selected, with any number
+                    // being edited for it.
+                    if (Btn(new Rect(x, y, 30, 24), "<")) { vi = vi <= -1 ? vlist.Count - 1 : vi - 1; _routeVisit = vi < 0 ? -1 : vlist[vi].start; _selPoint = -1; _numEdit = null; _numPendId = null; }
+                    if (Btn(new Rect(x + w - 30, y, 30, 24), ">")) { vi = vi + 1 >= vlist.Count ? -1 : vi + 1; _routeVisit = vi < 0 ? -1 : vlist[vi].start; _selPoint = -1; _numEdit = null; _numPendId = null; }
                     // The end time is start plus duration; a visit at 540 lasting 30 is shown as
                     // MinTxt(540) to MinTxt(570).
                     string vtxt = vi < 0 ? $"All visits ({vlist.Count})" : $"Visit {vi + 1}: {MinTxt(vlist[vi].start)} to {MinTxt(vlist[vi].start + vlist[vi].dur)}";
