@@ -137,6 +137,9 @@ namespace WelroRel
             CollectAllMaterials();
             StartModelLoad();
             EnterCam(cam);
+            // Open menus close first and hand the player back, so the editor saves the player's
+            // own state.
+            SetTpMenu(false); SetShopMenu(false); SetBagMenu(false);
             FreezePlayer();
             // The scan is started only while _scanDone is false.
             if (!_scanDone) StartScan();

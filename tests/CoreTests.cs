@@ -311,6 +311,12 @@ public class CoreTests
         var pm = pl.gameObject.AddComponent<Il2CppScheduleOne.PlayerScripts.PlayerMovement>();
         Call(core, "SetTpMenu", true); Call(core, "SetBagMenu", true); Call(core, "SetBagMenu", false); Call(core, "SetTpMenu", false);
         Assert.True(pm.CanMove);
+        var cam = new GameObject("Cam"); cam.AddComponent<Camera>(); cam.tag = "MainCamera"; cam.transform.position = new Vector3(31f, 1.7f, 10f);
+        Call(core, "SetBagMenu", true); Call(core, "SetBuild", true);      // the editor opened over the bag
+        Assert.True((bool)Get(core, "_build"));
+        Call(core, "SetBuild", false); Call(core, "SetBagMenu", false);
+        Assert.True(pm.CanMove);
+        Object.DestroyImmediate(cam);
         Object.DestroyImmediate(pl.gameObject);
     }
 
