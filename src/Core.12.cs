@@ -329,7 +329,8 @@ namespace WelroRel
                 // The plate is 0.13 wide, 0.2 tall and 0.025 deep in world units.
                 plate.transform.localScale = new Vector3(0.13f, 0.2f, 0.025f);
                 var pr = plate.GetComponent<MeshRenderer>();
-                if (WoodDoorMat() != null) { var pm = new Material(WoodDoorMat()); pm.name = "CalvotiaPlate"; pr.sharedMaterial = pm; }
+                var woodBase = WoodDoorMat();
+                if (woodBase != null) { var pm = new Material(woodBase); pm.name = "CalvotiaPlate"; pr.sharedMaterial = pm; }
                 var screen = GameObject.CreatePrimitive(PrimitiveType.Cube);
                 screen.name = "CalvotiaSaveScreen";
                 UnityEngine.Object.Destroy(screen.GetComponent<Collider>());

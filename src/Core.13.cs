@@ -105,7 +105,8 @@ namespace WelroRel
             plate.transform.localScale = new Vector3(0.08f, 0.12f, 0.015f);
             var mr = plate.GetComponent<MeshRenderer>();
             // With no lit base material the plate keeps its own.
-            if (WoodDoorMat() != null) { var plateMat = new Material(WoodDoorMat()); plateMat.name = "CalvotiaPlate"; mr.sharedMaterial = plateMat; }
+            var woodBase = WoodDoorMat();
+            if (woodBase != null) { var plateMat = new Material(woodBase); plateMat.name = "CalvotiaPlate"; mr.sharedMaterial = plateMat; }
             // Without a door interaction template the plate stays as decoration and the switch
             // does nothing.
             if (tpl == null) return;
@@ -424,8 +425,9 @@ namespace WelroRel
             leaf.transform.localRotation = Quaternion.LookRotation(Vector3.Cross(axis, Vector3.up), Vector3.up);
 
             // With no lit base material the leaf's parts get none, and the door is built all the same.
-            var wood = WoodDoorMat() != null ? new Material(WoodDoorMat()) { name = "CalvotiaWoodDoor_" + idx } : null;
-            var metal = DoorMetal() != null ? new Material(DoorMetal()) { name = "CalvotiaDoorMetal_" + idx } : null;
+            Material woodBase = WoodDoorMat(), metalBase = DoorMetal();
+            var wood = woodBase != null ? new Material(woodBase) { name = "CalvotiaWoodDoor_" + idx } : null;
+            var metal = metalBase != null ? new Material(metalBase) { name = "CalvotiaDoorMetal_" + idx } : null;
 
             float t = 0.045f;
             // One box of the leaf spanning x0..x1 and y0..y1 from the hinge, depth thick, centred at z;

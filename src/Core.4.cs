@@ -251,8 +251,9 @@ public partial class Core : MelonMod
         {
             // A further doorway in the same blocker is cut from the copy the earlier one made.
             var prev = shell.Find("Calvotia_" + col.name + "_hueco");
-            var mr = (prev != null ? prev : col.transform).GetComponent<MeshRenderer>();
-            var mf = (prev != null ? prev : col.transform).GetComponent<MeshFilter>();
+            Transform src = prev != null ? prev : col.transform;
+            var mr = src.GetComponent<MeshRenderer>();
+            var mf = src.GetComponent<MeshFilter>();
             // Props without a mesh renderer and mesh are left alone without a log.
             if (mr == null || mf == null || mf.sharedMesh == null) return;
 
