@@ -118,25 +118,25 @@ namespace WelroRel
             pivPos.y = pos.y;
 
             // ── сам переехавший объект (Box/Cube/...) — с его коллайдерами ──
-            var go2 = new GameObject("CalvotiaHingeMoved");
-            go2.transform.SetParent(shell, true);
-            go2.transform.position = pivPos;
-            go2.transform.rotation = curRot;
-            var piv2 = go2.transform;
+            var pivotGo = new GameObject("CalvotiaHingeMoved");
+            pivotGo.transform.SetParent(shell, true);
+            pivotGo.transform.position = pivPos;
+            pivotGo.transform.rotation = curRot;
+            var pivot = pivotGo.transform;
             // w2p turns world points into offsets from the hinge edge, which is what the pivot's
             // local space means before its rotation.
             var w2p = Matrix4x4.Translate(-pos);
             int rebuilt = 0, cop = 0;
             // outward is the width direction, so the leaf runs from the pivot along curRot *
             // outward, the same direction stored as Wdir.
-            cop = BuildGlassLeaf(piv2, outward, inward, leafWidth, orig.size.y, pos, floorY);
+            cop = BuildGlassLeaf(pivot, outward, inward, leafWidth, orig.size.y, pos, floorY);
 
             // Width and Height have floors of 0.6 and 1.9 even when the measured door is smaller;
             // the doorway carve below uses these values.
             var rt = new DoorRt
             {
                 Name = name,
-                Pivot = piv2,
+                Pivot = pivot,
                 Sign = closedSide,
                 Out = u.NewOut,
                 Wdir = curRot * outward,
@@ -150,7 +150,7 @@ namespace WelroRel
             {
                 if (c == null) continue;
                 var lgo = new GameObject("LeafCol");
-                lgo.transform.SetParent(piv2, false);
+                lgo.transform.SetParent(pivot, false);
                 var srcBox = c.TryCast<BoxCollider>();
                 if (srcBox != null)
                 {
@@ -374,10 +374,10 @@ namespace WelroRel
                 if (extT < WallThickness || yMax - yMin < 0.3f) continue;
                 Vector3 ctr = new Vector3(gb.center.x, 0f, gb.center.z);
                 // Projects the window center onto the chosen wall plane in shell space.
-                Vector3 wally = xFar
+                Vector3 wallLocal = xFar
                     ? new Vector3(Mathf.Sign(lc.x) * st.HX, 0f, lc.z)
                     : new Vector3(lc.x, 0f, Mathf.Sign(lc.z) * st.HZ);
-                Vector3 wall = sh.TransformPoint(wally); wall.y = 0f;
+                Vector3 wall = sh.TransformPoint(wallLocal); wall.y = 0f;
                 // s is the distance from the window center to the wall plane along outB.
                 float s = Vector3.Dot(wall - ctr, outB);
                 // The box reaches from 1 m inside the wall plane to 0.6 m outside it, over the
