@@ -85,13 +85,13 @@ namespace WelroRel
                     // Anything under a root whose name contains "Player", or under an NPC
                     // component, is never cut.
                     if (t.root.name.Contains("Player") || r.GetComponentInParent<Il2CppScheduleOne.NPCs.NPC>() != null) continue;
-                    bool movable;
+                    bool batched;
                     // Reading isPartOfStaticBatch can throw for some renderers, and such renderers
                     // count as not static-batched.
-                    try { movable = r.isPartOfStaticBatch; } catch (Exception) { movable = false; }
+                    try { batched = r.isPartOfStaticBatch; } catch (Exception) { batched = false; }
                     // A renderer outside buildingRoot is cut only if it is static-batched or a cut
                     // copy. When buildingRoot is null, only those two kinds pass.
-                    if (!movable && !ours && (buildingRoot == null || !t.IsChildOf(buildingRoot))) continue;
+                    if (!batched && !ours && (buildingRoot == null || !t.IsChildOf(buildingRoot))) continue;
                     var mf = r.GetComponent<MeshFilter>();
                     if (mf == null || mf.sharedMesh == null) continue;
                     var mine = new List<ClipBox>();
