@@ -167,7 +167,7 @@ public partial class Core : MelonMod
         {
             float faceAng = j * Mathf.PI * 2f / ringCount;
             // The slab sits on a circle of radius propR − WallInset, at the given angle.
-            Vector3 b00 = new Vector3(Mathf.Cos(faceAng), 0f, Mathf.Sin(faceAng)), fPt = center + b00 * (propR - WallInset);
+            Vector3 radial = new Vector3(Mathf.Cos(faceAng), 0f, Mathf.Sin(faceAng)), fPt = center + radial * (propR - WallInset);
             // The test uses only the lateral offset, so segments are skipped on both the door side
             // and the far side wherever they line up with the tunnel's width plus half a slab.
             if (Mathf.Abs(Vector3.Dot(fPt - center, lat) - lAlong) < halfW + ringW * 0.5f) continue; // the tunnel's own space
@@ -177,7 +177,7 @@ public partial class Core : MelonMod
             if (Mathf.Abs(fL.x) < st.HX + WallInset && Mathf.Abs(fL.z) < st.HZ + WallInset) continue; // inside the shell
             // Facing the slab along its radial direction turns its thin 0.1 side outward, so its
             // width lies along the circle.
-            Quaternion rx = Quaternion.LookRotation(b00, Vector3.up);
+            Quaternion rx = Quaternion.LookRotation(radial, Vector3.up);
             TunnelPiece(shell, null, "BottleRing", fPt + Vector3.up * (floorY + ringH * 0.5f), rx, new Vector3(ringW, ringH, 0.1f), false).SetActive(true);
             ringAdded++;
         }
@@ -462,9 +462,9 @@ public partial class Core : MelonMod
         bool eastWest = wall <= 1;                          // walls 0 and 1 run along Z
 
         // The passage is at least 1.6 wide, or as wide as the widest gap on this wall.
-        float HW = 1.6F;
+        float passageW = 1.6F;
         foreach (DoorGap gap in wallGaps)
-            HW = Mathf.Max(HW, gap.Width);
+            passageW = Mathf.Max(passageW, gap.Width);
         float doorH = 2.2F;
 
         // The box starts 0.45 above the floor and ends at floorY + 2.65, so low floor-level
@@ -473,8 +473,8 @@ public partial class Core : MelonMod
         // It reaches 1.2 on each side of the wall in depth. Along the wall it stays WallInset
         // short of half the width.
         Vector3 half =
-            eastWest ? new Vector3(1.2f, doorH / 2f, HW / 2f - WallInset)
-                         : new Vector3(HW / 2f - WallInset, doorH / 2f, 1.2f);
+            eastWest ? new Vector3(1.2f, doorH / 2f, passageW / 2f - WallInset)
+                         : new Vector3(passageW / 2f - WallInset, doorH / 2f, 1.2f);
 
         var sb = new StringBuilder();
         foreach (Collider col in Physics.OverlapBox(center, half, rot))
@@ -537,12 +537,12 @@ public partial class Core : MelonMod
         {
             // Gaps are clamped to the span. For span −5..5 and a gap at 0, 1.2 wide and 2.2 high,
             // this gives −5..−0.6 at full height, −0.6..0.6 from yMin + 2.2 up, then 0.6..5.
-            float c = Mathf.Clamp(gap.Center - gap.Width * 0.5f, spanMin, spanMax);
-            float x = Mathf.Clamp(gap.Center + gap.Width * 0.5f, spanMin, spanMax);
-            AddSpan(cur, c, yMin, yMax);   // span left of the hole
-            AddSpan(c, x, yMin + gap.Height, yMax); // over the hole
+            float left = Mathf.Clamp(gap.Center - gap.Width * 0.5f, spanMin, spanMax);
+            float right = Mathf.Clamp(gap.Center + gap.Width * 0.5f, spanMin, spanMax);
+            AddSpan(cur, left, yMin, yMax);   // span left of the hole
+            AddSpan(left, right, yMin + gap.Height, yMax); // over the hole
             // Max keeps cur from moving backwards when gaps overlap, so no span is built twice.
-            cur = Mathf.Max(cur, x);       // next: just the other side
+            cur = Mathf.Max(cur, right);      // next: just the other side
         }
         AddSpan(cur, spanMax, yMin, yMax);
     }
