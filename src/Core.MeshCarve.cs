@@ -71,7 +71,7 @@ namespace WelroRel
             var copy = _lastCarve;
             if (copy == null) return null;
             var mesh = copy.GetComponent<MeshFilter>().sharedMesh;
-            mats = (Material[])copy.GetComponent<MeshRenderer>().sharedMaterials;
+            mats = copy.GetComponent<MeshRenderer>().sharedMaterials;
             // Only the temporary holder is destroyed; the new mesh it referenced is kept and
             // returned.
             UnityEngine.Object.Destroy(copy);

@@ -391,7 +391,7 @@ namespace WelroRel
         // reads the GPU buffers via GetVertexBufferImpl (a copy of the graphics buffer - the GPU's data isn't modified).
         private MeshData GetMeshData(Mesh m, string who)
         {
-            int id = ((UnityEngine.Object)m).GetInstanceID();
+            int id = m.GetInstanceID();
             MeshData md;
             // Entries are never removed, so a mesh whose read failed (Pos null) is returned as it
             // is and not read again.
@@ -411,7 +411,7 @@ namespace WelroRel
                 {
                     var pos = m.vertices;
                     md.Pos = new Vector3[vc];
-                    for (int i = 0; i < vc; i++) { var p = pos[i]; md.Pos[i] = p; }
+                    for (int i = 0; i < vc; i++) md.Pos[i] = pos[i];
                     var nrm = m.normals;
                     if (nrm != null && nrm.Length == vc) { md.Nor = new Vector4[vc]; for (int i = 0; i < vc; i++) { var p = nrm[i]; md.Nor[i] = V4(p.x, p.y, p.z, 0f); } }
                     var tan = m.tangents;
