@@ -533,14 +533,13 @@ namespace WelroRel
             Part("GlassHigh", glass, st, w - st, midY + midH * 0.5f, h - rh, gThick);
 
             // чёрная ручка-полоса с обеих сторон
-            var mH = mat;
             // A 3 cm strip, 4 to 7 cm in from the free stile, from 42% to 62% of the height. It is
             // built on the leaf plane and then found by name and moved.
-            Part("HandleOut", mH, w - st - 0.07f, w - st - 0.04f, h * 0.42f, h * 0.62f, 0.02f);
+            Part("HandleOut", mat, w - st - 0.07f, w - st - 0.04f, h * 0.42f, h * 0.62f, 0.02f);
             // Moved by half the frame thickness plus 4 cm so the 2 cm strip stands clear of the
             // outer face; HandleIn is mirrored to the other face.
             var hOut = leaf.transform.Find("HandleOut"); if (hOut != null) hOut.localPosition += new Vector3(0f, 0f, t * 0.5f + 0.04f);
-            Part("HandleIn", mH, w - st - 0.07f, w - st - 0.04f, h * 0.42f, h * 0.62f, 0.02f);
+            Part("HandleIn", mat, w - st - 0.07f, w - st - 0.04f, h * 0.42f, h * 0.62f, 0.02f);
             var hIn = leaf.transform.Find("HandleIn"); if (hIn != null) hIn.localPosition -= new Vector3(0f, 0f, t * 0.5f + 0.04f);
             return made;
         }
