@@ -276,10 +276,10 @@ namespace WelroRel
         static bool ModelBounds(Transform root, out Bounds b)
         {
             b = new Bounds(root.position, Vector3.zero);
-            // first records whether any corner has been seen yet. The first corner replaces the
+            // any records whether a corner has been seen yet. The first corner replaces the
             // zero box instead of being encapsulated into it, so root's pivot is never forced into
             // the bounds.
-            bool first = false;
+            bool any = false;
             MeshFilter[] mfs = root.GetComponentsInChildren<MeshFilter>(true);
             for (int i = 0; i < mfs.Length; i++)
             {
@@ -296,10 +296,10 @@ namespace WelroRel
                                                      (k & 2) == 0 ? -e.y : e.y,
                                                      (k & 4) == 0 ? -e.z : e.z);
                     Vector3 wp = t.TransformPoint(corner);
-                    if (!first)
+                    if (!any)
                     {
                         b = new Bounds(wp, Vector3.zero);
-                        first = true;
+                        any = true;
                     }
                     else
                     {
@@ -307,7 +307,7 @@ namespace WelroRel
                     }
                 }
             }
-            return first;
+            return any;
         }
         // deferred full-scene scan: one incremental pass so the catalog is complete without a
         // single long frame spike
