@@ -412,7 +412,7 @@ namespace WelroRel
                     ObjData m2 = e.objects[j];
                     if (j == i || m2.n != m.n) continue;
                     float dx = m.p[0] - m2.p[0], dz = m.p[2] - m2.p[2], dy = m.p[1] - m2.p[1];
-                    if (dx * dx + dz * dz > FineFactor || Mathf.Abs(dy) > 0.5f) continue;
+                    if (dx * dx + dz * dz > 0.25f || Mathf.Abs(dy) > 0.5f) continue;
                     if (dy > 0 || (dy == 0 && i > j)) { e.objects.RemoveAt(i); break; }
                 }
             }
