@@ -249,30 +249,30 @@ namespace WelroRel
                     if (!string.IsNullOrEmpty(pt.npc))
                     {
                         // A stop that came from the game: it lasts a fixed time.
-                        int _s = Stepper(x, ref y, w, "Lasts", "pdur", pt.wmin, "0", " min", CMuted, out float _ev);
-                        if (!float.IsNaN(_ev)) { PushUndo(); pt.wmin = pt.wmax = Mathf.Max(0f, _ev); }
-                        else if (_s != 0) { PushUndo(); pt.wmin = pt.wmax = Mathf.Max(0f, pt.wmin + _s); }
-                        int _sv = Stepper(x, ref y, w, "Facing", "pyaw", pt.yaw, "0", "°", CMuted, out float _evv);
+                        int step = Stepper(x, ref y, w, "Lasts", "pdur", pt.wmin, "0", " min", CMuted, out float typed);
+                        if (!float.IsNaN(typed)) { PushUndo(); pt.wmin = pt.wmax = Mathf.Max(0f, typed); }
+                        else if (step != 0) { PushUndo(); pt.wmin = pt.wmax = Mathf.Max(0f, pt.wmin + step); }
+                        int yawStep = Stepper(x, ref y, w, "Facing", "pyaw", pt.yaw, "0", "°", CMuted, out float typedYaw);
                         // Facing wraps into [0, 360), and each click adds or removes 15 degrees:
                         // 350 plus one click gives 5.
-                        if (!float.IsNaN(_evv)) { PushUndo(); pt.yaw = Mathf.Repeat(_evv, 360f); }
-                        else if (_sv != 0) { PushUndo(); pt.yaw = Mathf.Repeat(pt.yaw + _sv * 15f, 360f); }
+                        if (!float.IsNaN(typedYaw)) { PushUndo(); pt.yaw = Mathf.Repeat(typedYaw, 360f); }
+                        else if (yawStep != 0) { PushUndo(); pt.yaw = Mathf.Repeat(pt.yaw + yawStep * 15f, 360f); }
                         if (Btn(new Rect(x, y, w, 26), "Delete step  (Del)")) DeleteSelection();
                         y += 34;
                     }
                     else
                     {
-                        int _s = Stepper(x, ref y, w, "Wait min", "wmin", pt.wmin, "0", " s", CMuted, out float _ev);
-                        if (!float.IsNaN(_ev)) { PushUndo(); pt.wmin = Mathf.Max(0f, _ev); }
-                        else if (_s != 0) { PushUndo(); pt.wmin = Mathf.Max(0f, pt.wmin + _s); }
-                        _s = Stepper(x, ref y, w, "Wait max", "wmax", pt.wmax, "0", " s", CMuted, out _ev);
+                        int step = Stepper(x, ref y, w, "Wait min", "wmin", pt.wmin, "0", " s", CMuted, out float typed);
+                        if (!float.IsNaN(typed)) { PushUndo(); pt.wmin = Mathf.Max(0f, typed); }
+                        else if (step != 0) { PushUndo(); pt.wmin = Mathf.Max(0f, pt.wmin + step); }
+                        step = Stepper(x, ref y, w, "Wait max", "wmax", pt.wmax, "0", " s", CMuted, out typed);
                         // wmax is kept at or above the current wmin whenever wmax itself is
                         // edited.
-                        if (!float.IsNaN(_ev)) { PushUndo(); pt.wmax = Mathf.Max(pt.wmin, _ev); }
-                        else if (_s != 0) { PushUndo(); pt.wmax = Mathf.Max(pt.wmin, pt.wmax + _s); }
-                        _s = Stepper(x, ref y, w, "Facing", "pyaw", pt.yaw, "0", "°", CMuted, out _ev);
-                        if (!float.IsNaN(_ev)) { PushUndo(); pt.yaw = Mathf.Repeat(_ev, 360f); }
-                        else if (_s != 0) { PushUndo(); pt.yaw = Mathf.Repeat(pt.yaw + _s * 15f, 360f); }
+                        if (!float.IsNaN(typed)) { PushUndo(); pt.wmax = Mathf.Max(pt.wmin, typed); }
+                        else if (step != 0) { PushUndo(); pt.wmax = Mathf.Max(pt.wmin, pt.wmax + step); }
+                        step = Stepper(x, ref y, w, "Facing", "pyaw", pt.yaw, "0", "°", CMuted, out typed);
+                        if (!float.IsNaN(typed)) { PushUndo(); pt.yaw = Mathf.Repeat(typed, 360f); }
+                        else if (step != 0) { PushUndo(); pt.yaw = Mathf.Repeat(pt.yaw + step * 15f, 360f); }
                         if (Btn(new Rect(x, y, w, 26), "Delete point  (Del)")) DeleteSelection();
                         y += 34;
                     }
@@ -295,9 +295,9 @@ namespace WelroRel
 
                 // The texture repeat length stays between 0.1 and 20 m, and arrow clicks move it
                 // by FineFactor.
-                int _s = Stepper(x, ref y, w, "Texture every", "puv", _paintUv, "0.0#", " m", CMuted, out float _evv);
-                if (!float.IsNaN(_evv)) _paintUv = Mathf.Clamp(_evv, 0.1f, 20f);
-                else if (_s != 0) _paintUv = Mathf.Clamp(_paintUv + _s * FineFactor, 0.1f, 20f);
+                int step = Stepper(x, ref y, w, "Texture every", "puv", _paintUv, "0.0#", " m", CMuted, out float typed);
+                if (!float.IsNaN(typed)) _paintUv = Mathf.Clamp(typed, 0.1f, 20f);
+                else if (step != 0) _paintUv = Mathf.Clamp(_paintUv + step * FineFactor, 0.1f, 20f);
 
                 if (Btn(new Rect(x, y, w, 26), _eyeDrop ? "Eyedropper: click any wall on the map" : "Eyedropper (copy texture from another wall)", _eyeDrop)) _eyeDrop = !_eyeDrop;
                 y += 32;
@@ -371,8 +371,8 @@ namespace WelroRel
                 string[] pl = { "Position X", "Position Y", "Position Z" };
                 for (int i = 0; i < 3; i++)
                 {
-                    int c = Stepper(x, ref y, w, pl[i], "p" + i, o.p[i], "0.00", "", AxisColor(i), out float _ev);
-                    if (!float.IsNaN(_ev)) { PushUndo(); o.p[i] = _ev; ApplyObj(_sel); }
+                    int c = Stepper(x, ref y, w, pl[i], "p" + i, o.p[i], "0.00", "", AxisColor(i), out float typed);
+                    if (!float.IsNaN(typed)) { PushUndo(); o.p[i] = typed; ApplyObj(_sel); }
                     else if (c != 0) { PushUndo(); o.p[i] += c * g; ApplyObj(_sel); }
                 }
                 // rot is a copy used only for display; edits write straight to o.rx, o.yaw and
@@ -381,8 +381,8 @@ namespace WelroRel
                 string[] rl = { "Rotation X", "Rotation Y", "Rotation Z" };
                 for (int i = 0; i < 3; i++)
                 {
-                    int c = Stepper(x, ref y, w, rl[i], "r" + i, Mathf.Repeat(rot[i], 360), "0.#", "°", AxisColor(i), out float _ev);
-                    if (!float.IsNaN(_ev)) { PushUndo(); if (i == 0) o.rx = Mathf.Repeat(_ev, 360); else if (i == 1) o.yaw = Mathf.Repeat(_ev, 360); else o.rz = Mathf.Repeat(_ev, 360); ApplyObj(_sel); }
+                    int c = Stepper(x, ref y, w, rl[i], "r" + i, Mathf.Repeat(rot[i], 360), "0.#", "°", AxisColor(i), out float typed);
+                    if (!float.IsNaN(typed)) { PushUndo(); if (i == 0) o.rx = Mathf.Repeat(typed, 360); else if (i == 1) o.yaw = Mathf.Repeat(typed, 360); else o.rz = Mathf.Repeat(typed, 360); ApplyObj(_sel); }
                     else if (c != 0) { PushUndo();
                         if (i == 0) o.rx = Mathf.Repeat(o.rx + c * rs, 360);
                         else if (i == 1) o.yaw = Mathf.Repeat(o.yaw + c * rs, 360);
@@ -393,8 +393,8 @@ namespace WelroRel
                 float[] dd = { d.x, d.y, d.z }, bb = { bs.x, bs.y, bs.z };
                 for (int i = 0; i < 3; i++)
                 {
-                    int c = Stepper(x, ref y, w, sl[i], "s" + i, dd[i], "0.00", " m", AxisColor(i), out float _ev);
-                    if (!float.IsNaN(_ev)) { PushUndo(); o.s[i] = Mathf.Max(0.01f, _ev) / Mathf.Max(0.0001f, bb[i]); ApplyObj(_sel); }
+                    int c = Stepper(x, ref y, w, sl[i], "s" + i, dd[i], "0.00", " m", AxisColor(i), out float typed);
+                    if (!float.IsNaN(typed)) { PushUndo(); o.s[i] = Mathf.Max(0.01f, typed) / Mathf.Max(0.0001f, bb[i]); ApplyObj(_sel); }
                     else if (c != 0) { PushUndo(); float m = Mathf.Max(0.01f, dd[i] + c * g); o.s[i] = m / Mathf.Max(0.0001f, bb[i]); ApplyObj(_sel); }
                 }
 
@@ -407,12 +407,12 @@ namespace WelroRel
                     y += 22;
                     // A local copy makes the tint callback apply to the record that was selected
                     // while this row was drawn, even if _sel changes before the callback runs.
-                    var _selRec = _sel;
-                    TintRow(x, ref y, w, o.tint, t => { PushUndo(); _selRec.D.tint = t; ApplyObj(_selRec); });
+                    var rec = _sel;
+                    TintRow(x, ref y, w, o.tint, t => { PushUndo(); rec.D.tint = t; ApplyObj(rec); });
                     // A uv at or below WallInset counts as unset, so it is shown as 2 m and
                     // stepping starts from 2.
-                    int c = Stepper(x, ref y, w, "Texture every", "uv", o.uv > WallInset ? o.uv : 2f, "0.0#", " m", CMuted, out float _ev);
-                    if (!float.IsNaN(_ev)) { PushUndo(); o.uv = Mathf.Clamp(_ev, 0.1f, 20f); ApplyObj(_sel); }
+                    int c = Stepper(x, ref y, w, "Texture every", "uv", o.uv > WallInset ? o.uv : 2f, "0.0#", " m", CMuted, out float typed);
+                    if (!float.IsNaN(typed)) { PushUndo(); o.uv = Mathf.Clamp(typed, 0.1f, 20f); ApplyObj(_sel); }
                     else if (c != 0) { PushUndo(); o.uv = Mathf.Clamp((o.uv > WallInset ? o.uv : 2f) + c * FineFactor, 0.1f, 20f); ApplyObj(_sel); }
                     if (!string.IsNullOrEmpty(o.mat) && Btn(new Rect(x, y, w, 24), "Remove material")) { PushUndo(); o.mat = null; ApplyObj(_sel); }
                     // The cursor moves only when the Remove button was drawn, that is, when a
