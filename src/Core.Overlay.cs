@@ -61,19 +61,19 @@ namespace WelroRel {
                         } else if (_bagMenu) {
                             DrawBagMenu();
                         }
-                    } catch (Exception ex3) {
+                    } catch (Exception ex) {
                         // Closing all three menus stops the same exception from repeating on every
                         // later frame.
-                        LoggerInstance.Error("[UI] " + ex3);
+                        LoggerInstance.Error("[UI] " + ex);
                         SetTpMenu(false);
                         SetShopMenu(false);
                         SetBagMenu(false);
                     }
                     // This runs even after an exception, so elements drawn before the throw but
                     // not reused are hidden.
-                    for (int i3 = _uiN; i3 < _uiPool.Count; i3 += 1) {
-                        if (_uiPool[i3].Go.activeSelf) {
-                            _uiPool[i3].Go.SetActive(false);
+                    for (int i = _uiN; i < _uiPool.Count; i += 1) {
+                        if (_uiPool[i].Go.activeSelf) {
+                            _uiPool[i].Go.SetActive(false);
                         }
                     }
                     return;
