@@ -283,8 +283,8 @@ namespace WelroRel
             {
                 // Only hits inside the shell can be hover records; map geometry outside it gets
                 // none.
-                GameObject topTop = hitAll.collider.transform.IsChildOf(Shell) ? TopOfShell(hitAll.collider.transform) : null;
-                _hoverRec = RecOf(topTop);
+                GameObject top = hitAll.collider.transform.IsChildOf(Shell) ? TopOfShell(hitAll.collider.transform) : null;
+                _hoverRec = RecOf(top);
             }
 
             if (Input.GetMouseButtonDown(0))
