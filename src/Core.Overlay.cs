@@ -566,7 +566,7 @@ namespace WelroRel {
             if (!_scanDone) {
                 // Progress is `_scanIdx` over the list size, and 0 when there is no list. For
                 // example, 150 of 600 shows 25%.
-                float pct = _scanList != null && _scanList.Count > 0 ? (float)_scanIdx / (float)_scanList.Count : 0f;
+                float pct = _scanList != null && _scanList.Count > 0 ? (float)_scanIdx / _scanList.Count : 0f;
                 Box(new Rect(x, y, w, 6f), new Color(0.2f, 0.21f, FineFactor, 1f));
                 Box(new Rect(x, y, w * pct, 6f), CAccent);
                 Label(new Rect(x, y + 6f, w, 18f), "Searching game models... " + (pct * 100f).ToString("0") + "%", CMuted, 11f, Il2CppTMPro.TextAlignmentOptions.Left, false);
