@@ -58,8 +58,8 @@ namespace WelroRel
             // Set off on every frame rather than once, so it stays off for as long as build mode
             // runs.
             if (_punch != null && _punch.PunchingEnabled) _punch.PunchingEnabled = false;
-            // A long frame is capped at WallInset, so one hitch can't carry the camera a long way.
-            float dt = Mathf.Min(Time.unscaledDeltaTime, WallInset);
+            // A long frame is capped at 0.05 s, so one hitch can't carry the camera a long way.
+            float dt = Mathf.Min(Time.unscaledDeltaTime, 0.05f);
             // A pending scan list keeps being worked through a little each frame, with a budget of
             // 5.
             if (_scanList != null) ScanBudget(5f);
@@ -361,11 +361,10 @@ namespace WelroRel
                 // the new point faces the way the view looks.
                 float faceYaw = Mathf.Repeat(_fcYaw - Shell.eulerAngles.y, 360f);
                 // An empty NPC name means any NPC. Such points get visit -1 and wait limits of 6
-                // and ActivateDistance; named points use _routeVisit and SearchRadius for both
-                // limits.
+                // and 14; named points use _routeVisit and 10 for both limits.
                 pts.Add(new PointData { p = new[] { Snap(l.x, g), l.y, Snap(l.z, g) }, yaw = Snap(faceYaw, 15f), npc = _routeNpc,
                     visit = _routeNpc == "" ? -1 : _routeVisit,
-                    wmin = _routeNpc == "" ? 6f : SearchRadius, wmax = _routeNpc == "" ? ActivateDistance : SearchRadius });
+                    wmin = _routeNpc == "" ? 6f : 10f, wmax = _routeNpc == "" ? 14f : 10f });
                 _selPoint = pts.Count - 1; _numEdit = null; _numPendId = null;
                 // RouteIndex counts from zero, so one is added for the step number shown.
                 Toast(_routeNpc == "" ? "Point added for any NPC. Wheel = rotate" : $"Step {RouteIndex(_selPoint) + 1} of {_routeNpc}'s route. Wheel = rotate");
@@ -434,9 +433,9 @@ namespace WelroRel
             if (_sel != null) { target = CenterWorld(_sel); var d = Dims(_sel); size = Mathf.Max(d.x, Mathf.Max(d.y, d.z)); }
             else if (_tool == Tool.Route && _selPoint >= 0 && _selPoint < EditsFor(_bst.Id).points.Count) { target = PointWorld(EditsFor(_bst.Id).points[_selPoint]) + Vector3.up * 1f; size = 1.5f; }
             else return;
-            // Distance is size × WalkSpeed + 1.5, measured back along the current view. Velocity
+            // Distance is size × 1.5 + 1.5, measured back along the current view. Velocity
             // is zeroed so the camera doesn't glide past.
-            float back = size * WalkSpeed + 1.5f;
+            float back = size * 1.5f + 1.5f;
             _fcPos = target - Quaternion.Euler(_fcPitch, _fcYaw, 0f) * Vector3.forward * back;
             _fcVel = Vector3.zero;
         }
