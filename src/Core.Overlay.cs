@@ -24,8 +24,8 @@ namespace WelroRel {
         CatEntry _hoverEntry; int _gridRow;
         ObjData _holeData;
 
-        // Shared small numbers: frame cap / margins, fine-mode factor, default wall thickness,
-        // handle pick radius in pixels, panel padding, list row height, framing distance factor.
+        // Shared small numbers: margins, fine-mode factor, default wall thickness, handle pick
+        // radius in pixels, search radius, list row height, walking speed.
         const float WallInset = 0.05f;
         const float FineFactor = 0.25f;
         const float WallThickness = 0.15f;
@@ -162,7 +162,7 @@ namespace WelroRel {
             }
             Color fill = _fieldFocus ? new Color(0.16f, 0.19f, 0.26f, 1f) : new Color(0.12f, 0.13f, 0.16f, 1f);
             Box(r, fill);
-            Box(new Rect(r.x, r.yMax - 2f, r.width, 2f), _fieldFocus ? CAccent : new Color(FineFactor, 0.27f, 0.32f, 1f));
+            Box(new Rect(r.x, r.yMax - 2f, r.width, 2f), _fieldFocus ? CAccent : new Color(0.25f, 0.27f, 0.32f, 1f));
             // blinking caret while focused
             bool caret = _fieldFocus && (((int)(Time.unscaledTime * 2f)) % 2 == 0);
             // The placeholder shows only when the box is empty and unfocused, so a focused empty
@@ -257,7 +257,7 @@ namespace WelroRel {
                     editing = false;
                 }
             }
-            Box(r, editing ? new Color(0.16f, 0.19f, 0.26f, 1f) : hot ? new Color(WallThickness, 0.16f, 0.2f, 1f) : new Color(0.11f, 0.12f, 0.145f, 1f));
+            Box(r, editing ? new Color(0.16f, 0.19f, 0.26f, 1f) : hot ? new Color(0.15f, 0.16f, 0.2f, 1f) : new Color(0.11f, 0.12f, 0.145f, 1f));
             if (editing) {
                 Box(new Rect(r.x, r.yMax - 2f, r.width, 2f), CAccent);
                 bool caret = ((int)(Time.unscaledTime * 2f)) % 2 == 0;
@@ -290,7 +290,7 @@ namespace WelroRel {
         // Drag-to-set slider: click or drag anywhere on the track.
         float Slider(float x, ref float y, float w, string label, float value, float min, float max, string fmt = "0.00") {
             Label(new Rect(x, y, 90f, 22f), label, CMuted, 13f, Il2CppTMPro.TextAlignmentOptions.Left, false);
-            Rect track = new Rect(x + 92f, y + 4f, w - 92f - 54f, ActivateDistance);
+            Rect track = new Rect(x + 92f, y + 4f, w - 92f - 54f, 14f);
             Vector2 m = MouseGui();
             // The button is tested as held, not just pressed, so dragging updates the value every
             // frame. The hit area extends 6 px beyond the track. With min 0, max 2 and the mouse
@@ -304,10 +304,10 @@ namespace WelroRel {
             // The fill fraction is clamped, so a value outside the range draws at the track end
             // but is returned unchanged.
             float t = Mathf.Clamp01((value - min) / (max - min));
-            Box(new Rect(track.x, track.y + 5f, track.width, 4f), new Color(FineFactor, 0.27f, 0.32f, 1f));
+            Box(new Rect(track.x, track.y + 5f, track.width, 4f), new Color(0.25f, 0.27f, 0.32f, 1f));
             Box(new Rect(track.x, track.y + 5f, track.width * t, 4f), CAccent);
             // The knob is 12 px wide and centred on the fill end.
-            Box(new Rect(track.x + t * track.width - 6f, track.y, 12f, ActivateDistance), Color.white);
+            Box(new Rect(track.x + t * track.width - 6f, track.y, 12f, 14f), Color.white);
             Label(new Rect(x + w - 50f, y, 50f, 22f), value.ToString(fmt), CText, 13f, Il2CppTMPro.TextAlignmentOptions.Right, false);
             y += 26f;
             return value;
@@ -383,7 +383,7 @@ namespace WelroRel {
                     float r = hot ? 16f : 12f;
                     Box(new Rect(h.Scr.x - r * 0.5f, h.Scr.y - r * 0.5f, r, r), c);
                     if (h.K == HKind.Scale) {
-                        Box(new Rect(h.Scr.x - r * FineFactor, h.Scr.y - r * FineFactor, r * 0.5f, r * 0.5f), new Color(0f, 0f, 0f, 0.6f));
+                        Box(new Rect(h.Scr.x - r * 0.25f, h.Scr.y - r * 0.25f, r * 0.5f, r * 0.5f), new Color(0f, 0f, 0f, 0.6f));
                     }
                 }
             }
@@ -406,7 +406,7 @@ namespace WelroRel {
                 }
                 // The connecting path is drawn only when `_routeNpc` names a route, joining shown
                 // points in list order at the same raised height as the facing arrow.
-                if (routeTool && _routeNpc != "" && ToGui(PointWorld(pl[i]) + Vector3.up * WallInset, out Vector2 g)) {
+                if (routeTool && _routeNpc != "" && ToGui(PointWorld(pl[i]) + Vector3.up * 0.05f, out Vector2 g)) {
                     if (drawn > 0) {
                         Line(prev, g, 2f, new Color(1f, 0.8f, 0.3f, 0.8f));
                     } else {
@@ -429,7 +429,7 @@ namespace WelroRel {
                 // The point's yaw is applied inside Shell's rotation, so the 0.7 m facing arrow
                 // turns with the building.
                 Vector3 f = Shell.rotation * Quaternion.Euler(0f, yaw, 0f) * Vector3.forward;
-                if (ToGui(p + f * 0.7f + Vector3.up * WallInset, out Vector2 fp) && ToGui(p + Vector3.up * WallInset, out Vector2 c0)) {
+                if (ToGui(p + f * 0.7f + Vector3.up * 0.05f, out Vector2 fp) && ToGui(p + Vector3.up * 0.05f, out Vector2 c0)) {
                     Line(c0, fp, 3f, c);
                 }
                 float r = sel ? 16f : 12f;
@@ -474,7 +474,7 @@ namespace WelroRel {
             Box(top, CBar);
             Box(new Rect(0f, top.yMax - 2f, top.width, 2f), CAccent);
             Label(new Rect(12f, 0f, 170f, TopH), "WELROREL", CAccent, 17f, Il2CppTMPro.TextAlignmentOptions.Left, true);
-            Label(new Rect(176f, 0f, 220f, TopH), "· " + _bst.Id, CMuted, ActivateDistance, Il2CppTMPro.TextAlignmentOptions.Left, false);
+            Label(new Rect(176f, 0f, 220f, TopH), "· " + _bst.Id, CMuted, 14f, Il2CppTMPro.TextAlignmentOptions.Left, false);
             // tool tabs
             float x = 420f, y = 9f, h = 30f;
             // The tab index is cast straight to Tool, so this list must follow the enum's order.
@@ -496,7 +496,7 @@ namespace WelroRel {
                 }
                 x += 91f;
             }
-            x += ActivateDistance;
+            x += 14f;
             // A Grid value of 0 means snapping is off. Each click steps `_gridIdx` and wraps to
             // the first GridSteps entry after the last.
             string gl = Grid > 0f ? "Grid " + Grid.ToString("0.##") + " m" : "Grid: off";
@@ -541,7 +541,7 @@ namespace WelroRel {
             Rect left = LeftRect;
             Box(left, CBg);
             Box(new Rect(left.xMax - 1f, left.y, 1f, left.height), new Color(1f, 1f, 1f, 0.06f));
-            float x = left.x + SearchRadius, w = left.width - 20f, y = left.y + SearchRadius;
+            float x = left.x + 10f, w = left.width - 20f, y = left.y + 10f;
             // The two tabs split the width evenly with a 4 px gap.
             float tw = (w - 4f) / 2f;
             if (Btn(new Rect(x, y, tw, 28f), "MODELS", _leftTab == 0, 13f, true)) {
@@ -567,7 +567,7 @@ namespace WelroRel {
                 // Progress is `_scanIdx` over the list size, and 0 when there is no list. For
                 // example, 150 of 600 shows 25%.
                 float pct = _scanList != null && _scanList.Count > 0 ? (float)_scanIdx / _scanList.Count : 0f;
-                Box(new Rect(x, y, w, 6f), new Color(0.2f, 0.21f, FineFactor, 1f));
+                Box(new Rect(x, y, w, 6f), new Color(0.2f, 0.21f, 0.25f, 1f));
                 Box(new Rect(x, y, w * pct, 6f), CAccent);
                 Label(new Rect(x, y + 6f, w, 18f), "Searching game models... " + (pct * 100f).ToString("0") + "%", CMuted, 11f, Il2CppTMPro.TextAlignmentOptions.Left, false);
                 y += 26f;
@@ -648,7 +648,7 @@ namespace WelroRel {
                     if (c.ThumbReady && c.Thumb != null) {
                         Picture(ti, c.Thumb, CClear);
                     } else {
-                        Box(ti, new Color(WallThickness, 0.16f, 0.19f, 1f));
+                        Box(ti, new Color(0.15f, 0.16f, 0.19f, 1f));
                         Label(ti, "...", CMuted, 18f, Il2CppTMPro.TextAlignmentOptions.Center, false);
                         // Missing thumbnails are queued in `_thumbWanted`; ThumbStep runs later in
                         // the same UpdateUI frame.
@@ -682,7 +682,7 @@ namespace WelroRel {
                 // The offset divides by Count − vis, with a floor of 1 against zero. Because
                 // `_gridRow` can exceed Count − vis, the Min below keeps the bar inside the track.
                 float at = gridTop + (track - bar) * _gridRow / Mathf.Max(1, _rows.Count - vis);
-                Box(new Rect(left.xMax - 6f, gridTop, 3f, track), new Color(1f, 1f, 1f, WallInset));
+                Box(new Rect(left.xMax - 6f, gridTop, 3f, track), new Color(1f, 1f, 1f, 0.05f));
                 Box(new Rect(left.xMax - 6f, Mathf.Min(at, gridBottom - bar), 3f, bar), new Color(1f, 1f, 1f, 0.3f));
             }
         }
