@@ -294,10 +294,10 @@ namespace WelroRel
                 TintRow(x, ref y, w, _paintTint, t => _paintTint = t);
 
                 // The texture repeat length stays between 0.1 and 20 m, and arrow clicks move it
-                // by FineFactor.
+                // by 0.25.
                 int step = Stepper(x, ref y, w, "Texture every", "puv", _paintUv, "0.0#", " m", CMuted, out float typed);
                 if (!float.IsNaN(typed)) _paintUv = Mathf.Clamp(typed, 0.1f, 20f);
-                else if (step != 0) _paintUv = Mathf.Clamp(_paintUv + step * FineFactor, 0.1f, 20f);
+                else if (step != 0) _paintUv = Mathf.Clamp(_paintUv + step * 0.25f, 0.1f, 20f);
 
                 if (Btn(new Rect(x, y, w, 26), _eyeDrop ? "Eyedropper: click any wall on the map" : "Eyedropper (copy texture from another wall)", _eyeDrop)) _eyeDrop = !_eyeDrop;
                 y += 32;
@@ -310,10 +310,10 @@ namespace WelroRel
                 Label(new Rect(x, y, w, 36), "Aim at a wall and click.\nWorks on interior walls and your blocks.", CMuted, 12, TextAlignmentOptions.Left);
                 y += 42;
 
-                // Both sizes snap to multiples of WallInset after the slider limits of 0.2–4 m and
+                // Both sizes snap to multiples of 0.05 after the slider limits of 0.2–4 m and
                 // 0.2–3.5 m.
-                _holeW = Snap(Slider(x, ref y, w, "Width", _holeW, 0.2f, 4f), WallInset);
-                _holeH = Snap(Slider(x, ref y, w, "Height", _holeH, 0.2f, 3.5f), WallInset);
+                _holeW = Snap(Slider(x, ref y, w, "Width", _holeW, 0.2f, 4f), 0.05f);
+                _holeH = Snap(Slider(x, ref y, w, "Height", _holeH, 0.2f, 3.5f), 0.05f);
                 if (Btn(new Rect(x, y, w, 26), (_holeFromFloor ? "[x] " : "[  ] ") + "From the floor (door)", false)) _holeFromFloor = !_holeFromFloor;
                 y += 32;
                 float bw = (w - 8) / 3;
@@ -333,11 +333,11 @@ namespace WelroRel
                 _bYaw = Snap(Slider(x, ref y, w, "Rotation", _bYaw, 0f, 360f, "0"), RotStep > 0 ? RotStep : 1f);
                 if (_brush.IsCube)
                 {
-                    // Cubes scale each axis separately, snapped to WallInset. Thickness cannot go
-                    // below WallInset.
-                    _bScale.x = Snap(Slider(x, ref y, w, "Length", _bScale.x, 0.1f, 12f), WallInset);
-                    _bScale.y = Snap(Slider(x, ref y, w, "Height", _bScale.y, 0.1f, 6f), WallInset);
-                    _bScale.z = Snap(Slider(x, ref y, w, "Thickness", _bScale.z, WallInset, 2f), WallInset);
+                    // Cubes scale each axis separately, snapped to 0.05. Thickness cannot go
+                    // below 0.05.
+                    _bScale.x = Snap(Slider(x, ref y, w, "Length", _bScale.x, 0.1f, 12f), 0.05f);
+                    _bScale.y = Snap(Slider(x, ref y, w, "Height", _bScale.y, 0.1f, 6f), 0.05f);
+                    _bScale.z = Snap(Slider(x, ref y, w, "Thickness", _bScale.z, 0.05f, 2f), 0.05f);
                 }
                 else
                 {
@@ -357,9 +357,9 @@ namespace WelroRel
                 SectionHeader(x, ref y, w, DisplayName(_sel.E).ToUpperInvariant() + (_selExtra.Count > 0 ? $"  (+{_selExtra.Count})" : ""));
 
                 // Stepper increments: position and size move 0.01 in fine mode, otherwise Grid
-                // when it is positive, else WallInset. Rotation moves 1 degree in fine mode,
+                // when it is positive, else 0.05. Rotation moves 1 degree in fine mode,
                 // otherwise RotStep, else 5.
-                float g = Fine ? 0.01f : (Grid > 0 ? Grid : WallInset);
+                float g = Fine ? 0.01f : (Grid > 0 ? Grid : 0.05f);
                 float rs = Fine ? 1f : (RotStep > 0 ? RotStep : 5f);
 
                 // Sizes are shown in metres but stored as scale: a typed or stepped size is
@@ -409,11 +409,11 @@ namespace WelroRel
                     // while this row was drawn, even if _sel changes before the callback runs.
                     var rec = _sel;
                     TintRow(x, ref y, w, o.tint, t => { PushUndo(); rec.D.tint = t; ApplyObj(rec); });
-                    // A uv at or below WallInset counts as unset, so it is shown as 2 m and
+                    // A uv at or below 0.05 counts as unset, so it is shown as 2 m and
                     // stepping starts from 2.
-                    int c = Stepper(x, ref y, w, "Texture every", "uv", o.uv > WallInset ? o.uv : 2f, "0.0#", " m", CMuted, out float typed);
+                    int c = Stepper(x, ref y, w, "Texture every", "uv", o.uv > 0.05f ? o.uv : 2f, "0.0#", " m", CMuted, out float typed);
                     if (!float.IsNaN(typed)) { PushUndo(); o.uv = Mathf.Clamp(typed, 0.1f, 20f); ApplyObj(_sel); }
-                    else if (c != 0) { PushUndo(); o.uv = Mathf.Clamp((o.uv > WallInset ? o.uv : 2f) + c * FineFactor, 0.1f, 20f); ApplyObj(_sel); }
+                    else if (c != 0) { PushUndo(); o.uv = Mathf.Clamp((o.uv > 0.05f ? o.uv : 2f) + c * 0.25f, 0.1f, 20f); ApplyObj(_sel); }
                     if (!string.IsNullOrEmpty(o.mat) && Btn(new Rect(x, y, w, 24), "Remove material")) { PushUndo(); o.mat = null; ApplyObj(_sel); }
                     // The cursor moves only when the Remove button was drawn, that is, when a
                     // material is set.
