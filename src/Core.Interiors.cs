@@ -59,7 +59,7 @@ namespace WelroRel
             {
                 if (r == null) continue;
                 Il2CppReferenceArray<Material> mats = r.sharedMaterials;
-                bool again = false;
+                bool changed = false;
                 Material[] arr = new Material[mats.Length];
                 Material[] newArr = new Material[mats.Length];
                 for (int i = 0; i < mats.Length; i++)
@@ -72,9 +72,9 @@ namespace WelroRel
                     // Reference comparison: a slot already holding the glass material maps to
                     // itself. So a renderer listed twice (under the root and under a pivot) is
                     // swapped and counted only once.
-                    if (newArr[i] != arr[i]) { again = true; names.Add(mats[i].name); }
+                    if (newArr[i] != arr[i]) { changed = true; names.Add(mats[i].name); }
                 }
-                if (again)
+                if (changed)
                 {
                     // Assigning sharedMaterials sets this renderer's slots without creating
                     // per-renderer material instances.
