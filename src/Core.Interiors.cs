@@ -247,7 +247,7 @@ namespace WelroRel
                     else
                     {
                         // hide the room's own renderers, except those under the door trigger's piece
-                        Transform srcTrig = !string.IsNullOrEmpty(b.doorTrigger) ? root.Find(b.doorTrigger.Split('/')[0]) : null;
+                        Transform doorPiece = !string.IsNullOrEmpty(b.doorTrigger) ? root.Find(b.doorTrigger.Split('/')[0]) : null;
                         // Counts the renderers hidden here, reported in the log.
                         int hid = 0;
                         foreach (Renderer r in root.GetComponentsInChildren<Renderer>(true))
@@ -257,7 +257,7 @@ namespace WelroRel
                             if (r == null || !r.enabled) continue;
                             // Only the first segment of doorTrigger is used, keeping that whole
                             // top-level piece (the door) visible.
-                            if (srcTrig != null && r.transform.IsChildOf(srcTrig)) continue;
+                            if (doorPiece != null && r.transform.IsChildOf(doorPiece)) continue;
                             // Hidden renderers are recorded both per building and by instance ID
                             // in the shared _ourHidden set.
                             r.enabled = false; st.HiddenRenderers.Add(r); _ourHidden.Add(r.GetInstanceID()); hid++;
