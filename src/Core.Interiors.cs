@@ -609,8 +609,8 @@ namespace WelroRel
             string id = cut > 0 ? name.Substring(0, cut) : name;
             if (u == null || !_states.TryGetValue(id, out InteriorState st)) return null;
             Vector3 lc = shell.InverseTransformPoint(u.Center);
-            bool xFar = Mathf.Abs(Mathf.Abs(lc.x) - st.HX) < Mathf.Abs(Mathf.Abs(lc.z) - st.HZ);
-            u.NewOut = shell.TransformDirection(xFar ? new Vector3(Mathf.Sign(lc.x), 0f, 0f) : new Vector3(0f, 0f, Mathf.Sign(lc.z))).normalized;
+            bool xWall = Mathf.Abs(Mathf.Abs(lc.x) - st.HX) < Mathf.Abs(Mathf.Abs(lc.z) - st.HZ);
+            u.NewOut = shell.TransformDirection(xWall ? new Vector3(Mathf.Sign(lc.x), 0f, 0f) : new Vector3(0f, 0f, Mathf.Sign(lc.z))).normalized;
             u.OrigBounds = u.Bounds;
             u.BuildingRoot = FindPath(_buildings.Find(x => x.id == id)?.rootPath);
             return BuildMovedDoor(name, trigger, u, shell, st, u.Bounds.min.y);
