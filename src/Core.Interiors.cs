@@ -397,14 +397,14 @@ namespace WelroRel
                 // (no host or template yet) is not recorded, so that building is tried again next
                 // second.
                 if (_houseGrids.ContainsKey(b.id) || _gridFailed.Contains(b.id)) continue;
-                Property host = RealPropertyFor(b);
+                Property real = RealPropertyFor(b);
                 try
                 {
-                    Property any = HostProperty();
-                    Property parent = host ?? any;
+                    Property host = HostProperty();
+                    Property parent = real ?? host;
                     // The template is the first grid of the host property, which can differ from
                     // the parent chosen above.
-                    TileGrid template = any != null && any.Grids != null && any.Grids.Count > 0 ? any.Grids[0] : null;
+                    TileGrid template = host != null && host.Grids != null && host.Grids.Count > 0 ? host.Grids[0] : null;
                     TileGrid g = BuildHouseGrid(b, parent, template);
                     if (g != null) _houseGrids[b.id] = g;
                 }
