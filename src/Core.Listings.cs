@@ -572,7 +572,7 @@ namespace WelroRel
         private static void EstateChoicesPostfix(string dialogueLabel, ref Il2CppSystem.Collections.Generic.List<Il2CppScheduleOne.Dialogue.DialogueChoiceData> existingChoices) {
             try {
                 if (existingChoices == null || _rayProps.Count == 0) return;
-                DialogueChoiceData anchor = null; Property item = null;
+                DialogueChoiceData anchor = null; Property anchorProp = null;
                 int after = -1;
                 // anchor on a line of a stock property: matched by its code as the label
                 // (preferred) or by its name in the text; insert after the last such line
@@ -586,7 +586,7 @@ namespace WelroRel
                         bool byPropName = !string.IsNullOrEmpty(p.PropertyName)
                             && (dc.ChoiceText ?? "").Contains(p.PropertyName);
                         if (byChoice || byPropName) {
-                            if (anchor == null || byChoice) { anchor = dc; item = p; }
+                            if (anchor == null || byChoice) { anchor = dc; anchorProp = p; }
                             after = i;
                             break;
                         }
@@ -617,7 +617,7 @@ namespace WelroRel
                     var txt = anchor.ChoiceText ?? "";
                     // For example, an anchor text "Show me the Bungalow" becomes "Show me the "
                     // plus the new name. Without the anchor's name, the text is just the new name.
-                    nc.ChoiceText = txt.Contains(item.PropertyName) ? txt.Replace(item.PropertyName, p.PropertyName)
+                    nc.ChoiceText = txt.Contains(anchorProp.PropertyName) ? txt.Replace(anchorProp.PropertyName, p.PropertyName)
                                     : p.PropertyName;
                     existingChoices.Insert(after + 1, nc);
                     // Moving the insert point after each line keeps our houses in the order of
