@@ -176,7 +176,7 @@ namespace WelroRel
             // Before the game has loaded any properties there is nothing to copy, and null is
             // returned.
             if (props == null || props.Count == 0) return null;
-            Property tpl = null, grid = null;
+            Property tpl = null, dockSrc = null;
             for (int i = 0; i < props.Count; i++)
             {
                 var op = props[i];
@@ -197,8 +197,8 @@ namespace WelroRel
                     // The first property with a non-null first loading dock is remembered as the
                     // source for cloning a dock; access is wrapped so a failure here skips that
                     // property.
-                    if (grid == null && op.LoadingDocks != null && op.LoadingDocks.Length > 0
-                        && op.LoadingDocks[0] != null) grid = op;
+                    if (dockSrc == null && op.LoadingDocks != null && op.LoadingDocks.Length > 0
+                        && op.LoadingDocks[0] != null) dockSrc = op;
                 }
                 catch (Exception) { }
             }
@@ -380,8 +380,8 @@ namespace WelroRel
             {
                 // With no dock of its own, the copy clones the first dock of the remembered
                 // property as a child.
-                if (dock == null && grid != null)
-                    dock = UnityEngine.Object.Instantiate(grid.LoadingDocks[0].gameObject, go.transform).GetComponent<LoadingDock>();
+                if (dock == null && dockSrc != null)
+                    dock = UnityEngine.Object.Instantiate(dockSrc.LoadingDocks[0].gameObject, go.transform).GetComponent<LoadingDock>();
                 // The dock is placed, tied to the copy and given the stored GUIDs only when dock
                 // coordinates exist; otherwise the property lists no docks.
                 if (dock != null && d.dock != null)
