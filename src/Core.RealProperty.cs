@@ -226,25 +226,25 @@ namespace WelroRel
 
             // --- strip the stock building out, keeping what we dress ----------
             var keep = new List<Transform>();
-            // K accepts only transforms inside the copy other than its root; kept transforms
+            // Keep accepts only transforms inside the copy other than its root; kept transforms
             // survive stripping along with their ancestors and descendants.
-            void K(Transform t) { if (t != null && t.IsChildOf(go.transform) && t != go.transform) keep.Add(t); }
+            void Keep(Transform t) { if (t != null && t.IsChildOf(go.transform) && t != go.transform) keep.Add(t); }
             Transform furnRoot = null;
             // The container is kept as a transform, but its children are destroyed after
             // stripping.
-            try { if (p.Container != null) { furnRoot = p.Container.transform; K(furnRoot); } } catch (Exception) { }
-            K(p.SpawnPoint); K(p.InteriorSpawnPoint); K(p.NPCSpawnPoint);
-            try { if (p.BoundingBox != null) K(p.BoundingBox.transform); } catch (Exception) { }
-            try { if (p.DisposalArea != null) K(p.DisposalArea.transform); } catch (Exception) { }
-            try { if (p.ForSaleSign != null) K(p.ForSaleSign.transform); } catch (Exception) { }
-            try { if (p.PoI != null) K(p.PoI.transform); } catch (Exception) { }
+            try { if (p.Container != null) { furnRoot = p.Container.transform; Keep(furnRoot); } } catch (Exception) { }
+            Keep(p.SpawnPoint); Keep(p.InteriorSpawnPoint); Keep(p.NPCSpawnPoint);
+            try { if (p.BoundingBox != null) Keep(p.BoundingBox.transform); } catch (Exception) { }
+            try { if (p.DisposalArea != null) Keep(p.DisposalArea.transform); } catch (Exception) { }
+            try { if (p.ForSaleSign != null) Keep(p.ForSaleSign.transform); } catch (Exception) { }
+            try { if (p.PoI != null) Keep(p.PoI.transform); } catch (Exception) { }
             LoadingDock dock = null;
             try { if (p.LoadingDocks != null && p.LoadingDocks.Length > 0)
-              { dock = p.LoadingDocks[0]; if (dock != null) K(dock.transform); } } catch (Exception) { }
+              { dock = p.LoadingDocks[0]; if (dock != null) Keep(dock.transform); } } catch (Exception) { }
             // Idle points are also remembered in order so they can be repositioned below.
             var idleKeep = new List<Transform>();
             try { if (p.EmployeeIdlePoints != null) foreach (var ip in p.EmployeeIdlePoints)
-              { if (ip != null) { K(ip); idleKeep.Add(ip); } } } catch (Exception) { }
+              { if (ip != null) { Keep(ip); idleKeep.Add(ip); } } } catch (Exception) { }
             Transform saveKeep = null;
             // the stock building's save button (its name carries "Save Point")
             // is moved out to the root and kept
@@ -258,7 +258,7 @@ namespace WelroRel
                 {
                     saveKeep = tr;
                     tr.SetParent(go.transform, true);
-                    K(tr);
+                    Keep(tr);
                     break;
                 }
             }
