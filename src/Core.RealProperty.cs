@@ -269,14 +269,14 @@ namespace WelroRel
             var roots = new List<GameObject>();
             foreach (var t in all)
             {
-                bool k = false;
+                bool kept = false;
                 // A transform stays when it is kept, an ancestor of a kept transform or inside
                 // one.
-                foreach (var x in keep) if (t == x || x.IsChildOf(t) || t.IsChildOf(x)) { k = true; break; }
+                foreach (var x in keep) if (t == x || x.IsChildOf(t) || t.IsChildOf(x)) { kept = true; break; }
                 // A removable transform becomes a deletion root when it hangs directly under the
                 // copy or lies under no root listed so far, so a removed subtree is mostly
                 // destroyed through its top object.
-                if (!k && (t.parent == go.transform
+                if (!kept && (t.parent == go.transform
                            || !roots.Exists(g => g != null && t.IsChildOf(g.transform))))
                     roots.Add(t.gameObject);
             }
