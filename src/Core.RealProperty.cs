@@ -91,15 +91,15 @@ namespace WelroRel
                     }
                     if (have) { added++; continue; }
                     if (stock == null) continue;
-                    var lab = stock.GetCopy();
+                    var houseChoice = stock.GetCopy();
                     // A fresh Guid lets node links point at the copy separately from the bungalow
                     // choice.
-                    lab.Guid = Guid.NewGuid().ToString();
-                    lab.ChoiceLabel = code;
+                    houseChoice.Guid = Guid.NewGuid().ToString();
+                    houseChoice.ChoiceLabel = code;
                     // A "<PRICE>" placeholder is kept so the price is filled in the same way as
                     // for the bungalow; otherwise the price is written into the text through
                     // Money, e.g. "Casa (" + Money(b.price) + ")".
-                    lab.ChoiceText = (stock.ChoiceText ?? "").Contains("<PRICE>")
+                    houseChoice.ChoiceText = (stock.ChoiceText ?? "").Contains("<PRICE>")
                         ? b.name + " (<PRICE>)"
                         : b.name + " (" + Money(b.price) + ")";
                     if (conv.NodeLinks != null)
@@ -117,7 +117,7 @@ namespace WelroRel
                             // goes where picking the bungalow goes.
                             var link = new Il2CppScheduleOne.Dialogue.NodeLinkData();
                             link.BaseDialogueOrBranchNodeGuid = l.BaseDialogueOrBranchNodeGuid;
-                            link.BaseChoiceOrOptionGUID = lab.Guid;
+                            link.BaseChoiceOrOptionGUID = houseChoice.Guid;
                             link.TargetNodeGuid = l.TargetNodeGuid;
                             conv.NodeLinks.Add(link);
                         }
@@ -132,7 +132,7 @@ namespace WelroRel
                         // Reference comparison matches the very choice found above, not just one
                         // with equal content.
                         if ((object)node.choices[i] == (object)stock)
-                            neo[k++] = lab;
+                            neo[k++] = houseChoice;
                     }
                     node.choices = neo;
                     added++;
