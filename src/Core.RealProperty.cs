@@ -123,18 +123,18 @@ namespace WelroRel
                         }
                     }
                     // right where the bungalow line is
-                    var neo = new Il2CppReferenceArray<Il2CppScheduleOne.Dialogue.DialogueChoiceData>
+                    var newChoices = new Il2CppReferenceArray<Il2CppScheduleOne.Dialogue.DialogueChoiceData>
                         (node.choices.Length + 1);
                     int k = 0;
                     for (int i = 0; i < node.choices.Length; i++)
                     {
-                        neo[k++] = node.choices[i];
+                        newChoices[k++] = node.choices[i];
                         // Reference comparison matches the very choice found above, not just one
                         // with equal content.
                         if ((object)node.choices[i] == (object)stock)
-                            neo[k++] = houseChoice;
+                            newChoices[k++] = houseChoice;
                     }
-                    node.choices = neo;
+                    node.choices = newChoices;
                     added++;
                 }
             }
