@@ -402,8 +402,8 @@ namespace WelroRel
             // the clone kept the source property's network object; it goes
             try
             {
-                var noObj = go.GetComponent<Il2CppFishNet.Object.NetworkObject>();
-                if (noObj != null) UnityEngine.Object.DestroyImmediate(noObj);
+                var netObj = go.GetComponent<Il2CppFishNet.Object.NetworkObject>();
+                if (netObj != null) UnityEngine.Object.DestroyImmediate(netObj);
             }
             catch (Exception e) { LoggerInstance.Warning("[House] " + b.id + ": network object: " + e.Message); }
             // Moving the copy out of the inactive holder, with world position kept, lets it become
