@@ -503,32 +503,32 @@ namespace WelroRel
                 iot.size = new Vector3(0.8f, 0.3f, 0.45f);
                 iot.isTrigger = true;
             }
-            var iot2 = io.GetComponent<InteractableObject>();
-            if (iot2 == null) return;
+            var interactable = io.GetComponent<InteractableObject>();
+            if (interactable == null) return;
             // Clearing the copied listeners stops the door's own behaviour from running on hover
             // or click.
-            iot2.onHovered.RemoveAllListeners();
-            iot2.onInteractStart.RemoveAllListeners();
-            iot2.SetMessage("Fill watering can");
-            iot2.onHovered.AddListener((Action)(() => {
+            interactable.onHovered.RemoveAllListeners();
+            interactable.onInteractStart.RemoveAllListeners();
+            interactable.SetMessage("Fill watering can");
+            interactable.onHovered.AddListener((Action)(() => {
                 var can = EquippedWater();
-                if (can == null) { iot2.SetMessage("Hold a watering can to fill it");
-                    iot2.SetInteractableState(InteractableObject.EInteractableState.Invalid); return; }
+                if (can == null) { interactable.SetMessage("Hold a watering can to fill it");
+                    interactable.SetInteractableState(InteractableObject.EInteractableState.Invalid); return; }
                 // A can within 0.01 of capacity counts as full: with capacity 1.0, a fill of 0.995
                 // shows "It's already full".
                 if (can.CurrentFillAmount >= can.WaterContainerDefinition.Capacity - 0.01f)
-                    { iot2.SetMessage("It's already full");
-                      iot2.SetInteractableState(InteractableObject.EInteractableState.Invalid); return; }
-                iot2.SetMessage("Fill watering can");
-                iot2.SetInteractableState(InteractableObject.EInteractableState.Default); }));
+                    { interactable.SetMessage("It's already full");
+                      interactable.SetInteractableState(InteractableObject.EInteractableState.Invalid); return; }
+                interactable.SetMessage("Fill watering can");
+                interactable.SetInteractableState(InteractableObject.EInteractableState.Default); }));
             // The click fills the can to capacity and marks the tap invalid until the next hover
             // checks again.
-            iot2.onInteractStart.AddListener((Action)(() => {
+            interactable.onInteractStart.AddListener((Action)(() => {
                 var can = EquippedWater();
                 if (can == null) return;
                 can.SetFillAmount(can.WaterContainerDefinition.Capacity);
-                iot2.SetMessage("It's already full");
-                iot2.SetInteractableState(InteractableObject.EInteractableState.Invalid); }));
+                interactable.SetMessage("It's already full");
+                interactable.SetInteractableState(InteractableObject.EInteractableState.Invalid); }));
         }
 
     }
