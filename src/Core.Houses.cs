@@ -76,8 +76,8 @@ namespace WelroRel
         bool _propsDumped;
         GameObject _ioTpl;
         Material _woodDoor;
-        bool _itemsReady, _itemsTried, _iconsDone; float _itemsNext, _giveBrokenAt = -1f;
-        StorableItemDefinition _brokenDef;
+        bool _itemsReady, _itemsTried, _iconsDone; float _itemsNext, _giveEmptyBottleAt = -1f;
+        StorableItemDefinition _emptyBottleDef;
 
         /// <summary>
         /// One file holds ownership for every save slot; LoadOwned reads it once and SetOwned
@@ -501,8 +501,8 @@ namespace WelroRel
             }
             if (_itemsReady && !_iconsDone) TryIcons();
             CheckGameShop();
-            // A pending broken-bottle gift is handed out once when its time passes.
-            if (_giveBrokenAt > 0 && Time.time >= _giveBrokenAt) { _giveBrokenAt = -1f; GiveItem(_brokenDef, 1); }
+            // A pending empty-bottle gift is handed out once when its time passes.
+            if (_giveEmptyBottleAt > 0 && Time.time >= _giveEmptyBottleAt) { _giveEmptyBottleAt = -1f; GiveItem(_emptyBottleDef, 1); }
         }
         /// <summary>
         /// False when the definition is null, has no equippable, lacks a T component, or any access
@@ -537,7 +537,7 @@ namespace WelroRel
             }
             foreach (Drink d in Drinks)
                 if (!_drinkDefs.ContainsKey(d.Id) && d.Model != null && _templates.ContainsKey(d.Model)) _drinkDefs[d.Id] = Make("welrorel_" + d.Id, d.Name);
-            if (_brokenDef == null) _brokenDef = Make("welrorel_empty_bottle", "Empty bottle");
+            if (_emptyBottleDef == null) _emptyBottleDef = Make("welrorel_empty_bottle", "Empty bottle");
             _itemsReady = true;
             LoggerInstance.Msg($"[Items] {_drinkDefs.Count} bottle items registered.");
         }
@@ -570,7 +570,7 @@ namespace WelroRel
                 held.ChangeQuantity(-1);
                 _drunk = Mathf.Min(1.6f, _drunk + d.Strength);
                 SaveBag();
-                _giveBrokenAt = Time.time + 1.5f;
+                _giveEmptyBottleAt = Time.time + 1.5f;
                 Notify(d.Name, _drunk >= 1.0f ? "You're wasted." : "Feels good.");
                 return;
             }
