@@ -307,8 +307,7 @@ namespace WelroRel
                     c.onChoosen = new UnityEvent();
                     // The listener only schedules the purchase; HousingUpdate runs BuyHouse after
                     // the 0.35 s delay.
-                    var bb = b;
-                    c.onChoosen.AddListener((UnityEngine.Events.UnityAction)new Action(() => { _houseToBuy = bb; _houseBuyAt = Time.time + 0.35f; }));
+                    c.onChoosen.AddListener((UnityEngine.Events.UnityAction)new Action(() => { _houseToBuy = b; _houseBuyAt = Time.time + 0.35f; }));
                     _rayDc.AddDialogueChoice(c, 9);
                     _houseChoices[b.id] = c;
                     LoggerInstance.Msg($"[House] '{b.name}' is for sale at Ray's Realty ({Money(b.price)}).");
@@ -493,8 +492,7 @@ namespace WelroRel
             // Model loading is started each frame until it reports loaded. Item registration then
             // retries every 3 s until _itemsReady is set, logging only the first failure.
             if (!_customLoaded) StartModelLoad();
-            bool ready = _customLoaded;
-            if (!_itemsReady && ready && Time.time >= _itemsNext)
+            if (!_itemsReady && _customLoaded && Time.time >= _itemsNext)
             {
                 _itemsNext = Time.time + 3f;
                 try { RegisterItems(); } catch (Exception e) { if (!_itemsTried) LoggerInstance.Warning("[Items] Couldn't create the bottles: " + e); _itemsTried = true; }
