@@ -114,7 +114,7 @@ public partial class Core : MelonLoader.MelonMod
             foreach (string k in new[] { "_NORMALMAP", "_METALLICSPECGLOSSMAP", "_OCCLUSIONMAP", "_EMISSION", "_PARALLAXMAP", "_DETAIL_MULX2" })
                 m.DisableKeyword(k);
             foreach (string prop in new[] { "_BumpMap", "_MetallicGlossMap", "_OcclusionMap", "_EmissionMap" })
-                if (m.HasProperty(prop)) m.SetTexture(prop, (Texture)null);
+                if (m.HasProperty(prop)) m.SetTexture(prop, null);
             // Emission is black by default and turned back on only for "emit" materials below.
             if (m.HasProperty("_EmissionColor")) m.SetColor("_EmissionColor", Color.black);
             if (m.HasProperty("_BaseColor")) m.SetColor("_BaseColor", kd);
