@@ -495,9 +495,9 @@ namespace WelroRel
             // Only the first door is ever used for entering and leaving.
             DoorRt dr = c.St.Doors[0];
             Vector3 pos = c.Npc.transform.position;
-            // Any move whose squared length exceeds FineFactor counts as progress; 6 s without one
+            // Any move whose squared length exceeds 0.25 counts as progress; 6 s without one
             // counts as stuck.
-            if ((pos - c.LastPos).sqrMagnitude > FineFactor) { c.LastPos = pos; c.LastMove = Time.time; }
+            if ((pos - c.LastPos).sqrMagnitude > 0.25f) { c.LastPos = pos; c.LastMove = Time.time; }
             bool stuck = Time.time - c.LastMove > 6f;
 
             switch (c.Phase)
@@ -614,7 +614,7 @@ namespace WelroRel
                     {
                         PointData p = c.Point >= 0 ? e.points[c.Point] : null;
                         Vector3 pos = c.Npc.transform.position;
-                        if ((pos - c.LastPos).sqrMagnitude > FineFactor) { c.LastPos = pos; c.LastMove = Time.time; }
+                        if ((pos - c.LastPos).sqrMagnitude > 0.25f) { c.LastPos = pos; c.LastMove = Time.time; }
                         // Arrival is detected when the slide ends.
                         if (!c.Sliding)
                         {
@@ -623,8 +623,8 @@ namespace WelroRel
                             float wmin = p != null ? p.wmin : 5f;
                             // Linger time is random between wmin and the larger of wmin and wmax,
                             // e.g. wmin 10 with wmax 4 gives exactly 10 s; without a point it is 5
-                            // s to SearchRadius.
-                            float wmax = p != null ? Mathf.Max(p.wmin, p.wmax) : SearchRadius;
+                            // s to 10 s.
+                            float wmax = p != null ? Mathf.Max(p.wmin, p.wmax) : 10f;
                             c.Until = Time.time + UnityEngine.Random.Range(wmin, wmax);
                             if (p != null)
                             {
