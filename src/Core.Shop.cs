@@ -565,7 +565,7 @@ namespace WelroRel
                 // defaults apply when the parts are missing.
                 if (free != null) edgeX = free.localPosition.x + free.localScale.x * 0.5f;
                 if (top != null) topY = top.localPosition.y + top.localScale.y * 0.5f;
-                Material red = SignMat(new Color(0.75f, 0.78f, 0.82f, 1f)), ink = SignMat(new Color(0.16f, 0.27f, 0.42f, 1f));
+                Material border = SignMat(new Color(0.75f, 0.78f, 0.82f, 1f)), face = SignMat(new Color(0.16f, 0.27f, 0.42f, 1f));
                 var texts = new List<TextMeshPro>();
                 // Faces whichever side of the glass looks outward.
                 DoorRt sign = st.Doors[0];
@@ -595,8 +595,8 @@ namespace WelroRel
                     // outward side. As a child of the glass it moves with the door.
                     root.transform.localPosition = new Vector3((edgeX) * 0.62f, topY * 0.66f, side * 0.032f);
                     root.transform.localRotation = Quaternion.LookRotation(new Vector3(0f, 0f, -side), Vector3.up);
-                    Plate("Border", red, 0.36f, 0.13f, 0.002f);
-                    Plate("Face", ink, 0.33f, 0.10f, 0.0f);
+                    Plate("Border", border, 0.36f, 0.13f, 0.002f);
+                    Plate("Face", face, 0.33f, 0.10f, 0.0f);
                     GameObject go = new GameObject("Text");
                     go.transform.SetParent(root.transform, false);
                     go.transform.localPosition = new Vector3(0f, 0f, -0.002f);
