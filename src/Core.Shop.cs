@@ -568,10 +568,10 @@ namespace WelroRel
                 Material border = SignMat(new Color(0.75f, 0.78f, 0.82f, 1f)), face = SignMat(new Color(0.16f, 0.27f, 0.42f, 1f));
                 var texts = new List<TextMeshPro>();
                 // Faces whichever side of the glass looks outward.
-                DoorRt sign = st.Doors[0];
+                DoorRt door = st.Doors[0];
                 // The door's base rotation is applied to the glass forward axis and compared with
-                // d.Out, giving +1 or -1 for the outward side.
-                float s = Vector3.Dot(sign.BaseRot * (glass.localRotation * Vector3.forward), sign.Out) >= 0f ? 1f : -1f;
+                // door.Out, giving +1 or -1 for the outward side.
+                float s = Vector3.Dot(door.BaseRot * (glass.localRotation * Vector3.forward), door.Out) >= 0f ? 1f : -1f;
                 // A single side is built.
                 foreach (float side in new[] { s })
                 {
