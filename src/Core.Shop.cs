@@ -576,18 +576,18 @@ namespace WelroRel
                 foreach (float side in new[] { s })
                 {
                     GameObject root = new GameObject("HoursSign");
-                    void Plate(string nm, Material mat, float scaleY, float scaleX, float dx)
+                    void Plate(string nm, Material mat, float scaleX, float scaleY, float dz)
                     {
                         GameObject q = GameObject.CreatePrimitive(PrimitiveType.Quad); q.name = nm;
                         // The collider is removed so the sign doesn't block the door or the
                         // player.
                         Collider cc = q.GetComponent<Collider>(); if (cc != null) UnityEngine.Object.Destroy(cc);
                         q.transform.SetParent(root.transform, false);
-                        // dx offsets along local z, and the root's +z points back toward the
+                        // dz offsets along local z, and the root's +z points back toward the
                         // glass. So the border at +0.002 sits behind the face, and the text at
                         // -0.002 sits in front.
-                        q.transform.localPosition = new Vector3(0f, 0f, dx);
-                        q.transform.localScale = new Vector3(scaleY, scaleX, 1f);
+                        q.transform.localPosition = new Vector3(0f, 0f, dz);
+                        q.transform.localScale = new Vector3(scaleX, scaleY, 1f);
                         if (mat != null) q.GetComponent<MeshRenderer>().sharedMaterial = mat;
                     }
                     root.transform.SetParent(glass, false);
