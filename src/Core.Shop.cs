@@ -689,7 +689,7 @@ namespace WelroRel
             Box(r, CBg);
             Box(new Rect(r.x, r.y, pw, 44f), CBar);
             Label(new Rect(r.x + 16f, r.y, pw - 200f, 44f), title, CAccent, 16f, TextAlignmentOptions.Left, true);
-            Label(new Rect(r.xMax - 190f, r.y, LaneName, 44f), $"${Cash():0}", new Color(0.45f, 0.9f, 0.45f, 1f), 15f, TextAlignmentOptions.Right, true);
+            Label(new Rect(r.xMax - 190f, r.y, 180f, 44f), $"${Cash():0}", new Color(0.45f, 0.9f, 0.45f, 1f), 15f, TextAlignmentOptions.Right, true);
             // closed is true only on the call in which X is clicked.
             closed = Btn(new Rect(r.xMax - 44f, r.y + 6f, 32f, 32f), "X", false, 13f, true);
             // The first row starts 10 px below the 44 px title bar.
