@@ -382,11 +382,11 @@ namespace WelroRel
                     if (!IsOwnerName(SafeNpcName(e.npc), st.ShopOwner)) continue;
                     // EventMatches decides whether the event belongs to this shop.
                     if (!EventMatches(st, e)) continue;
-                    int now = e.StartTime;
+                    int start = e.StartTime;
                     int dur = ((Il2CppScheduleOne.NPCs.Schedules.NPCEvent)e).Duration;
                     // StartTime is HHMM (900 becomes 540). Duration is passed on unchanged and
                     // compared as minutes by InWindow.
-                    list.Add((now / 100 * 60 + now % 100, dur));
+                    list.Add((start / 100 * 60 + start % 100, dur));
                 }
                 catch (Exception) { }
             }
