@@ -383,7 +383,7 @@ namespace WelroRel
                     // EventMatches decides whether the event belongs to this shop.
                     if (!EventMatches(st, e)) continue;
                     int start = e.StartTime;
-                    int dur = ((Il2CppScheduleOne.NPCs.Schedules.NPCEvent)e).Duration;
+                    int dur = e.Duration;
                     // StartTime is HHMM (900 becomes 540). Duration is passed on unchanged and
                     // compared as minutes by InWindow.
                     list.Add((start / 100 * 60 + start % 100, dur));
