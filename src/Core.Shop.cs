@@ -412,8 +412,8 @@ namespace WelroRel
                 if (!open)
                 {
                     int now = GameMinutes();
-                    List<(int start, int dur)> dh = OwnerHours(st);
-                    foreach ((int start, int dur) h in dh)
+                    List<(int start, int dur)> windows = OwnerHours(st);
+                    foreach ((int start, int dur) h in windows)
                     {
                         // With no known time (now -1), no window matches, so only the NPC check
                         // above can open the shop.
@@ -425,8 +425,8 @@ namespace WelroRel
                     {
                         _shopDiagNext = Time.time + 60f;
                         System.Text.StringBuilder hours = new System.Text.StringBuilder();
-                        foreach ((int start, int dur) h in dh) hours.Append($"{h.start / 60}:{h.start % 60:00}+{h.dur}min ");
-                        LoggerInstance.Msg($"[Shop] {st.Id} closed: time {(now >= 0 ? $"{now / 60}:{now % 60:00}" : "?")}, schedule of {st.ShopOwner}: {(dh.Count > 0 ? hours.ToString() : "NOT FOUND")}");
+                        foreach ((int start, int dur) h in windows) hours.Append($"{h.start / 60}:{h.start % 60:00}+{h.dur}min ");
+                        LoggerInstance.Msg($"[Shop] {st.Id} closed: time {(now >= 0 ? $"{now / 60}:{now % 60:00}" : "?")}, schedule of {st.ShopOwner}: {(windows.Count > 0 ? hours.ToString() : "NOT FOUND")}");
                     }
                 }
             }
@@ -440,9 +440,9 @@ namespace WelroRel
         private string NextOpenText(InteriorState st)
         {
             int now = GameMinutes();
-            List<(int start, int dur)> dh = OwnerHours(st);
+            List<(int start, int dur)> windows = OwnerHours(st);
             int best = int.MaxValue, at = -1;
-            foreach ((int start, int dur) h in dh)
+            foreach ((int start, int dur) h in windows)
             {
                 // Minutes forward from now, wrapping the day. At now 1380, a start of 540 is 600
                 // away and 1200 is 1260 away, so 540 wins. Ties keep the first.
@@ -532,9 +532,9 @@ namespace WelroRel
             if (_signFailed.Contains(st.Id)) return;
             try
             {
-                List<(int start, int dur)> dh = OwnerHours(st);
+                List<(int start, int dur)> windows = OwnerHours(st);
                 // Only the first window is shown: start 540, dur 600 gives "9:00am-7:00pm".
-                string txt = dh.Count > 0 ? Ampm(dh[0].start) + "-" + Ampm(dh[0].start + dh[0].dur) : "closed";
+                string txt = windows.Count > 0 ? Ampm(windows[0].start) + "-" + Ampm(windows[0].start + windows[0].dur) : "closed";
                 // Once a sign exists only its text changes. A destroyed first text fails this
                 // check and the sign is rebuilt.
                 if (_signTexts.TryGetValue(st.Id, out List<TextMeshPro> have) && have.Count > 0 && have[0] != null)
