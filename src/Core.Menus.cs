@@ -306,20 +306,20 @@ namespace WelroRel
 
             // ---- Meet up: take everybody who's going to the same spot as one group and move that group
             //      to one of the house's spots; everybody keeps their own relative position ----
-            var drinks = new List<List<SitePoint>>();
+            var groups = new List<List<SitePoint>>();
             // Each point joins the first group whose first member is within 4 metres (16 is 4
             // squared). Only the first member is compared, so a group can spread wider than 4
             // metres.
             foreach (SitePoint sp in points)
             {
-                List<SitePoint> c = drinks.Find(x => (x[0].T.position - sp.T.position).sqrMagnitude < 16f);
+                List<SitePoint> c = groups.Find(x => (x[0].T.position - sp.T.position).sqrMagnitude < 16f);
                 if (c != null) c.Add(sp);
-                else { drinks.Add(new List<SitePoint> { sp }); }
+                else { groups.Add(new List<SitePoint> { sp }); }
             }
             // One spot counter is shared by groups and meeting points and wraps by modulo; with 3
             // spots and 5 moves, the spots used are 0, 1, 2, 0, 1.
             int spot = 0;
-            foreach (List<SitePoint> c in drinks)
+            foreach (List<SitePoint> c in groups)
             {
                 Vector3 center = Vector3.zero;
                 foreach (SitePoint p in c) center += p.T.position;
