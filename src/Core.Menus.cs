@@ -173,13 +173,13 @@ namespace WelroRel
 
             float tt = Time.time;
             // Each angle mixes a slow sine with centred Perlin noise (noise minus 0.5, so ±0.5).
-            // At k = 1, yaw can reach about 9 + 5 = 14 degrees; at k = 1.6, about 22.
-            float yaw  = (Mathf.Sin(tt * 0.8f)  * 9f + (Mathf.PerlinNoise(tt*0.3f, 3.1f)-0.5f) * 10f) * k;
+            // At k = 1, roll can reach about 9 + 5 = 14 degrees; at k = 1.6, about 22.
+            float roll = (Mathf.Sin(tt * 0.8f)  * 9f + (Mathf.PerlinNoise(tt*0.3f, 3.1f)-0.5f) * 10f) * k;
             float pitch= (Mathf.Sin(tt * 1.27f) * 2.5f + (Mathf.PerlinNoise(tt*0.45f,7.7f)-0.5f) * 4f) * k;
-            float roll = (Mathf.Sin(tt * 0.53f) * 3.5f + (Mathf.PerlinNoise(tt*0.25f,1.3f)-0.5f) * 6f) * k;
-            // Euler takes x, y, z, so pitch turns about local X, the value named roll about local
-            // Y, and the value named yaw about local Z.
-            _drunkOff = Quaternion.Euler(pitch, roll, yaw);
+            float yaw  = (Mathf.Sin(tt * 0.53f) * 3.5f + (Mathf.PerlinNoise(tt*0.25f,1.3f)-0.5f) * 6f) * k;
+            // Euler takes x, y, z, so pitch turns about local X, yaw about local Y, and roll about
+            // local Z.
+            _drunkOff = Quaternion.Euler(pitch, yaw, roll);
             t.localRotation = t.localRotation * _drunkOff;
             // Stored so next frame can tell whether the game re-posed the camera before undoing
             // the offset.
