@@ -69,7 +69,7 @@ namespace WelroRel
                 // = 3.33, rounded up to 4; strength 2 gives 0.5, which rounds up to 1.
                 int ntg = Mathf.Max(1, Mathf.CeilToInt(1f / d.Strength));
                 Label(new Rect(row.x + 56f, row.y + 26f, 260f, 20f),
-                      $"{ntg} to get drunk  ·  you have {Count(d.Id)}/{6}",
+                      $"{ntg} to get drunk  ·  you have {Count(d.Id)}/6",
                       CMuted, 11.5f, TextAlignmentOptions.Left, false);
                 // Drinks with a carryable definition skip the six-bottle cap because they become
                 // inventory items; bag-counter drinks are capped at six. Every drink also needs
@@ -80,7 +80,7 @@ namespace WelroRel
                     // The same checks run again on click, and the cap is checked before payment so
                     // a refused purchase never takes cash.
                     if (!_drinkDefs.ContainsKey(d.Id) && Count(d.Id) >= 6)
-                        Msg($"You already carry {6} bottles of {d.Name}.");
+                        Msg($"You already carry 6 bottles of {d.Name}.");
                     else if (!Pay(d.Price))
                         Msg("Not enough cash.");
                     else
