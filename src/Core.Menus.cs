@@ -67,9 +67,9 @@ namespace WelroRel
                       CText, 14f, TextAlignmentOptions.Left, true);
                 // Shows how many drinks of this kind bring _drunk to 1.0. Strength 0.3 gives 1/0.3
                 // = 3.33, rounded up to 4; strength 2 gives 0.5, which rounds up to 1.
-                int ntg = Mathf.Max(1, Mathf.CeilToInt(1f / d.Strength));
+                int needed = Mathf.Max(1, Mathf.CeilToInt(1f / d.Strength));
                 Label(new Rect(row.x + 56f, row.y + 26f, 260f, 20f),
-                      $"{ntg} to get drunk  ·  you have {Count(d.Id)}/6",
+                      $"{needed} to get drunk  ·  you have {Count(d.Id)}/6",
                       CMuted, 11.5f, TextAlignmentOptions.Left, false);
                 // Drinks with a carryable definition skip the six-bottle cap because they become
                 // inventory items; bag-counter drinks are capped at six. Every drink also needs
