@@ -242,7 +242,7 @@ namespace WelroRel
                         else if (a == 1) lp = new Vector3(0f, s > 0 ? dims.y : 0f, 0f);
                         else lp = new Vector3(0f, dims.y * 0.5f, dims.z * 0.5f * s);
                         var pw = pivot + rot * lp;
-                        var tip = pw + axes[a] * (float)s * 0.35f;
+                        var tip = pw + axes[a] * s * 0.35f;
                         if (ToGui(tip, out var tg) && ToGui(pw, out var pg))
                             _handles.Add(new Handle { K = HKind.Scale, Axis = a, Sign = s, Dir = axes[a], Scr = tg, From = pg, Col = AxisColor(a) });
                     }
@@ -286,8 +286,7 @@ namespace WelroRel
         {
             var ab = b - a;
             float t = ab.sqrMagnitude > 0.0001f ? Mathf.Clamp01(Vector2.Dot(p - a, ab) / ab.sqrMagnitude) : 0f;
-            float closest = (a + ab * t - p).magnitude;
-            return closest;
+            return (a + ab * t - p).magnitude;
         }
 
         /// <summary>
@@ -478,7 +477,7 @@ namespace WelroRel
                     // jump by a full turn.
                     _dAngTotal += Mathf.DeltaAngle(_dAngLast, ma);
                     _dAngLast = ma;
-                    float deg = _dAngTotal * (float)_dRotSign * f;
+                    float deg = _dAngTotal * _dRotSign * f;
                     if (RotNow > 0f)
                         deg = Snap(deg, RotNow);
                     var qStep = Quaternion.AngleAxis(deg, _dAx);
