@@ -207,13 +207,13 @@ namespace WelroRel
             var axes = new Vector3[]{ rot * Vector3.right, rot * Vector3.up, rot * Vector3.forward };
             // World-space move directions follow the shell's horizontal axes and world up, not the
             // object's rotation.
-            var plotW = new Vector3[]{ Shell.right, Vector3.up, Shell.forward };
+            var worldAxes = new Vector3[]{ Shell.right, Vector3.up, Shell.forward };
             float size = Mathf.Max(dims.x, Mathf.Max(dims.y, dims.z));
             if (!ToGui(cw, out var cg))
                 return;
             if (_tool == Tool.Move)
             {
-                var dirs = _worldSpace ? plotW : axes;
+                var dirs = _worldSpace ? worldAxes : axes;
                 // Tips sit beyond half the largest dimension, plus 0.7, on both sides of each
                 // axis. With size 2 they are 1.7 from the centre, which gives up to six handles.
                 float offs = size * 0.5f + 0.7f;
