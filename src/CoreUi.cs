@@ -174,14 +174,14 @@ namespace WelroRel
 
         /// <summary>
         /// Flips y so the GUI origin is at the top left. The result is false when the depth is not
-        /// beyond WallInset, which covers points behind or very near the camera, but g is filled in
+        /// beyond 0.05, which covers points behind or very near the camera, but g is filled in
         /// either way.
         /// </summary>
         private bool ToGui(Vector3 w, out Vector2 g)
         {
             var sp = _fcCam.WorldToScreenPoint(w);
             g = new Vector2(sp.x, Screen.height - sp.y);
-            return sp.z > WallInset;
+            return sp.z > 0.05f;
         }
 
         /// <summary>
@@ -265,7 +265,7 @@ namespace WelroRel
                     // axis gets no ring at all.
                     for (int k = 0; k <= 48; k++)
                     {
-                        float an = k / TopH * Mathf.PI * 2f;
+                        float an = k / 44f * Mathf.PI * 2f;
                         var wpt = cw + (perp * Mathf.Cos(an) + perp2 * Mathf.Sin(an)) * gr;
                         if (!ToGui(wpt, out var gp))
                         { ok = false; break; }
@@ -383,13 +383,13 @@ namespace WelroRel
                 _dAngLast = MouseAngle(h.Scr);
                 _dAngTotal = 0f;
                 // Projects a vector perpendicular to the axis, and that vector turned by
-                // SearchRadius degrees about the axis, to see which way a positive turn moves on
+                // 10 degrees about the axis, to see which way a positive turn moves on
                 // screen. _dRotSign then makes the mouse turning match whether the axis faces
                 // toward or away from the camera.
                 var p1 = Vector3.Cross(_dAx, Mathf.Abs(Vector3.Dot(_dAx, Vector3.up)) > 0.9f ? Vector3.right : Vector3.up).normalized;
                 ToGui(_dCenter0, out var c0);
                 ToGui(_dCenter0 + p1, out var c1);
-                ToGui(_dCenter0 + Quaternion.AngleAxis(SearchRadius, _dAx) * p1, out var c2);
+                ToGui(_dCenter0 + Quaternion.AngleAxis(10f, _dAx) * p1, out var c2);
                 float a1 = Mathf.Atan2(-(c1.y - c0.y), c1.x - c0.x) * Mathf.Rad2Deg;
                 float a2 = Mathf.Atan2(-(c2.y - c0.y), c2.x - c0.x) * Mathf.Rad2Deg;
                 _dRotSign = Mathf.DeltaAngle(a1, a2) >= 0f ? 1f : -1f;
@@ -513,7 +513,7 @@ namespace WelroRel
             s.Cam = camGo.AddComponent<Camera>();
             s.Cam.enabled = false;
             s.Cam.clearFlags = CameraClearFlags.Color;
-            s.Cam.backgroundColor = new Color(WallThickness, 0.16f, 0.19f, 1f);
+            s.Cam.backgroundColor = new Color(0.15f, 0.16f, 0.19f, 1f);
             s.Cam.fieldOfView = 30f;
             s.Cam.allowHDR = false;
             var l1 = new GameObject("L1"); l1.transform.SetParent(_thumbRig.transform, false);
@@ -551,8 +551,8 @@ namespace WelroRel
         {
             if (!ModelBounds(model.transform, out var b))
                 b = new Bounds(s.Stage.position, Vector3.one);
-            float rad = Mathf.Max(WallInset, b.extents.magnitude);
-            var rot = Quaternion.Euler(LaneH, -35f, 0f);
+            float rad = Mathf.Max(0.05f, b.extents.magnitude);
+            var rot = Quaternion.Euler(22f, -35f, 0f);
             float dist = rad / Mathf.Sin(s.Cam.fieldOfView * 0.5f * Mathf.Deg2Rad) * 1.02f;
             s.Cam.transform.SetPositionAndRotation(b.center - rot * Vector3.forward * dist, rot);
             // Near and far planes hug the sphere. The near plane never drops below 0.01.
@@ -607,7 +607,7 @@ namespace WelroRel
                     s.Cam.targetTexture = null;
                     continue;
                 }
-                if (want.IsCube) model.transform.localScale = new Vector3(1.6f, 1.2f, FineFactor);
+                if (want.IsCube) model.transform.localScale = new Vector3(1.6f, 1.2f, 0.25f);
                 want.Thumb = new RenderTexture(128, 128, 16);
                 want.Thumb.Create();
                 s.Model = model; s.Busy = want;
@@ -639,7 +639,7 @@ namespace WelroRel
                     _pv.Model = BuildModel(want, _pv.Stage, _bst != null ? _bst.Mat : null, true);
                     if (_pv.Model != null)
                     {
-                        if (want.IsCube) _pv.Model.transform.localScale = new Vector3(1.6f, 1.2f, FineFactor);
+                        if (want.IsCube) _pv.Model.transform.localScale = new Vector3(1.6f, 1.2f, 0.25f);
                         if (ModelBounds(_pv.Model.transform, out var b))
                             _pv.Model.transform.position += _pv.Stage.position - b.center;
                         FrameSlot(_pv, _pv.Model);
