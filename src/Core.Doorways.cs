@@ -91,7 +91,7 @@ public partial class Core : MelonMod
             // A miss keeps the full length to behind the prop. A hit is clamped, so a ray starting
             // 4 m outside the shell wall returns 4 when lLen + 1.5 ≥ 4.
             if (!hit || tEntry > tExit) return lLen;
-            return Mathf.Clamp(tEntry, WallInset, lLen + 1.5f);
+            return Mathf.Clamp(tEntry, 0.05f, lLen + 1.5f);
         }
 
         // Too short means the door center lies less than 0.2 in front of the prop's back.
@@ -158,9 +158,9 @@ public partial class Core : MelonMod
 
         // A ring of invisible-collider slabs around the prop, outside the shell and away from the tunnel
         const int ringCount = 20;
-        // ringW is the arc length of one of the 20 segments plus WallInset of overlap; for propR =
-        // 2 that is about 0.628 + WallInset. Slabs are at least 2.5 high.
-        float ringH = Mathf.Max(2.5f, b.max.y - floorY), ringW = 2 * Mathf.PI * propR / ringCount + WallInset;
+        // ringW is the arc length of one of the 20 segments plus 0.05 of overlap; for propR =
+        // 2 that is about 0.628 + 0.05. Slabs are at least 2.5 high.
+        float ringH = Mathf.Max(2.5f, b.max.y - floorY), ringW = 2 * Mathf.PI * propR / ringCount + 0.05f;
 
         int ringAdded = 0;
         for (int j = 0; j < ringCount; j++)

@@ -341,9 +341,9 @@ namespace WelroRel
                     // Only around THIS opening: overlaps everywhere would destroy neighbouring walls too.
                     Vector3 odC = new Vector3(du.Bounds.center.x, floorY + 1.1f, du.Bounds.center.z);
                     // Horizontal half sizes are the leaf's extents minus WallInset, floored at
-                    // FineFactor. The vertical half of 0.9 around floorY + 1.1 spans from 0.2 m to
+                    // 0.25. The vertical half of 0.9 around floorY + 1.1 spans from 0.2 m to
                     // 2.0 m above the floor, so the floor itself stays out of the box.
-                    Vector3 odE = new Vector3(Mathf.Max(FineFactor, du.Bounds.extents.x - WallInset), 0.9f, Mathf.Max(FineFactor, du.Bounds.extents.z - WallInset));
+                    Vector3 odE = new Vector3(Mathf.Max(0.25f, du.Bounds.extents.x - WallInset), 0.9f, Mathf.Max(0.25f, du.Bounds.extents.z - WallInset));
                     // No rotation is passed, so the box is axis-aligned in world space.
                     foreach (Collider oc in Physics.OverlapBox(odC, odE))
                     {

@@ -186,23 +186,23 @@ namespace WelroRel
         private static Vector3 FreeSlot(List<Vector3> used, Vector3 fallback)
         {
             // Returns the smallest gap between neighbouring sorted values that is larger than
-            // WallInset, or 0 when there is none; for example, {0, 0.6, 1.2} gives 0.6.
+            // 0.05, or 0 when there is none; for example, {0, 0.6, 1.2} gives 0.6.
             float Step(SortedSet<float> v)
             {
                 float min = float.MaxValue;
                 float prev = float.NaN;
                 foreach (var x in v)
                 {
-                    if (!float.IsNaN(prev) && x - prev > WallInset) min = Mathf.Min(min, x - prev);
+                    if (!float.IsNaN(prev) && x - prev > 0.05f) min = Mathf.Min(min, x - prev);
                     prev = x;
                 }
                 return min != float.MaxValue ? min : 0f;
             }
-            // A slot is taken when any used poster lies within WallInset of it on both x and y.
+            // A slot is taken when any used poster lies within 0.05 of it on both x and y.
             bool Free(float x, float y)
             {
                 foreach (var u in used)
-                    if (Mathf.Abs(u.x - x) < WallInset && Mathf.Abs(u.y - y) < WallInset) return false;
+                    if (Mathf.Abs(u.x - x) < 0.05f && Mathf.Abs(u.y - y) < 0.05f) return false;
                 return true;
             }
             // With no posters on the board, the new one takes the source poster's position.

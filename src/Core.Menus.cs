@@ -561,9 +561,9 @@ namespace WelroRel
         // A floor point indoors, pulled onto the floor via the nav mesh.
         private Vector3 InsideSpot(InteriorState st)
         {
-            // The shell's local x/z origin, at floor height plus wall thickness, converted to
+            // The shell's local x/z origin, at floor height plus 0.15 m, converted to
             // world space.
-            Vector3 c = st.ShellT.TransformPoint(new Vector3(0f, st.YMin + WallThickness, 0f));
+            Vector3 c = st.ShellT.TransformPoint(new Vector3(0f, st.YMin + 0.15f, 0f));
             NavMeshHit h;
             // Snaps to nav mesh within 3 metres and lifts 0.1 metres so the player does not start
             // inside the floor.

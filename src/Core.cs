@@ -369,9 +369,9 @@ namespace WelroRel
                 // tan along x and skin 0.06 gives 0.54.
                 float extT = Mathf.Abs(Vector3.Dot(gb.extents, new Vector3(Mathf.Abs(tan.x), 0f, Mathf.Abs(tan.z)))) - skin;
                 float yMin = gb.min.y + skin, yMax = gb.max.y - skin;
-                // Openings whose half-width is below WallThickness, or that are under 0.3 tall
+                // Openings whose half-width is below 0.15, or that are under 0.3 tall
                 // after trimming, are skipped.
-                if (extT < WallThickness || yMax - yMin < 0.3f) continue;
+                if (extT < 0.15f || yMax - yMin < 0.3f) continue;
                 Vector3 ctr = new Vector3(gb.center.x, 0f, gb.center.z);
                 // Projects the window center onto the chosen wall plane in shell space.
                 Vector3 wallLocal = xFar
@@ -496,7 +496,7 @@ namespace WelroRel
             // Leaves 1 cm clearance at each edge, with minimum sizes; width 0.9 and height 2.1
             // give w 0.88 and h 2.08.
             float w = Mathf.Max(0.7f, width - 0.02f), h = Mathf.Max(1.9f, height - 0.02f);
-            float t = WallInset;
+            float t = 0.05f;
             float st = 0.08f, rh = 0.10f;         // ширина стоек и высота рам
             float railBot = 0.22f, midH = 0.07f;
             int made = 0;
