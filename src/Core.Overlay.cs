@@ -29,7 +29,7 @@ namespace WelroRel {
         const float WallInset = 0.05f;
         const float FineFactor = 0.25f;
         const float WallThickness = 0.15f;
-        const float ActivateDistance = 14f;
+        const float HandlePickRadius = 14f;
         const float SearchRadius = 10f;
         const float LaneH = 22f;
         const float WalkSpeed = 1.5f;

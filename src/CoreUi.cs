@@ -290,13 +290,13 @@ namespace WelroRel
         }
 
         /// <summary>
-        /// Picks the nearest handle within ActivateDistance pixels. On a tie the earlier handle in
+        /// Picks the nearest handle within HandlePickRadius pixels. On a tie the earlier handle in
         /// _handles wins.
         /// </summary>
         private Handle PickHandle(Vector2 m)
         {
             Handle best = null;
-            float bestDist = ActivateDistance;
+            float bestDist = HandlePickRadius;
             foreach (var h in _handles)
             {
                 float d;
